@@ -1,0 +1,7 @@
+/// <summary>
+/// Only failure the coordinator reports itself.
+/// </summary>
+public enum AuthSessionCoordinatorFailure : byte
+{
+    IdentityMismatch = 0
+}
