@@ -27,7 +27,7 @@ public static class AccountDestructiveActionLocalCompletion
             return false;
         }
 
-        if (state.ActionType == AccountDestructiveActionType.DeletePlayerAccount)
+        if (state.ActionType == AccountDestructiveActionType.DeleteAccount)
         {
             // Deletion wipes every PlayerPrefs key, which also removes the stored action state, so
             // no separate clear is needed.

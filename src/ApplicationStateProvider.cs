@@ -1,5 +1,7 @@
 using System;
 using System.Threading;
+using IxleTor.Runtime;
+using IxleTor.Runtime.Application;
 using UnityEngine;
 
 [DisallowMultipleComponent]
@@ -64,7 +66,7 @@ public sealed class ApplicationStateProvider : MonoBehaviour
         {
             StartupHandshakeState.Running => throw new InvalidOperationException(
                 "Startup handshake is already running."),
-            StartupHandshakeState.Ready or StartupHandshakeState.Failed
+            StartupHandshakeState.Cancelled or StartupHandshakeState.Failed
                 => startupHandshakeProvider.RetryAsync(cancellationToken),
             _ => startupHandshakeProvider.RestartAsync(cancellationToken)
         };

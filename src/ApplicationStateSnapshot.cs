@@ -1,4 +1,5 @@
 using System;
+using IxleTor.Runtime;
 
 /// <summary>
 /// Built only when the session and account belong to the same user, so the derived properties can

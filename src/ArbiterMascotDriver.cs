@@ -30,7 +30,7 @@ public sealed class ArbiterMascotDriver : MonoBehaviour
     private static readonly int RevealId = Shader.PropertyToID("_Reveal");
 
     [Header("State")]
-    [SerializeField] private ArbiterState state = ArbiterState.Guardian;
+    [SerializeField] private ArbiterState state = ArbiterState.Idle;
     [SerializeField] private float stateBlendSpeed = 8f;
 
     [Header("Core")]
@@ -169,7 +169,7 @@ public sealed class ArbiterMascotDriver : MonoBehaviour
                 continue;
             }
 
-            Color baseColor = binding.side == ArbiterFragmentSide.Red ? redColor : blueColor;
+            Color baseColor = binding.side == ArbiterFragmentSide.Left ? redColor : blueColor;
             // The edge colour is the side colour moved 35% toward violet.
             Color edgeColor = Color.Lerp(baseColor, violetColor, 0.35f);
             ApplyFragmentVisual(binding.renderer, fragmentBlocks[i], baseColor, edgeColor);
@@ -422,7 +422,7 @@ public sealed class ArbiterMascotDriver : MonoBehaviour
             }
 
             Transform fragmentTransform = fragments[i].renderer.transform;
-            float side = fragments[i].side == ArbiterFragmentSide.Red ? -1f : 1f;
+            float side = fragments[i].side == ArbiterFragmentSide.Left ? -1f : 1f;
             float pulse = Mathf.Sin(time * fragments[i].pulseSpeed + fragments[i].pulsePhase) * currentValues.fragmentPulse;
             float orbitX = Mathf.Sin(time * fragments[i].orbitSpeed + fragments[i].orbitPhase) * fragments[i].orbitAmount.x;
             float orbitY = Mathf.Cos(time * fragments[i].orbitSpeed + fragments[i].orbitPhase) * fragments[i].orbitAmount.y;

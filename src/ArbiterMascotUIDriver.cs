@@ -61,7 +61,7 @@ public sealed class ArbiterMascotUIDriver : MonoBehaviour
     [SerializeField] private Image crownImage;
 
     [Header("Electricity")]
-    [SerializeField] private ArbiterMascotUIArcLayer arcLayer;
+    [SerializeField] private ArbiterMascotArcLayer arcLayer;
 
     private Material coreMaterialInstance;
     private Material leftEyeMaterialInstance;
@@ -173,7 +173,7 @@ public sealed class ArbiterMascotUIDriver : MonoBehaviour
                 continue;
 
             Color baseColor =
-                fragments[i].side == ArbiterFragmentSide.Red
+                fragments[i].side == ArbiterFragmentSide.Left
                     ? redColor
                     : blueColor;
 
@@ -453,7 +453,7 @@ public sealed class ArbiterMascotUIDriver : MonoBehaviour
 
             // Red fragments are pushed toward negative local x and blue ones toward positive x, by
             // the preset's orbit radius, so one preset value moves both sides symmetrically.
-            float inwardSign = fragments[i].side == ArbiterFragmentSide.Red ? -1f : 1f;
+            float inwardSign = fragments[i].side == ArbiterFragmentSide.Left ? -1f : 1f;
             float pulse = Mathf.Sin(time * fragments[i].pulseSpeed + fragments[i].pulsePhase) * currentValues.fragmentPulse;
 
             // Sine on x and cosine on y with the same angle trace an ellipse around the base
@@ -781,7 +781,7 @@ public sealed class ArbiterMascotUIDriver : MonoBehaviour
         // If no arc layer is assigned, the first one found in children, including inactive ones,
         // is adopted.
         if (!arcLayer)
-            arcLayer = GetComponentInChildren<ArbiterMascotUIArcLayer>(true);
+            arcLayer = GetComponentInChildren<ArbiterMascotArcLayer>(true);
 
         if (!arcLayer)
             return;

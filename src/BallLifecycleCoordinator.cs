@@ -101,7 +101,7 @@ public sealed class BallLifecycleCoordinator : MonoBehaviour
 
             // Only single player has a computer serve for the top ball; otherwise both sides serve
             // by hand.
-            if (ixleTorManager.PlayerMode == GameMode.Singleplayer)
+            if (ixleTorManager.PlayerMode == PlayerMode.PvAI)
             {
                 aiServeCoroutine = StartCoroutine(AILaunchAfterDelay(topBall));
             }
@@ -294,9 +294,9 @@ public sealed class BallLifecycleCoordinator : MonoBehaviour
             return;
         }
 
-        // A neutral ball stuck in default mode restarts the opening instead of counting as a
+        // A neutral ball stuck in single-ball mode restarts the opening instead of counting as a
         // fallout.
-        if (ixleTorManager.GameType == GameType.Default && ball.faction == BrickFaction.Neutral)
+        if (ixleTorManager.GameType == GameType.SingleBall && ball.faction == BrickFaction.Neutral)
         {
             StopPendingLaunches();
             var homeTransform = ixleTorManager.BallSpawnPoint != null

@@ -191,9 +191,9 @@ public static class BattleViewQualityController
 			{
 				_brickMaterials = LoadMaterials(
 					VisualAssetScope.BattleBricks,
-					VisualAssetKeyBuilder.BuildBattleBrickMaterialKey(BrickTier.Normal),
-					VisualAssetKeyBuilder.BuildBattleBrickMaterialKey(BrickTier.Solid),
-					VisualAssetKeyBuilder.BuildBattleBrickMaterialKey(BrickTier.Core));
+					VisualAssetKeyBuilder.BuildBattleBrickMaterialKey(BrickTier.Tier1),
+					VisualAssetKeyBuilder.BuildBattleBrickMaterialKey(BrickTier.Tier2),
+					VisualAssetKeyBuilder.BuildBattleBrickMaterialKey(BrickTier.Tier3));
 			}
 
 			return _brickMaterials;

@@ -85,8 +85,8 @@ public class Brick : MonoBehaviour
             return;
         }
 
-        // Live balls and balls carrying no damage pass through without any effect.
-        if (ball.state == state.live_ball || ball.TotalDamage <= 0)
+        // Neutral balls and balls carrying no damage pass through without any effect.
+        if (ball.state == BallState.Neutral || ball.TotalDamage <= 0)
         {
             return;
         }

@@ -84,7 +84,7 @@ public sealed class DedicatedServerOnlineGameplayBridge : MonoBehaviour
         // Local ticks run offline, or on the authority when no server host is driving ticks, so
         // two simulations never advance the same state.
         bool enableTickProcessing =
-            sessionController.NetworkMode == NetworkMode.LocalOffline ||
+            sessionController.NetworkMode == NetworkMode.Local ||
             (sessionController.IsAuthority && (serverHost == null || !serverHost.IsDrivingSimulationTicks));
         localLoop.SetTickProcessingEnabled(enableTickProcessing);
         // The clock always runs automatically; only tick processing in the local loop is toggled,

@@ -1,5 +1,6 @@
 using System;
 using System.Threading;
+using IxleTor.Runtime;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;

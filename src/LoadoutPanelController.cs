@@ -367,7 +367,7 @@ public sealed class LoadoutPanelController : MonoBehaviour
         foreach (var item in currentItems)
         {
             var button = GetOrCreateItemButton(index);
-            button.Bind(item, SelectItem, false, ResolveItemWardenId(item), VisualAssetScope.LoadoutItems);
+            button.Bind(item, SelectItem, false, ResolveItemWardenId(item), VisualAssetScope.LoadoutPreviews);
             index++;
         }
 

@@ -25,7 +25,7 @@ public sealed class LocalDedicatedServerLauncher : MonoBehaviour
     [SerializeField] private bool autoCreateAssignedSession = true;
     [SerializeField] private string sessionId = "local-session";
     [SerializeField] private PlayerMode playerMode = PlayerMode.OnlinePvP;
-    [SerializeField] private GameType gameType = GameType.Duel;
+    [SerializeField] private GameType gameType = GameType.SingleBall;
     [SerializeField] private byte snapshotRate = 30;
     [SerializeField] private uint matchSeed = 1;
 

@@ -181,7 +181,7 @@ public class LocalInputRouter : MonoBehaviour
 
         switch (PlayerMode)
         {
-            case PlayerMode.SinglePlayer:
+            case PlayerMode.PvAI:
                 UpdateBottomPlayerFromPrimaryInput();
                 TopPlayerInput.Reset();
                 break;

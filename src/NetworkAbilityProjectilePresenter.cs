@@ -418,7 +418,7 @@ public sealed class NetworkAbilityProjectilePresenter : MonoBehaviour
         // accepted; any other byte value is rejected.
         projectileKind = (WardenAbilityProjectileKind)projectileDefinitionId;
         return projectileKind is WardenAbilityProjectileKind.Missile or
-            WardenAbilityProjectileKind.Barrage or WardenAbilityProjectileKind.Capture;
+            WardenAbilityProjectileKind.Barrage or WardenAbilityProjectileKind.Disrupt;
     }
 
     void WarnIfDuplicatePresenterIsActive()

@@ -199,7 +199,7 @@ public sealed class NetworkLocalBootstrap : MonoBehaviour
         if (config.botConfigs is { Length: > 0 })
             return config.botConfigs;
 
-        if (config.playerMode != NetworkPlayerMode.SinglePlayer)
+        if (config.playerMode != PlayerMode.PvAI)
             return Array.Empty<ServerBotConfig>();
 
         return new[]

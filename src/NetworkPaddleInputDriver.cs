@@ -296,7 +296,7 @@ public sealed class NetworkPaddleInputDriver : MonoBehaviour
     {
         bool isSharedAuthority = sessionController != null &&
                                  sessionController.IsAuthority &&
-                                 sessionController.NetworkMode != NetworkGameMode.None &&
+                                 sessionController.NetworkMode != NetworkMode.Local &&
                                  playerSlot is NetworkPlayerSlot.Bottom or NetworkPlayerSlot.Top;
 
         // If the host owns no slot, both paddles are treated as remote and validated.

@@ -22,7 +22,7 @@ public sealed class NetworkSessionController : MonoBehaviour
 
     public NetworkPlayerSlot LocalPlayerSlot => SessionConfig.localPlayerSlot;
 
-    public bool IsOnline => SessionConfig.networkMode != NetworkMode.Offline;
+    public bool IsOnline => SessionConfig.networkMode != NetworkMode.Local;
 
     public bool IsAuthority => SessionConfig.authorityRole is
         NetworkAuthorityRole.Host or
@@ -395,7 +395,7 @@ public sealed class NetworkSessionController : MonoBehaviour
         nextConfig.topFieldVisuals = nextConfig.topFieldVisuals.Sanitized();
 
         // Offline play always runs as host in the bottom slot with at least one player.
-        if (nextConfig.networkMode == NetworkMode.Offline)
+        if (nextConfig.networkMode == NetworkMode.Local)
         {
             nextConfig.authorityRole = NetworkAuthorityRole.Host;
             nextConfig.localPlayerSlot = NetworkPlayerSlot.Bottom;

@@ -89,7 +89,7 @@ public sealed class NetworkSnapshotApplyDriver : MonoBehaviour
     {
         return sessionController != null &&
                sessionController.IsClientOnly &&
-               sessionController.NetworkMode != NetworkGameMode.None;
+               sessionController.NetworkMode != NetworkMode.Local;
     }
 
     /// <summary>
@@ -199,14 +199,14 @@ public sealed class NetworkSnapshotApplyDriver : MonoBehaviour
     {
         return sessionController != null &&
                sessionController.IsClientOnly &&
-               sessionController.NetworkMode != NetworkGameMode.None;
+               sessionController.NetworkMode != NetworkMode.Local;
     }
 
     private bool ShouldUseLocalBallPrediction(Ball ball, NetworkBallState state)
     {
         if (sessionController == null ||
             !sessionController.IsClientOnly ||
-            sessionController.NetworkMode == NetworkGameMode.None)
+            sessionController.NetworkMode == NetworkMode.Local)
         {
             return false;
         }

@@ -42,13 +42,7 @@ public static class PlayerLoadoutPrefs
         // counts as newer than older saved loadouts.
         return new AccountLoadout(
             playerId ?? string.Empty,
-            skinId: "equalizer",
-            pieceSkinId: "default",
-            boardSkinId: "default",
-            emote1Id: "default",
-            emote2Id: "default",
-            emote3Id: "default",
-            emote4Id: "default",
+            wardenId: "equalizer",
             updatedAtUtc: DateTimeOffset.UtcNow);
     }
 }

@@ -69,9 +69,9 @@ public sealed class PlayerPrefsPlayerSettingsRepository : IPlayerSettingsReposit
     private static MobileGraphicsPreset LoadMobileGraphicsPreset()
     {
         int value = PlayerPrefs.GetInt(MobileGraphicsPresetKey, (int)MobileGraphicsPreset.Balanced);
-        // Stored ints outside Off..Extreme fall back to Balanced, so an unknown preset number
+        // Stored ints outside Low..Native fall back to Balanced, so an unknown preset number
         // never becomes an undefined enum value.
-        if (value >= (int)MobileGraphicsPreset.Off && value <= (int)MobileGraphicsPreset.Extreme)
+        if (value >= (int)MobileGraphicsPreset.Low && value <= (int)MobileGraphicsPreset.Native)
         {
             return (MobileGraphicsPreset)value;
         }

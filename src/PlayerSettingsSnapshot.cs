@@ -92,9 +92,9 @@ public struct PlayerSettingsSnapshot
 
     private static MobileGraphicsPreset SanitizeMobileGraphicsPreset(MobileGraphicsPreset preset)
     {
-        // The check relies on Off and Extreme being the lowest and highest values and on no gaps
+        // The check relies on Low and Native being the lowest and highest values and on no gaps
         // between them.
-        return preset >= MobileGraphicsPreset.Off && preset <= MobileGraphicsPreset.Extreme
+        return preset >= MobileGraphicsPreset.Low && preset <= MobileGraphicsPreset.Native
             ? preset
             : MobileGraphicsPreset.Balanced;
     }

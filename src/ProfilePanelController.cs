@@ -1,5 +1,7 @@
 using System;
 using System.Threading;
+using IxleTor.Runtime;
+using IxleTor.Runtime.Bootstrap;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
@@ -813,11 +815,12 @@ public sealed class ProfilePanelController : MonoBehaviour
 
         try
         {
-            AccountBootstrapResult result =
+            AccountProfileUpdateResult result =
                 await GetOrCreateProfileAccountClient().UpdateProfileAsync(
                     session,
                     sanitized,
-                    updatedAtUtc);
+                    updatedAtUtc,
+                    CancellationToken.None);
             // The server echo goes through the same timestamp rule, so a newer name from the
             // server replaces the one just typed.
             ApplyServerDisplayName(result.Player);
@@ -905,7 +908,8 @@ public sealed class ProfilePanelController : MonoBehaviour
                 currentProfile.displayName,
                 currentProfile.profileIconId,
                 currentProfile.profileBorderId,
-                DateTimeOffset.UtcNow);
+                DateTimeOffset.UtcNow,
+                CancellationToken.None);
         }
         catch (OperationCanceledException)
         {

@@ -1,6 +1,6 @@
-using IxleTor.Shared.Protocol;
 using System;
 using System.Threading;
+using IxleTor.Runtime;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;

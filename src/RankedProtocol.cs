@@ -1,4 +1,3 @@
-using IxleTor.Shared.Protocol;
 using System;
 using UnityEngine;
 using UnityEngine.Networking;
@@ -73,18 +72,6 @@ public sealed class RankedRankState
 }
 
 /// <summary>
-/// One completed Ranked match result from the signed-in viewer's perspective.
-/// opponent remains null until the backend verifies that it belongs to the viewer.
-/// </summary>
-[Serializable]
-public sealed class RankedMatchHistoryEntry
-{
-    public string completedAt;
-    public bool won;
-    public RankedPlayerIdentity opponent;
-}
-
-/// <summary>
 /// Rank a Player reached in an archived Season.
 /// </summary>
 [Serializable]
@@ -92,23 +79,4 @@ public sealed class RankedSeasonHistoryEntry
 {
     public string seasonId;
     public string rankId;
-}
-
-/// <summary>
-/// Initial OnlineRankedHub snapshot. Later real-time updates can reuse the
-/// nested state/history/leaderboard values without changing their identities.
-/// </summary>
-[Serializable]
-public sealed class RankedHubSnapshot
-{
-    public RankedRankState rankState;
-    public RankedRankGuidance rankGuidance;
-    public RankedPlayerLoadout currentLoadout;
-    /// <summary>
-    /// The arrays default to empty so a newly constructed snapshot has no null lists. The panel
-    /// coalesces null anyway before iterating.
-    /// </summary>
-    public RankedMatchHistoryEntry[] matchHistory = Array.Empty<RankedMatchHistoryEntry>();
-    public RankedSeasonHistoryEntry[] seasonHistory = Array.Empty<RankedSeasonHistoryEntry>();
-    public RankedLeaderboardEntry[] leaderboard = Array.Empty<RankedLeaderboardEntry>();
 }

@@ -98,7 +98,7 @@ public sealed class RelayOnlineGameplayBridge : MonoBehaviour
 
         // Only offline play or the authority simulates ticks. A relay client relies on snapshots.
         bool shouldProcessTicks =
-            sessionController.NetworkMode == NetworkMode.Offline ||
+            sessionController.NetworkMode == NetworkMode.Local ||
             sessionController.IsAuthority;
 
         localLoop.SetTickProcessingEnabled(shouldProcessTicks);
@@ -191,6 +191,6 @@ public sealed class RelayOnlineGameplayBridge : MonoBehaviour
 
         // Both budgets are zero, so inputs are applied on the tick they are submitted with no
         // added delay.
-        localLoop.SetInputLatencyTicks(localInputTicks: 0, remoteInputTicks: 0);
+        localLoop.SetInputLatencyTicks(bottomTicks: 0, topTicks: 0);
     }
 }

@@ -1,4 +1,3 @@
-using Duel.Contracts;
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -218,7 +217,7 @@ public sealed class RuntimeCompositionCoordinator : MonoBehaviour
             ixleTorManager.PlayerMode,
             ixleTorManager.GameType,
             ixleTorManager.BoardType,
-            ixleTorManager.PlayerMode == PlayerMode.PlayerVsAI ? (byte)1 : (byte)2);
+            ixleTorManager.PlayerMode == PlayerMode.PvAI ? (byte)1 : (byte)2);
         // The loadout is pushed after the match config so the visual and ability data goes into
         // the config just set.
         ConfigureLocalNetworkLoadout();
@@ -458,7 +457,7 @@ public sealed class RuntimeCompositionCoordinator : MonoBehaviour
 
         var localLoadout = PlayerLoadoutPrefs.Load();
         var localWardenId = localLoadout.WardenId;
-        var opponentWardenId = ixleTorManager.PlayerMode == PlayerMode.PlayerVsAI
+        var opponentWardenId = ixleTorManager.PlayerMode == PlayerMode.PvAI
             ? SelectLocalAiWardenId(ixleTorManager.BoardType)
             : ixleTorManager.PlayerMode == PlayerMode.LocalPvP
                 ? localLoadout.WardenId

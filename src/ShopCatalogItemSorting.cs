@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using IxleTor.Shared;
-using IxleTor.Shared.Protocol;
 
 public static class ShopCatalogItemSorting
 {

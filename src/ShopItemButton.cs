@@ -49,11 +49,11 @@ public sealed class ShopItemButton : MonoBehaviour
     }
 
     /// <summary>
-    /// Defaults to the global preview scope with no warden id.
+    /// Defaults to the item type's own preview scope (Undefined) with no warden id.
     /// </summary>
     public void Bind(ShopCatalogItem catalogItem, Action<ShopCatalogItem> selectedAction, bool showCommerceState)
     {
-        Bind(catalogItem, selectedAction, showCommerceState, null, VisualAssetScope.Global);
+        Bind(catalogItem, selectedAction, showCommerceState, null, VisualAssetScope.Undefined);
     }
 
     public void Bind(

@@ -325,16 +325,20 @@ public sealed class ShopPanelController : MonoBehaviour
             bundle.PlaceholderItemId,
             int.MaxValue,
             bundle.DisplayName,
-            bundle.PlaceholderDescription));
+            bundle.PlaceholderDescription,
+            string.Empty,
+            0,
+            false,
+            false));
         ApplyItems();
     }
 
     private bool IsVisibleInCurrentCategory(ShopCatalogItem item)
     {
-        // Spotlight shows both Spotlight items and Warden skins; Sale and Bundle filter by flags,
+        // Wardens shows both Wardens and Warden skins; Sale and Bundle filter by flags,
         // so one item can appear in its own category and in these.
-        if (currentCategory == ShopCategory.Spotlight)
-            return item.Category == ShopCategory.Spotlight || item.Category == ShopCategory.WardenSkins;
+        if (currentCategory == ShopCategory.Wardens)
+            return item.Category == ShopCategory.Wardens || item.Category == ShopCategory.WardenSkins;
 
         if (currentCategory == ShopCategory.Sale)
             return item.OnSale;
@@ -357,9 +361,9 @@ public sealed class ShopPanelController : MonoBehaviour
             button.Bind(
                 currentItems[itemIndex],
                 SelectItem,
-                showItemPreview: true,
+                showCommerceState: true,
                 wardenId: ResolveWardenVisualContext(currentItems[itemIndex]),
-                visualAssetScope: VisualAssetScope.ShopPreviews);
+                previewScope: VisualAssetScope.ShopPreviews);
         }
 
         // Pool buttons beyond the current count are cleared but kept for reuse rather than

@@ -1,5 +1,6 @@
 using System;
 using System.Threading;
+using IxleTor.Runtime;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
@@ -221,7 +222,7 @@ public sealed class StartupScreenController : MonoBehaviour
 
         // Display name comes from locally stored profile prefs, not from the account; an empty or
         // whitespace name shows as "Guest".
-        PlayerProfile profile = PlayerProfilePrefs.Load("Player", string.Empty, string.Empty, "bronze_3");
+        PlayerProfileSnapshot profile = PlayerProfilePrefs.Load("Player", string.Empty, string.Empty, "bronze_3");
 
         if (welcomeText)
         {

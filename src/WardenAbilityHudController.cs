@@ -131,7 +131,7 @@ public sealed class WardenAbilityHudController : MonoBehaviour
 
     private void ApplySnapshot(NetworkSnapshot snapshot)
     {
-        // On a Two_Bodies board the indicators are hidden and no snapshot is applied to them.
+        // On a Tutorial board the indicators are hidden and no snapshot is applied to them.
         if (indicators == null || !ShouldShowIndicators())
         {
             return;
@@ -179,7 +179,7 @@ public sealed class WardenAbilityHudController : MonoBehaviour
             ? sessionController.SessionConfig
             : NetworkSessionConfig.CreateLocalDefault();
         // Must match ShouldShowIndicators, or hidden indicators would still receive snapshots.
-        bool showIndicators = config.boardType != NetworkBoardType.Two_Bodies;
+        bool showIndicators = config.boardType != BoardType.Tutorial;
 
         foreach (WardenAbilityIndicatorView indicator in indicators)
         {
@@ -215,7 +215,7 @@ public sealed class WardenAbilityHudController : MonoBehaviour
             ? sessionController.SessionConfig
             : NetworkSessionConfig.CreateLocalDefault();
 
-        return config.boardType != NetworkBoardType.Two_Bodies;
+        return config.boardType != BoardType.Tutorial;
     }
 
     /// <summary>

@@ -1,6 +1,4 @@
 using System;
-using IxleTor.Runtime.AccountLogin;
-using IxleTor.Runtime.StartupLoading;
 
 namespace IxleTor.Runtime.Application
 {

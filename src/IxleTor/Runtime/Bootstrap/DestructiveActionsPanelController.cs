@@ -1,8 +1,5 @@
 using System;
 using System.Threading;
-using IxleTor.Runtime.Account;
-using IxleTor.Runtime.Auth;
-using IxleTor.Runtime.Core;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
@@ -913,7 +910,7 @@ namespace IxleTor.Runtime.Bootstrap
             accountClient = new AccountClient(
                 config.ApiBaseUrl,
                 new UnityWebRequestJsonHttpClient(),
-                requestTimeoutSeconds: 15);
+                timeoutSeconds: 15);
 
             return accountClient;
         }

@@ -1,0 +1,26 @@
+// Stand-in for the Unity engine: an axis-aligned box.
+using System;
+
+namespace UnityEngine
+{
+    /// <summary>An axis-aligned box from its centre and size.</summary>
+    [Serializable]
+    public struct Bounds
+    {
+        public Bounds(Vector3 center, Vector3 size)
+        {
+            this.center = center;
+            this.size = size;
+        }
+
+        public Vector3 center { get; set; }
+
+        public Vector3 size { get; set; }
+
+        public Vector3 extents => size * 0.5f;
+
+        public Vector3 min => center - extents;
+
+        public Vector3 max => center + extents;
+    }
+}

@@ -1,0 +1,55 @@
+// Stand-in for the Unity engine: an RGBA colour of floats.
+using System;
+
+namespace UnityEngine
+{
+    /// <summary>An RGBA colour with components in 0..1.</summary>
+    [Serializable]
+    public struct Color : IEquatable<Color>
+    {
+        public float r;
+        public float g;
+        public float b;
+        public float a;
+
+        public Color(float r, float g, float b, float a = 1f)
+        {
+            this.r = r;
+            this.g = g;
+            this.b = b;
+            this.a = a;
+        }
+
+        public static Color white => new Color(1f, 1f, 1f);
+
+        public static Color black => new Color(0f, 0f, 0f);
+
+        public static Color gray => new Color(0.5f, 0.5f, 0.5f);
+
+        public static Color clear => new Color(0f, 0f, 0f, 0f);
+
+        public static Color orange => new Color(1f, 0.5f, 0f);
+
+        public static Color Lerp(Color a, Color b, float t)
+        {
+            return LerpUnclamped(a, b, Mathf.Clamp01(t));
+        }
+
+        public static Color LerpUnclamped(Color a, Color b, float t)
+        {
+            return new Color(a.r + (b.r - a.r) * t, a.g + (b.g - a.g) * t, a.b + (b.b - a.b) * t, a.a + (b.a - a.a) * t);
+        }
+
+        public static bool operator ==(Color a, Color b) => a.Equals(b);
+
+        public static bool operator !=(Color a, Color b) => !a.Equals(b);
+
+        public bool Equals(Color other) => r.Equals(other.r) && g.Equals(other.g) && b.Equals(other.b) && a.Equals(other.a);
+
+        public override bool Equals(object other) => other is Color c && Equals(c);
+
+        public override int GetHashCode() => HashCode.Combine(r, g, b, a);
+
+        public override string ToString() => $"RGBA({r:F3}, {g:F3}, {b:F3}, {a:F3})";
+    }
+}

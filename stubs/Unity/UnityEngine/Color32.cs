@@ -1,0 +1,28 @@
+// Stand-in for the Unity engine: an RGBA colour of bytes.
+using System;
+
+namespace UnityEngine
+{
+    /// <summary>An RGBA colour with byte components, convertible to and from Color.</summary>
+    [Serializable]
+    public struct Color32
+    {
+        public byte r;
+        public byte g;
+        public byte b;
+        public byte a;
+
+        public Color32(byte r, byte g, byte b, byte a)
+        {
+            this.r = r;
+            this.g = g;
+            this.b = b;
+            this.a = a;
+        }
+
+        public static implicit operator Color(Color32 c)
+        {
+            return new Color(c.r / 255f, c.g / 255f, c.b / 255f, c.a / 255f);
+        }
+    }
+}

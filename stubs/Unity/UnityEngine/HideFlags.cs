@@ -1,0 +1,20 @@
+// Stand-in for the Unity engine: the HideFlags enum (editor bookkeeping, held only).
+using System;
+
+namespace UnityEngine
+{
+    /// <summary>How the editor shows and saves an object; nothing here reads it.</summary>
+    [Flags]
+    public enum HideFlags
+    {
+        None = 0,
+        HideInHierarchy = 1,
+        HideInInspector = 2,
+        DontSaveInEditor = 4,
+        NotEditable = 8,
+        DontSaveInBuild = 16,
+        DontUnloadUnusedAsset = 32,
+        DontSave = 52,
+        HideAndDontSave = 61
+    }
+}

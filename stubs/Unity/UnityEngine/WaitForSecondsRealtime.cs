@@ -1,0 +1,35 @@
+// Stand-in for the Unity engine: a coroutine wait in real time.
+namespace UnityEngine
+{
+    /// <summary>Waits until Time.realtimeSinceStartup has moved on by the given seconds from the first check.</summary>
+    public class WaitForSecondsRealtime : CustomYieldInstruction
+    {
+        private float waitUntil = -1f;
+
+        public WaitForSecondsRealtime(float time)
+        {
+            waitTime = time;
+        }
+
+        public float waitTime { get; set; }
+
+        public override bool keepWaiting
+        {
+            get
+            {
+                if (waitUntil < 0f)
+                {
+                    waitUntil = Time.realtimeSinceStartup + waitTime;
+                }
+
+                if (Time.realtimeSinceStartup < waitUntil)
+                {
+                    return true;
+                }
+
+                waitUntil = -1f;
+                return false;
+            }
+        }
+    }
+}
