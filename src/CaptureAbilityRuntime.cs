@@ -42,6 +42,47 @@ public sealed class CaptureAbilityRuntime : WardenAbilityRuntime
         capturedBallSpeed = 0f;
     }
 
+    /// <summary>
+    /// A held ball rides on the owner's paddle until the owner launches it or the hold grace runs
+    /// out; a window that catches nothing closes into cooldown.
+    /// </summary>
+    public override void Tick(WardenAbilityContext context)
+    {
+        if (capturedBallId != byte.MaxValue)
+        {
+            context.Simulation.HoldCapturedBall(OwnerSlot, capturedBallId);
+            if (holdGraceRemainingTicks > 0)
+            {
+                holdGraceRemainingTicks--;
+            }
+
+            if (context.Input.launchPressed || holdGraceRemainingTicks == 0)
+            {
+                if (!DataSessionSimulation.TryGetLegalAbilityDirection(OwnerSlot, context.Input.aimInput, out Vector2 direction))
+                {
+                    direction = context.Simulation.ResolveFallbackAbilityDirection(OwnerSlot);
+                }
+
+                ReleaseCapturedBall(context, direction);
+            }
+
+            return;
+        }
+
+        if (activeRemainingTicks > 0)
+        {
+            activeRemainingTicks--;
+            if (activeRemainingTicks == 0)
+            {
+                StartCooldown(context.Rules);
+            }
+
+            return;
+        }
+
+        base.Tick(context);
+    }
+
     public override bool TryActivate(WardenAbilityContext context)
     {
         if (!IsReady)

@@ -91,7 +91,7 @@ public sealed class GameplayTests : IDisposable
     }
 
     [Fact]
-    public void CaptureHoldsTheBallOnTheOwnersPaddle()
+    public void CaptureHoldsTheBallOnTheOwnersPaddleThenSendsItOff()
     {
         StartMatch(WardenAbilityKind.Capture, WardenAbilityKind.Equaliser, 0u, true);
 
@@ -105,6 +105,11 @@ public sealed class GameplayTests : IDisposable
             NetworkPacker.UnpackPosition(Last.paddles[0].positionX),
             NetworkPacker.UnpackPosition(ball.positionX),
             2);
+
+        // Once the hold grace runs out the ball leaves again and the ability cools down.
+        byte ballId = BottomAbility(Last).payload[0];
+        Assert.True(RunUntil(snapshot => (WardenAbilityState)BottomAbility(snapshot).state == WardenAbilityState.Cooldown));
+        Assert.NotEqual(0f, NetworkPacker.UnpackVelocity(Last.balls[ballId].velocityY));
     }
 
     [Fact]
