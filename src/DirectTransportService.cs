@@ -790,10 +790,11 @@ public sealed class DirectTransportService : MonoBehaviour
     {
         switch (packetType)
         {
-            // The peer entry is removed only when the driver later reports the Disconnect event
-            // for this connection, not here.
+            // The driver reports no Disconnect event for a connection closed on this end, so the
+            // peer entry is removed here.
             case NetworkMessageType.Disconnect:
                 peer.connection.Disconnect(driver);
+                RemoveServerPeerAt(serverPeers.IndexOf(peer), true);
                 return true;
 
             // A Pong has an empty payload and goes on the unreliable pipeline. The client discards

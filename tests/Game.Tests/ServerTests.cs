@@ -60,7 +60,7 @@ public sealed class ServerTests : IDisposable
     }
 
     [Fact]
-    public void DirectSessionPlaysAndEndsWithAResultWhenAPlayerDrops()
+    public void DirectSessionPlaysAndEndsWithAResultWhenAPlayerLeaves()
     {
         List<NetworkTransportMessage> bottomMessages = new List<NetworkTransportMessage>();
         GameObject bottom = Connect("local-bottom", "local-bottom-token", bottomMessages);
@@ -84,8 +84,8 @@ public sealed class ServerTests : IDisposable
             finalState = state;
             result = sessionResult;
         };
-        // The top player's game closes: its transport goes down with it and the server sees the drop.
-        UnityEngine.Object.Destroy(top);
+        // The top player leaves: its Disconnect notice reaches the server just before its transport stops.
+        top.GetComponent<DedicatedServerOnlineSessionBridge>().LeaveDedicatedMatch();
 
         Assert.True(EngineLoop.RunUntil(() => cleaned, 5f));
         Assert.Equal(ServerSessionState.Completed, finalState);
