@@ -864,6 +864,14 @@ public sealed class MatchFlowCoordinator : MonoBehaviour
         {
             ActivateOnlineMatchStart();
         }
+
+        // A data-simulated match on this device (local, or as Relay host) ends when its simulation
+        // reports a winner; a dedicated server reports it to clients instead.
+        if (ixleTorManager && ixleTorManager.LocalNetworkBootstrap &&
+            ixleTorManager.LocalNetworkBootstrap.TryConsumeMatchResult(out BrickFaction localWinningFaction))
+        {
+            ApplyRemoteGameOver(localWinningFaction);
+        }
     }
 
     public void StartConfiguredGame()

@@ -36,6 +36,12 @@ public sealed class NetworkLocalBootstrap : MonoBehaviour
     // ------- СВОЙСТВА -------
     public bool IsUsingDataOnlySimulation => localLoop && localLoop.IsUsingDataOnlySimulation;
 
+    public bool TryConsumeMatchResult(out BrickFaction winningFaction)
+    {
+        winningFaction = BrickFaction.Neutral;
+        return localLoop && localLoop.TryConsumeMatchResult(out winningFaction);
+    }
+
     /// <summary>
     /// Wired in both Awake and OnEnable so services bound before or after a disable/enable cycle
     /// stay consistent; every setter tolerates repeated calls.

@@ -131,6 +131,13 @@ public sealed class NetworkLocalLoop : MonoBehaviour
         tickProcessingEnabled = true;
     }
 
+    /// <summary>The data simulation's winner once its match has ended; outside a server nothing else reads it.</summary>
+    public bool TryConsumeMatchResult(out BrickFaction winningFaction)
+    {
+        winningFaction = BrickFaction.Neutral;
+        return authoritativeSimulation != null && authoritativeSimulation.TryConsumeMatchResult(out winningFaction);
+    }
+
     public void ClearAuthoritativeSimulation()
     {
         // Turning processing off first stops clock ticks from driving a loop that is halfway

@@ -1,0 +1,208 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using System.Reflection;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Threading;
+using TMPro;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.UI;
+using Object = UnityEngine.Object;
+
+/// <summary>
+/// The screen and the finger in their plainest form: a typed line is run on the loop thread as a tap would be.
+/// `Component.Method args` calls what a scene button is wired to; `click`, `type` and `screen` work the UI.
+/// </summary>
+public static class HostConsole
+{
+    /// <summary>Runs one line; returns what it prints (empty when nothing).</summary>
+    public static string Execute(string line)
+    {
+        string[] words = Regex.Matches(line.Trim(), "\"([^\"]*)\"|(\\S+)")
+            .Select(m => m.Groups[1].Success ? m.Groups[1].Value : m.Groups[2].Value).ToArray();
+        if (words.Length == 0)
+        {
+            return string.Empty;
+        }
+
+        try
+        {
+            switch (words[0])
+            {
+                case "screen":
+                    return Screen();
+                case "click":
+                    return Click(words.Skip(1).FirstOrDefault());
+                case "launch":
+                    return Raise(nameof(InputManager.OnLaunchTriggered));
+                case "ability":
+                    return Raise(nameof(InputManager.OnAbilityActivationTriggered));
+                case "swipe":
+                    return Swipe(words.Skip(1).Select(w => float.Parse(w, CultureInfo.InvariantCulture)).ToArray());
+                case "type":
+                    return TypeInto(words.Skip(1).FirstOrDefault(), string.Join(" ", words.Skip(2)));
+                default:
+                    return Call(words[0], words.Skip(1).ToArray());
+            }
+        }
+        catch (Exception e)
+        {
+            return "error: " + (e is TargetInvocationException { InnerException: not null } ? e.InnerException : e).Message;
+        }
+    }
+
+    /// <summary>Active objects that show text or a button, indented by hierarchy; branches with neither are left out.</summary>
+    public static string Screen()
+    {
+        var output = new StringBuilder();
+        foreach (Transform root in Object.FindObjectsByType<Transform>().Where(t => t.parent == null))
+        {
+            foreach (Transform node in root.GetComponentsInChildren<Transform>())
+            {
+                string texts = string.Join(" | ", node.gameObject.GetComponents<TMP_Text>().Select(t => t.text).Where(t => !string.IsNullOrWhiteSpace(t)));
+                Button button = node.gameObject.GetComponent<Button>();
+                if (texts.Length == 0 && button == null)
+                {
+                    continue;
+                }
+
+                int depth = 0;
+                for (Transform p = node.parent; p != null; p = p.parent)
+                {
+                    depth++;
+                }
+
+                string buttonMark = button == null ? string.Empty : button.IsInteractable() ? " [button]" : " [button, disabled]";
+                output.Append(' ', depth * 2).Append(node.parent?.name).Append('/').Append(node.name).Append(buttonMark)
+                    .Append(texts.Length > 0 ? ": " + texts.Replace("\n", " ") : string.Empty).AppendLine();
+            }
+        }
+
+        return output.ToString();
+    }
+
+    private static string Click(string target)
+    {
+        Button button = Find<Button>(target);
+        if (button == null)
+        {
+            return "no active button " + target;
+        }
+
+        button.OnPointerClick(new PointerEventData());
+        return string.Empty;
+    }
+
+    private static string TypeInto(string target, string text)
+    {
+        TMP_InputField field = Find<TMP_InputField>(target);
+        if (field == null)
+        {
+            return "no active input field " + target;
+        }
+
+        field.text = text;
+        return string.Empty;
+    }
+
+    /// <summary>
+    /// No keyboard or touchscreen is connected to the engine stand-in, so a key (space: launch, E: ability) or a
+    /// finger is given by raising the InputManager event that the device would.
+    /// </summary>
+    private static string Raise(string eventName, params object[] arguments)
+    {
+        InputManager input = Object.FindAnyObjectByType<InputManager>();
+        var handlers = (Delegate)typeof(InputManager).GetField(eventName, BindingFlags.Instance | BindingFlags.NonPublic)?.GetValue(input);
+        handlers?.DynamicInvoke(arguments);
+        return input == null ? "no active InputManager" : string.Empty;
+    }
+
+    /// <summary>`swipe x y dx dy`: a finger down at (x, y) in screen pixels (1080x1920, origin bottom left), lifted dx, dy away.</summary>
+    private static string Swipe(float[] values)
+    {
+        var start = new Vector2(values[0], values[1]);
+        Raise(nameof(InputManager.OnStartTouch), start, Time.time, true);
+        return Raise(nameof(InputManager.OnEndTouch), start + new Vector2(values[2], values[3]), Time.time, true);
+    }
+
+    /// <summary>The active component on an object named target, or whose path ends with target (e.g. Panel/okButton).</summary>
+    private static T Find<T>(string target) where T : Component
+    {
+        return Object.FindObjectsByType<T>().FirstOrDefault(c => c.name == target || PathOf(c.transform).EndsWith("/" + target, StringComparison.Ordinal));
+    }
+
+    private static string PathOf(Transform node)
+    {
+        return node.parent == null ? node.name : PathOf(node.parent) + "/" + node.name;
+    }
+
+    private static string Call(string target, string[] arguments)
+    {
+        int dot = target.LastIndexOf('.');
+        if (dot <= 0)
+        {
+            return "unknown command " + target + " (screen | click <object> | type <object> <text> | launch | ability | swipe x y dx dy | Component.Method [args] | quit)";
+        }
+
+        string typeName = target.Substring(0, dot);
+        string methodName = target.Substring(dot + 1);
+        Component component = Object.FindObjectsByType<Component>(FindObjectsInactive.Include).FirstOrDefault(c => c.GetType().Name == typeName);
+        if (component == null)
+        {
+            return "no component " + typeName;
+        }
+
+        MethodInfo method = component.GetType().GetMethods(BindingFlags.Instance | BindingFlags.Public)
+            .Where(m => m.Name == methodName)
+            .FirstOrDefault(m => m.GetParameters().Count(p => p.ParameterType != typeof(CancellationToken) && !p.IsOptional) <= arguments.Length
+                && m.GetParameters().Count(p => p.ParameterType != typeof(CancellationToken)) >= arguments.Length);
+        if (method == null)
+        {
+            return "no public method " + methodName + " taking " + arguments.Length + " argument(s) on " + typeName;
+        }
+
+        var values = new List<object>();
+        int next = 0;
+        foreach (ParameterInfo parameter in method.GetParameters())
+        {
+            if (parameter.ParameterType == typeof(CancellationToken))
+            {
+                values.Add(CancellationToken.None);
+            }
+            else if (next < arguments.Length)
+            {
+                values.Add(Parse(arguments[next++], parameter.ParameterType));
+            }
+            else
+            {
+                values.Add(parameter.DefaultValue);
+            }
+        }
+
+        object result = method.Invoke(component, values.ToArray());
+        // Awaitables run on the loop by themselves; a plain value is shown.
+        return method.ReturnType == typeof(void) || result == null || !result.GetType().IsPrimitive && !(result is string) && !result.GetType().IsEnum
+            ? string.Empty
+            : result.ToString();
+    }
+
+    private static object Parse(string text, Type type)
+    {
+        if (type == typeof(string))
+        {
+            return text;
+        }
+
+        if (type == typeof(Vector2))
+        {
+            // A swipe or aim direction, typed "x,y".
+            string[] parts = text.Split(',');
+            return new Vector2(float.Parse(parts[0], CultureInfo.InvariantCulture), float.Parse(parts[1], CultureInfo.InvariantCulture));
+        }
+
+        return type.IsEnum ? Enum.Parse(type, text, true) : Convert.ChangeType(text, type, CultureInfo.InvariantCulture);
+    }
+}
