@@ -86,13 +86,14 @@ public static class HostConsole
 
     private static string Click(string target)
     {
-        Button button = Find<Button>(target);
-        if (button == null)
+        // A Button, or another control a tap works (the settings' toggles).
+        IPointerClickHandler clickable = (IPointerClickHandler)Find<Button>(target) ?? Find<UICustomToggle>(target);
+        if (clickable == null)
         {
             return "no active button " + target;
         }
 
-        button.OnPointerClick(new PointerEventData());
+        clickable.OnPointerClick(new PointerEventData());
         return string.Empty;
     }
 

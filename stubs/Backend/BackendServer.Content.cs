@@ -256,7 +256,8 @@ public sealed partial class BackendServer
             ["itemId"] = item.ItemId,
             ["itemType"] = item.ItemType,
             ["category"] = item.Category,
-            ["wardenId"] = item.WardenId ?? string.Empty,
+            // The client reads a shop item's wardenId as the warden it needs (a skin's), so a warden itself sends none.
+            ["wardenId"] = item.ItemType == "warden" ? string.Empty : item.WardenId ?? string.Empty,
             ["visualItemId"] = item.Grants[0].ItemId,
             ["sortGroupId"] = item.Category,
             ["sortOrder"] = Array.IndexOf(ShopItems, item),

@@ -1,0 +1,135 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using UnityEngine;
+using Xunit;
+using Object = UnityEngine.Object;
+
+/// <summary>
+/// The home menu's content panels (loadout, shop, missions, ranked hub) worked as a user would, through the host's
+/// client scene and console lines, against the backend stand-in.
+/// </summary>
+public sealed class ContentPanelTests : IDisposable
+{
+    private const string ApiBaseUrl = "https://api.game-backend.example/ixletor";
+    private const string Shards = "circuit_shard";
+
+    private readonly BackendServer backend = BackendServer.Start();
+    private readonly string prefsPath = Path.Combine(Path.GetTempPath(), "content-panel-tests-" + Guid.NewGuid().ToString("N") + ".json");
+    private ApplicationStateProvider state;
+
+    public ContentPanelTests()
+    {
+        Environment.SetEnvironmentVariable("UNITY_HTTPS_REDIRECT", backend.BaseUrl);
+        Environment.SetEnvironmentVariable("UNITY_PLAYERPREFS_PATH", prefsPath);
+        EngineLoop.CommandLine = new[] { "host" };
+        StartClient();
+    }
+
+    public void Dispose()
+    {
+        EngineLoop.Reset();
+        EngineLoop.CommandLine = Environment.GetCommandLineArgs();
+        Environment.SetEnvironmentVariable("UNITY_HTTPS_REDIRECT", null);
+        Environment.SetEnvironmentVariable("UNITY_PLAYERPREFS_PATH", null);
+        backend.Dispose();
+        File.Delete(prefsPath);
+    }
+
+    [Fact]
+    public void ShopPurchaseDebitsTheWalletAndOwnsTheItem()
+    {
+        HostConsole.Execute("click ShopPanelController/openButton");
+        Assert.Equal(string.Empty, HostConsole.Execute("click " + ItemButtonPath<ShopPanelController>("missile")));
+        HostConsole.Execute("click purchaseButton");
+
+        Assert.True(EngineLoop.RunUntil(() => HostConsole.Screen().Contains("statusPopup/messageText: Missile purchased."), 10f));
+        Assert.Contains(state.Account.Entitlements, item => item.ItemId == "missile");
+        Assert.Equal(500, state.Account.Wallets.First(wallet => wallet.CurrencyId == Shards).Balance);
+    }
+
+    [Fact]
+    public void LoadoutSelectionOfAnOwnedWardenIsSavedToTheAccount()
+    {
+        // Bought earlier (not through this panel): the relaunch's account start-up brings the item.
+        var content = new AccountContentClient(ApiBaseUrl, new UnityWebRequestJsonHttpClient());
+        Run(content.PurchaseShopItemAsync(state.Session, "missile", "bought-earlier", CancellationToken.None));
+        StartClient();
+
+        HostConsole.Execute("click LoadoutPanelController/openButton");
+        Assert.Equal(string.Empty, HostConsole.Execute("click " + ItemButtonPath<LoadoutPanelController>("missile")));
+        HostConsole.Execute("click LoadoutPanelController/selectButton");
+
+        var account = new AccountClient(ApiBaseUrl, new UnityWebRequestJsonHttpClient());
+        Assert.True(EngineLoop.RunUntil(() => Run(account.BootstrapAsync(state.Session, CancellationToken.None)).Loadout.WardenId == "missile", 10f));
+        Assert.Contains("LoadoutPanelController/selectedStatusText: Equipped", HostConsole.Screen());
+    }
+
+    [Fact]
+    public void MatchesCompleteAMissionWhoseRewardIsClaimedInTheMissionPanel()
+    {
+        // With auto-claim off the reward waits for the panel's claim.
+        HostConsole.Execute("click autoClaimMissionsToggle");
+        for (int match = 0; match < 3; match++)
+        {
+            foreach (string line in new[] { "SelectVsAI", "SelectNormalAI", "SelectSmallBoard", "SelectSingleBall" })
+            {
+                HostConsole.Execute("MatchFlowCoordinator." + line);
+            }
+
+            IxleTorManager manager = Object.FindAnyObjectByType<IxleTorManager>();
+            Assert.True(EngineLoop.RunUntil(() => HostConsole.Execute("launch") == string.Empty && manager.CurrentState == GameState.GameOver, 30f));
+            HostConsole.Execute("MatchFlowCoordinator.ReturnToHome");
+        }
+
+        HostConsole.Execute("click MissionPanelController/openButton");
+        Assert.True(EngineLoop.RunUntil(() => HostConsole.Screen().Contains("MissionPanelController/claimAllButton [button]"), 10f));
+        HostConsole.Execute("click claimAllButton");
+
+        Assert.True(EngineLoop.RunUntil(() => state.Account.Wallets.First(wallet => wallet.CurrencyId == Shards).Balance == 1050, 10f));
+    }
+
+    [Fact]
+    public void RankedHubShowsTheServersRankGuidance()
+    {
+        HostConsole.Execute("RankedPanelController.OpenHub");
+
+        Assert.True(EngineLoop.RunUntil(() => HostConsole.Screen().Contains("RankedPanelController/nextRankText: Next Rank: Bronze 2"), 10f));
+        Assert.Contains("RankedPanelController/rankStatusText: Rank up in 3 consecutive wins", HostConsole.Screen());
+    }
+
+    /// <summary>A (re)launch of the client scene on the same PlayerPrefs file, signed in and at the home menu.</summary>
+    private void StartClient()
+    {
+        EngineLoop.Reset();
+        EngineLoop.Attach();
+        state = HostScenes.BuildClientScene().GetComponentInChildren<ApplicationStateProvider>();
+        HostConsole.Execute("click privacyContinueButton");
+        Assert.True(EngineLoop.RunUntil(() => state.IsReady, 10f));
+        HostConsole.Execute("click startButton");
+    }
+
+    /// <summary>The console path of the panel's button for that item, once the panel's catalogue has loaded.</summary>
+    private static string ItemButtonPath<TPanel>(string itemId)
+        where TPanel : Component
+    {
+        Transform panel = Object.FindAnyObjectByType<TPanel>().transform;
+        ShopItemButton item = null;
+        EngineLoop.RunUntil(() => (item = panel.GetComponentsInChildren<ShopItemButton>().FirstOrDefault(b => b.CurrentItem?.ItemId == itemId)) != null, 10f);
+        string path = "button";
+        for (Transform node = item?.transform; node != null && node.parent != null; node = node.parent)
+        {
+            path = node.name + "/" + path;
+        }
+
+        return "\"" + path + "\"";
+    }
+
+    private static T Run<T>(Awaitable<T> awaitable)
+    {
+        Awaitable<T>.Awaiter awaiter = awaitable.GetAwaiter();
+        Assert.True(EngineLoop.RunUntil(() => awaiter.IsCompleted, 10f));
+        return awaiter.GetResult();
+    }
+}
