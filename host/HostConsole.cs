@@ -14,7 +14,7 @@ using Object = UnityEngine.Object;
 
 /// <summary>
 /// The screen and the finger in their plainest form: a typed line is run on the loop thread as a tap would be.
-/// `Component.Method args` calls what a scene button is wired to; `click`, `type` and `screen` work the UI.
+/// `Component.Method args` calls what a scene button is wired to; `click`, `type`, `slide` and `screen` work the UI.
 /// </summary>
 public static class HostConsole
 {
@@ -44,6 +44,8 @@ public static class HostConsole
                     return Swipe(words.Skip(1).Select(w => float.Parse(w, CultureInfo.InvariantCulture)).ToArray());
                 case "type":
                     return TypeInto(words.Skip(1).FirstOrDefault(), string.Join(" ", words.Skip(2)));
+                case "slide":
+                    return Slide(words.Skip(1).FirstOrDefault(), float.Parse(words.ElementAtOrDefault(2), CultureInfo.InvariantCulture));
                 default:
                     return Call(words[0], words.Skip(1).ToArray());
             }
@@ -109,6 +111,18 @@ public static class HostConsole
         return string.Empty;
     }
 
+    private static string Slide(string target, float value)
+    {
+        Slider slider = Find<Slider>(target);
+        if (slider == null)
+        {
+            return "no active slider " + target;
+        }
+
+        slider.value = value;
+        return string.Empty;
+    }
+
     /// <summary>
     /// No keyboard or touchscreen is connected to the engine stand-in, so a key (space: launch, E: ability) or a
     /// finger is given by raising the InputManager event that the device would.
@@ -145,7 +159,7 @@ public static class HostConsole
         int dot = target.LastIndexOf('.');
         if (dot <= 0)
         {
-            return "unknown command " + target + " (screen | click <object> | type <object> <text> | launch | ability | swipe x y dx dy | Component.Method [args] | quit)";
+            return "unknown command " + target + " (screen | click <object> | type <object> <text> | slide <object> <value> | launch | ability | swipe x y dx dy | Component.Method [args] | quit)";
         }
 
         string typeName = target.Substring(0, dot);

@@ -112,6 +112,45 @@ public static class HostScenes
         {
             SceneWiring.SetField(root.GetComponentInChildren<OnlineUIController>(true), "connectionMode", onlineMode);
         }
+
+        FillCosmeticLibrary(root);
+    }
+
+    /// <summary>
+    /// The profile icons and borders the build's library asset lists (the ids and addresses the code names): one asset,
+    /// shared by every component that holds the library.
+    /// </summary>
+    private static void FillCosmeticLibrary(GameObject root)
+    {
+        var library = ScriptableObject.CreateInstance<ProfileCosmeticLibrary>();
+        SceneWiring.SetField(library, "entries", new[]
+        {
+            CosmeticEntry(ProfileCosmeticType.Icon, "arbiter_core", "profile/default/icons/arbiter_core/", true),
+            CosmeticEntry(ProfileCosmeticType.Icon, "arbiter_crown", "profile/default/icons/arbiter_crown/", false),
+            CosmeticEntry(ProfileCosmeticType.Border, "wardens_pledge_a", "profile/default/borders/wardens_pledge_a/", true),
+            CosmeticEntry(ProfileCosmeticType.Border, "wardens_pledge_c", "profile/default/borders/wardens_pledge_c/", false)
+        });
+        foreach (Component component in root.GetComponentsInChildren<Component>(true))
+        {
+            foreach (FieldInfo field in component.GetType().GetFields(BindingFlags.Instance | BindingFlags.NonPublic)
+                         .Where(f => f.FieldType == typeof(ProfileCosmeticLibrary)))
+            {
+                field.SetValue(component, library);
+            }
+        }
+    }
+
+    private static ProfileCosmeticEntry CosmeticEntry(ProfileCosmeticType type, string id, string address, bool ownedByDefault)
+    {
+        var entry = new ProfileCosmeticEntry();
+        SceneWiring.SetField(entry, "type", type);
+        SceneWiring.SetField(entry, "id", id);
+        SceneWiring.SetField(entry, "spriteAddress", address + "sprite");
+        // Only icons have a material in the code's addresses.
+        SceneWiring.SetField(entry, "materialAddress", type == ProfileCosmeticType.Icon ? address + "material" : string.Empty);
+        SceneWiring.SetField(entry, "ownedByDefault", ownedByDefault);
+        SceneWiring.SetField(entry, "sortOrder", ownedByDefault ? 0 : 1);
+        return entry;
     }
 
     private static string Setting(string variable, string fallback)

@@ -133,8 +133,10 @@ namespace UnityEngine
                 return values;
             }
 
-            // JSON keeps integers and reals apart, which is all the typing PlayerPrefs needs.
-            foreach (KeyValuePair<string, JToken> entry in JObject.Parse(File.ReadAllText(filePath)))
+            // JSON keeps integers and reals apart, which is all the typing PlayerPrefs needs; a string that looks like
+            // a date stays the string that was stored.
+            using var reader = new JsonTextReader(new StringReader(File.ReadAllText(filePath))) { DateParseHandling = DateParseHandling.None };
+            foreach (KeyValuePair<string, JToken> entry in JObject.Load(reader))
             {
                 values[entry.Key] = entry.Value.Type switch
                 {

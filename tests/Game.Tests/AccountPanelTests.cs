@@ -1,0 +1,160 @@
+using System;
+using System.IO;
+using System.Text.RegularExpressions;
+using System.Threading;
+using IxleTor.Runtime;
+using UnityEngine;
+using Xunit;
+
+/// <summary>
+/// The account panels as a player works them on the host's client scene: e-mail sign-in on another device,
+/// deleting a linked account, and the profile's name, icon and border; one-time codes read from the backend's console.
+/// </summary>
+public sealed class AccountPanelTests : IDisposable
+{
+    private readonly BackendServer backend = BackendServer.Start();
+    private readonly string prefsPath = Path.Combine(Path.GetTempPath(), "account-panel-tests-" + Guid.NewGuid().ToString("N") + ".json");
+    private readonly string otherDevicePrefsPath = Path.Combine(Path.GetTempPath(), "account-panel-tests-" + Guid.NewGuid().ToString("N") + ".json");
+    private readonly string previousRedirect = Environment.GetEnvironmentVariable("UNITY_HTTPS_REDIRECT");
+    private readonly string previousPrefsPath = Environment.GetEnvironmentVariable("UNITY_PLAYERPREFS_PATH");
+    private ApplicationStateProvider state;
+
+    public AccountPanelTests()
+    {
+        Environment.SetEnvironmentVariable("UNITY_HTTPS_REDIRECT", backend.BaseUrl);
+        Environment.SetEnvironmentVariable("UNITY_PLAYERPREFS_PATH", prefsPath);
+        EngineLoop.Reset();
+        EngineLoop.Attach();
+        EngineLoop.CommandLine = new[] { "host" };
+        state = HostScenes.BuildClientScene().GetComponentInChildren<ApplicationStateProvider>();
+        HostConsole.Execute("click privacyContinueButton");
+        Assert.True(EngineLoop.RunUntil(() => state.IsReady, 10f));
+    }
+
+    public void Dispose()
+    {
+        EngineLoop.Reset();
+        EngineLoop.CommandLine = Environment.GetCommandLineArgs();
+        Environment.SetEnvironmentVariable("UNITY_HTTPS_REDIRECT", previousRedirect);
+        Environment.SetEnvironmentVariable("UNITY_PLAYERPREFS_PATH", previousPrefsPath);
+        backend.Dispose();
+        File.Delete(prefsPath);
+        File.Delete(otherDevicePrefsPath);
+    }
+
+    [Fact]
+    public void EmailSignInOnAFreshDeviceRestoresTheLinkedAccount()
+    {
+        LinkEmail("ada@example.com");
+        AccountPlayer linked = state.Account.Player;
+
+        // Another device: a fresh scene and empty prefs, signing in before any guest account is made.
+        EngineLoop.Reset();
+        Environment.SetEnvironmentVariable("UNITY_PLAYERPREFS_PATH", otherDevicePrefsPath);
+        state = HostScenes.BuildClientScene().GetComponentInChildren<ApplicationStateProvider>();
+        HostConsole.Execute("click ExistingAccountAccessPanelController/openButton");
+        HostConsole.Execute("type emailInputField ada@example.com");
+        HostConsole.Execute("type otpInputField " + CodeSentBy("click ExistingAccountAccessPanelController/actionButton"));
+        WaitForScreen("ExistingAccountAccessPanelController/actionButtonText: Confirm");
+        HostConsole.Execute("click ExistingAccountAccessPanelController/actionButton");
+
+        WaitForScreen("ExistingAccountAccessPanelController/statusText: Account restored.");
+        Assert.Equal(linked.AuthUserId, state.Session.UserId);
+        Assert.Equal(linked.PlayerCode, state.Account.Player.PlayerCode);
+    }
+
+    [Fact]
+    public void DeletingALinkedAccountWithItsCodeLeavesANewGuest()
+    {
+        LinkEmail("ada@example.com");
+        AuthSession deleted = state.Session;
+
+        HostConsole.Execute("ProfilePanelController.OpenDestructiveSettingsPanel");
+        // The status load resets the slider, so it is slid once the panel is idle.
+        WaitForScreen("DestructiveActionsPanelController/statusText: Slide to unlock");
+        HostConsole.Execute("slide unlockSlider 1");
+        string code = CodeSentBy("click deleteAccountButton");
+        // The code field shows once the request's reply is in.
+        WaitForScreen("A verification code was sent");
+        HostConsole.Execute("type DestructiveActionsPanelController/otpInputField " + code);
+        WaitForScreen("deleteAccountButton [button]");
+        HostConsole.Execute("click deleteAccountButton");
+
+        Assert.True(EngineLoop.RunUntil(() => state.IsReady && state.Session.UserId != deleted.UserId, 10f));
+        Assert.True(state.Session.IsAnonymous);
+        AccountClientException gone = Assert.Throws<AccountClientException>(() => Bootstrap(deleted));
+        Assert.Equal("account_not_found", gone.ErrorCode);
+    }
+
+    [Fact]
+    public void ProfileNameIconAndBorderAreSaved()
+    {
+        HostConsole.Execute("ProfilePanelController.OpenProfilePanel");
+        HostConsole.Execute("ProfilePanelController.OpenNameUpdatePanel");
+        HostConsole.Execute("type nameInputField Ada");
+        HostConsole.Execute("ProfilePanelController.ConfirmNameUpdate");
+        HostConsole.Execute("ProfilePanelController.OpenImageSelectPanel");
+        HostConsole.Execute("ProfilePanelController.SelectPendingCosmetic Icon arbiter_crown");
+        HostConsole.Execute("ProfilePanelController.SelectPendingCosmetic Border wardens_pledge_c");
+        HostConsole.Execute("ProfilePanelController.ConfirmImageSelection");
+
+        Assert.True(EngineLoop.RunUntil(() => Bootstrap(state.Session).Player.DisplayName == "Ada", 10f));
+        Assert.Contains("ProfilePanelController/playerNameText: Ada", HostConsole.Screen());
+        PlayerProfileSnapshot profile = PlayerProfilePrefs.Load("Player", string.Empty, string.Empty, "bronze_3");
+        Assert.Equal(("arbiter_crown", "wardens_pledge_c"), (profile.profileIconId, profile.profileBorderId));
+    }
+
+    /// <summary>Links an e-mail to the signed-in account through the profile panel.</summary>
+    private void LinkEmail(string email)
+    {
+        HostConsole.Execute("click linkOpenButton");
+        HostConsole.Execute("type linkEmailInputField " + email);
+        HostConsole.Execute("type linkOtpInputField " + CodeSentBy("click linkActionButton"));
+        WaitForScreen("linkActionButtonText: Confirm");
+        HostConsole.Execute("click linkActionButton");
+        Assert.True(EngineLoop.RunUntil(() => state.Account.Player.Email == email, 10f));
+    }
+
+    /// <summary>Runs the line that asks for a one-time code and returns the code the backend prints on its console.</summary>
+    private static string CodeSentBy(string line)
+    {
+        TextWriter console = Console.Out;
+        var text = new StringWriter();
+        TextWriter output = TextWriter.Synchronized(text);
+        Console.SetOut(output);
+        try
+        {
+            HostConsole.Execute(line);
+            Match code = Match.Empty;
+            Assert.True(EngineLoop.RunUntil(() => (code = Regex.Match(Read(output, text), @"One-time code for \S+ \(\w+\): (\d{6})")).Success, 10f));
+            return code.Groups[1].Value;
+        }
+        finally
+        {
+            Console.SetOut(console);
+        }
+    }
+
+    /// <summary>The synchronized writer locks itself while writing, so the text is read under the same lock.</summary>
+    private static string Read(TextWriter output, StringWriter text)
+    {
+        lock (output)
+        {
+            return text.ToString();
+        }
+    }
+
+    private static void WaitForScreen(string text)
+    {
+        Assert.True(EngineLoop.RunUntil(() => HostConsole.Screen().Contains(text), 10f), "not on screen: " + text);
+    }
+
+    private AccountBootstrapResult Bootstrap(AuthSession session)
+    {
+        string apiBaseUrl = UnityEngine.Object.FindAnyObjectByType<AppEnvironmentProvider>().Config.ApiBaseUrl;
+        Awaitable<AccountBootstrapResult>.Awaiter awaiter = new AccountClient(apiBaseUrl, new UnityWebRequestJsonHttpClient())
+            .BootstrapAsync(session, CancellationToken.None).GetAwaiter();
+        Assert.True(EngineLoop.RunUntil(() => awaiter.IsCompleted, 10f));
+        return awaiter.GetResult();
+    }
+}
