@@ -86,16 +86,16 @@ public static class HostConsole
         return output.ToString();
     }
 
+    /// <summary>A tap on the active object named target that takes one: a Button, or the game's own toggles.</summary>
     private static string Click(string target)
     {
-        // A Button, or another control a tap works (the settings' toggles).
-        IPointerClickHandler clickable = (IPointerClickHandler)Find<Button>(target) ?? Find<UICustomToggle>(target);
-        if (clickable == null)
+        var tapped = (IPointerClickHandler)Find<Component>(target, c => c is IPointerClickHandler);
+        if (tapped == null)
         {
             return "no active button " + target;
         }
 
-        clickable.OnPointerClick(new PointerEventData());
+        tapped.OnPointerClick(new PointerEventData());
         return string.Empty;
     }
 
@@ -144,9 +144,10 @@ public static class HostConsole
     }
 
     /// <summary>The active component on an object named target, or whose path ends with target (e.g. Panel/okButton).</summary>
-    private static T Find<T>(string target) where T : Component
+    private static T Find<T>(string target, Func<T, bool> kind = null) where T : Component
     {
-        return Object.FindObjectsByType<T>().FirstOrDefault(c => c.name == target || PathOf(c.transform).EndsWith("/" + target, StringComparison.Ordinal));
+        return Object.FindObjectsByType<T>().FirstOrDefault(c => (kind == null || kind(c))
+            && (c.name == target || PathOf(c.transform).EndsWith("/" + target, StringComparison.Ordinal)));
     }
 
     private static string PathOf(Transform node)

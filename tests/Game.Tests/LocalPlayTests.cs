@@ -1,0 +1,148 @@
+using System;
+using System.IO;
+using System.Linq;
+using TMPro;
+using UnityEngine;
+using Xunit;
+
+/// <summary>
+/// Play on one device from the client start: a two-player match served to its result, the tutorial's first stages,
+/// a setting kept across a relaunch, and the help panel's tutorial offer.
+/// </summary>
+public sealed class LocalPlayTests : IDisposable
+{
+    private readonly string prefsPath = Path.Combine(Path.GetTempPath(), "local-play-tests-" + Guid.NewGuid().ToString("N") + ".json");
+    private readonly BackendServer backend = BackendServer.Start();
+    private readonly string previousPrefsPath = Environment.GetEnvironmentVariable("UNITY_PLAYERPREFS_PATH");
+    private readonly string previousRedirect = Environment.GetEnvironmentVariable("UNITY_HTTPS_REDIRECT");
+
+    public LocalPlayTests()
+    {
+        Environment.SetEnvironmentVariable("UNITY_PLAYERPREFS_PATH", prefsPath);
+        Environment.SetEnvironmentVariable("UNITY_HTTPS_REDIRECT", backend.BaseUrl);
+        EngineLoop.CommandLine = new[] { "host" };
+        EngineLoop.Reset();
+        EngineLoop.Attach();
+    }
+
+    public void Dispose()
+    {
+        EngineLoop.Reset();
+        EngineLoop.CommandLine = Environment.GetCommandLineArgs();
+        Environment.SetEnvironmentVariable("UNITY_HTTPS_REDIRECT", previousRedirect);
+        Environment.SetEnvironmentVariable("UNITY_PLAYERPREFS_PATH", previousPrefsPath);
+        backend.Dispose();
+        File.Delete(prefsPath);
+    }
+
+    [Fact]
+    public void TwoPlayerLocalMatchServedByBothPlayersReachesAResult()
+    {
+        GameObject scene = LaunchToHome();
+        IxleTorManager manager = scene.GetComponentInChildren<IxleTorManager>();
+        HostConsole.Execute("MatchFlowCoordinator.SelectVsLocal");
+        HostConsole.Execute("MatchFlowCoordinator.SelectSmallBoard");
+        HostConsole.Execute("MatchFlowCoordinator.SelectSingleBall");
+
+        // Nobody moves a paddle: the bottom player serves with the launch key, the top one with a finger on its half.
+        // Each is given on two frames running: the clock ticks on the fixed step (50 a second), and the input of a
+        // frame that runs no tick is replaced by the next frame's (the last sample of a tick wins).
+        int frame = 0;
+        bool ended = EngineLoop.RunUntil(() =>
+        {
+            if (++frame % 30 < 2)
+            {
+                HostConsole.Execute("launch");
+                HostConsole.Execute("swipe 540 1500 100 -300");
+            }
+
+            return manager.CurrentState == GameState.GameOver;
+        }, 60f);
+
+        Assert.True(ended);
+        string winner = manager.WinningFaction == BrickFaction.Blue ? "Azure Wins!" : "Crimson Wins!";
+        Assert.Contains("gameResultText: " + winner, HostConsole.Screen());
+    }
+
+    [Fact]
+    public void TutorialAcceptedFromHomeShowsItsFirstStageAndOffersTheDualTutorialOnceDone()
+    {
+        GameObject scene = LaunchToHome();
+        IxleTorManager manager = scene.GetComponentInChildren<IxleTorManager>();
+
+        HostConsole.Execute("HelpUIController.AcceptTutorial");
+        Assert.Equal(BoardType.Tutorial, manager.BoardType);
+        Assert.Contains("popupTitleText: Welcome to IxleTor", HostConsole.Screen());
+
+        HostConsole.Execute("TutorialUIController.OnSkipAll");
+        Assert.True(TutorialPrefs.HasBeenCompleted);
+        HostConsole.Execute("MatchFlowCoordinator.ReturnToHome");
+        HostConsole.Execute("HelpUIController.ShowHelpPanel");
+        Assert.True(((GameObject)SceneWiring.GetField(scene.GetComponentInChildren<HelpUIController>(), "dualTutorialButton")).activeSelf);
+
+        HostConsole.Execute("HelpUIController.BeginDualTutorial");
+        Assert.Equal(GameType.DualBall, manager.GameType);
+        Assert.Contains("popupTitleText: Dual Ball Tutorial", HostConsole.Screen());
+    }
+
+    [Fact]
+    public void SettingChangedIsRestoredAndAppliedAfterARelaunch()
+    {
+        HostScenes.BuildClientScene();
+        EngineLoop.Step(1f / 60f);
+        HostConsole.Execute("PlayerSettingsController.OpenSettingsPanel");
+        Assert.Equal(string.Empty, HostConsole.Execute("click damageUiToggle"));
+        HostConsole.Execute("PlayerSettingsController.CloseSettingsPanel");
+
+        EngineLoop.Reset();
+        HostScenes.BuildClientScene();
+        EngineLoop.Step(1f / 60f);
+
+        // Damage numbers off: every brick's health text and the ball's damage text are hidden.
+        var texts = UnityEngine.Object.FindObjectsByType<TMP_Text>(FindObjectsInactive.Include)
+            .Where(t => t.name == "healthText" || t.name == "damageText").ToArray();
+        Assert.NotEmpty(texts);
+        Assert.All(texts, t => Assert.False(t.gameObject.activeSelf));
+    }
+
+    [Fact]
+    public void TutorialOfferShowsOnceOnEnteringHomeUntilSkipped()
+    {
+        GameObject onboarding = HiddenOnboardingPanel(SignIn());
+        HostConsole.Execute("click startButton");
+        Assert.True(onboarding.activeSelf);
+        HostConsole.Execute("HelpUIController.SkipTutorialPrompt");
+        Assert.False(onboarding.activeSelf);
+
+        EngineLoop.Reset();
+        onboarding = HiddenOnboardingPanel(SignIn());
+        HostConsole.Execute("click startButton");
+        Assert.False(onboarding.activeSelf);
+    }
+
+    /// <summary>The client start signed in and on the home menu, as HostTests reaches it.</summary>
+    private static GameObject LaunchToHome()
+    {
+        GameObject scene = SignIn();
+        HostConsole.Execute("click startButton");
+        EngineLoop.Step(1f / 60f);
+        return scene;
+    }
+
+    private static GameObject SignIn()
+    {
+        GameObject scene = HostScenes.BuildClientScene();
+        ApplicationStateProvider state = scene.GetComponentInChildren<ApplicationStateProvider>();
+        HostConsole.Execute("click privacyContinueButton");
+        Assert.True(EngineLoop.RunUntil(() => state.IsReady, 10f));
+        return scene;
+    }
+
+    /// <summary>The offer panel as the scene holds it, hidden until HelpUIController shows it (the host's scene starts every panel shown).</summary>
+    private static GameObject HiddenOnboardingPanel(GameObject scene)
+    {
+        var panel = (GameObject)SceneWiring.GetField(scene.GetComponentInChildren<HelpUIController>(), "onboardingPanel");
+        panel.SetActive(false);
+        return panel;
+    }
+}
