@@ -63,6 +63,12 @@ public static class HostScenes
     private const string GameApiUrlVariable = "IXLETOR_GAME_API_URL";
     private const string OnlineModeVariable = "IXLETOR_ONLINE_MODE";
 
+    /// <summary>
+    /// The court's measures as the scene lays them out, the same as the data simulation's (DataSessionRules): all nine
+    /// brick rows of the largest board, so a board's rows sit where its simulation puts them.
+    /// </summary>
+    private static readonly DataSessionRules Court = DataSessionRules.Create(new ServerSessionConfig { boardType = BoardType.Crown });
+
     /// <summary>The dedicated server's scene: one object with DedicatedServerBootstrap and the components it requires.</summary>
     public static GameObject BuildServerScene()
     {
@@ -76,7 +82,7 @@ public static class HostScenes
         return Load(root, null);
     }
 
-    /// <summary>The client's scene: camera, start-up, match, online and panel components, with the brick grid.</summary>
+    /// <summary>The client's scene: camera, start-up, match, online and panel components, with the court (bricks, walls, fallout edges).</summary>
     public static GameObject BuildClientScene()
     {
         GameObject root = new GameObject("Scene");
@@ -92,6 +98,7 @@ public static class HostScenes
         }
 
         BuildBricks(root.GetComponentInChildren<BrickGrid>(true));
+        BuildCourtEdges(root);
         return Load(root, ConfigureClient);
     }
 
@@ -114,6 +121,48 @@ public static class HostScenes
         }
 
         FillCosmeticLibrary(root);
+        PlaceSpawnPoints(root.GetComponentInChildren<IxleTorManager>(true));
+    }
+
+    /// <summary>The side walls, and the fallout edges behind each paddle (the top one is Red's side).</summary>
+    private static void BuildCourtEdges(GameObject root)
+    {
+        foreach ((string name, float x) in new[] { ("LeftWall", Court.leftWallX), ("RightWall", Court.rightWallX) })
+        {
+            GameObject wall = Child(root, name, typeof(BoxCollider2D), typeof(SpriteRenderer), typeof(Wall));
+            wall.transform.position = new Vector3(x, 0f, 0f);
+            wall.GetComponent<BoxCollider2D>().size = new Vector2(0.2f, Court.topFalloutY - Court.bottomFalloutY);
+        }
+
+        foreach ((string name, float y, BrickFaction side) in new[] { ("TopFallout", Court.topFalloutY, BrickFaction.Red), ("BottomFallout", Court.bottomFalloutY, BrickFaction.Blue) })
+        {
+            GameObject edge = Child(root, name, typeof(BallFalloutTrigger));
+            edge.transform.position = new Vector3(0f, y, 0f);
+            edge.GetComponent<BoxCollider2D>().size = new Vector2(Court.rightWallX - Court.leftWallX, 0.2f);
+            SceneWiring.SetField(edge.GetComponent<BallFalloutTrigger>(), "faction", side);
+        }
+    }
+
+    /// <summary>
+    /// Ball at the centre, player's paddle at the bottom, computer's at the top, each prefab with its shape; a paddle
+    /// serves from 0.3 inside it. The computer's paddle prefab is only ever the top one, so it is authored Red, serving
+    /// downward (nothing sets it at run time, unlike the player's paddle, which either side may use).
+    /// </summary>
+    private static void PlaceSpawnPoints(IxleTorManager manager)
+    {
+        manager.BallSpawnPoint.position = Vector3.zero;
+        manager.PlayerSpawnPoint.position = new Vector3(0f, Court.bottomPaddleY, 0f);
+        manager.AiSpawnPoint.position = new Vector3(0f, Court.topPaddleY, 0f);
+        manager.BallPrefab.GetComponent<CircleCollider2D>().radius = Court.ballRadius;
+        foreach (GameObject prefab in new[] { manager.PlayerPaddlePrefab, manager.AiPaddlePrefab })
+        {
+            prefab.GetComponent<BoxCollider2D>().size = new Vector2(Court.paddleHalfWidth * 2f, Court.paddleHalfHeight * 2f);
+            prefab.GetComponent<Paddle>().SetBallResetLocalPosition(new Vector3(0f, 0.3f, 0f));
+        }
+
+        Paddle computer = manager.AiPaddlePrefab.GetComponent<Paddle>();
+        computer.SetBallResetLocalPosition(new Vector3(0f, -0.3f, 0f));
+        SceneWiring.SetField(computer, "faction", BrickFaction.Red);
     }
 
     /// <summary>
@@ -170,6 +219,8 @@ public static class HostScenes
             foreach (BrickColumn column in Enum.GetValues(typeof(BrickColumn)))
             {
                 Brick brick = Child(rowObject, column.ToString(), typeof(SpriteRenderer), typeof(Brick)).GetComponent<Brick>();
+                brick.transform.position = new Vector3(Court.columnCenters[(int)column], Court.rowCenters[(int)row], 0f);
+                brick.GetComponent<BoxCollider2D>().size = new Vector2(Court.brickWidth, Court.brickHeight);
                 SceneWiring.SetField(brick, "row", row);
                 SceneWiring.SetField(brick, "column", column);
                 bricks[((int)row, (int)column)] = brick;

@@ -180,6 +180,12 @@ public sealed class SceneWiring
             }
         }
 
+        // A collider is the shape (a box, when the field names no kind) of the object that holds it, as a contact reports it.
+        if (typeof(Collider2D).IsAssignableFrom(fieldType))
+        {
+            return context.gameObject.AddComponent(fieldType == typeof(Collider2D) ? typeof(BoxCollider2D) : fieldType);
+        }
+
         if (isGameType && IsSceneLevel(fieldType))
         {
             // A prefab asset cannot point into the scene; the code hands it those at run time.
