@@ -7,8 +7,9 @@ using UnityEngine;
 using Xunit;
 
 /// <summary>
-/// The account panels as a player works them on the host's client scene: e-mail sign-in on another device,
-/// deleting a linked account, and the profile's name, icon and border; one-time codes read from the backend's console.
+/// The account panels as a player works them on the host's client scene: e-mail sign-in on another device (and a
+/// wrong code there), deleting a linked account, and the profile's name, icon and border; one-time codes read from
+/// the backend's console.
 /// </summary>
 public sealed class AccountPanelTests : IDisposable
 {
@@ -48,19 +49,31 @@ public sealed class AccountPanelTests : IDisposable
         LinkEmail("ada@example.com");
         AccountPlayer linked = state.Account.Player;
 
-        // Another device: a fresh scene and empty prefs, signing in before any guest account is made.
-        EngineLoop.Reset();
-        Environment.SetEnvironmentVariable("UNITY_PLAYERPREFS_PATH", otherDevicePrefsPath);
-        state = HostScenes.BuildClientScene().GetComponentInChildren<ApplicationStateProvider>();
-        HostConsole.Execute("click ExistingAccountAccessPanelController/openButton");
-        HostConsole.Execute("type emailInputField ada@example.com");
-        HostConsole.Execute("type otpInputField " + CodeSentBy("click ExistingAccountAccessPanelController/actionButton"));
-        WaitForScreen("ExistingAccountAccessPanelController/actionButtonText: Confirm");
-        HostConsole.Execute("click ExistingAccountAccessPanelController/actionButton");
+        ConfirmSignInCode(RequestSignInCodeOnAnotherDevice("ada@example.com"));
 
         WaitForScreen("ExistingAccountAccessPanelController/statusText: Account restored.");
         Assert.Equal(linked.AuthUserId, state.Session.UserId);
         Assert.Equal(linked.PlayerCode, state.Account.Player.PlayerCode);
+    }
+
+    [Fact]
+    public void AWrongEmailSignInCodeIsRefusedAndTheSentCodeStillSignsIn()
+    {
+        LinkEmail("ada@example.com");
+        string linkedUserId = state.Session.UserId;
+        string code = RequestSignInCodeOnAnotherDevice("ada@example.com");
+
+        ConfirmSignInCode(code == "000000" ? "111111" : "000000");
+
+        WaitForScreen("ExistingAccountAccessPanelController/statusText: Unable to verify that code. Request a new code if needed.");
+        Assert.Null(state.Session);
+        string projectRef = UnityEngine.Object.FindAnyObjectByType<AppEnvironmentProvider>().Config.SupabaseProjectRef;
+        Assert.False(new PlayerPrefsAuthSessionRepository(projectRef).TryLoad(out _));
+
+        // The backend spends a code only on a right try, so the one sent still works.
+        ConfirmSignInCode(code);
+        WaitForScreen("ExistingAccountAccessPanelController/statusText: Account restored.");
+        Assert.Equal(linkedUserId, state.Session.UserId);
     }
 
     [Fact]
@@ -113,6 +126,27 @@ public sealed class AccountPanelTests : IDisposable
         WaitForScreen("linkActionButtonText: Confirm");
         HostConsole.Execute("click linkActionButton");
         Assert.True(EngineLoop.RunUntil(() => state.Account.Player.Email == email, 10f));
+    }
+
+    /// <summary>
+    /// Another device: a fresh scene and empty prefs, asking for a sign-in code before any guest account is made;
+    /// returns the code sent.
+    /// </summary>
+    private string RequestSignInCodeOnAnotherDevice(string email)
+    {
+        EngineLoop.Reset();
+        Environment.SetEnvironmentVariable("UNITY_PLAYERPREFS_PATH", otherDevicePrefsPath);
+        state = HostScenes.BuildClientScene().GetComponentInChildren<ApplicationStateProvider>();
+        HostConsole.Execute("click ExistingAccountAccessPanelController/openButton");
+        HostConsole.Execute("type emailInputField " + email);
+        return CodeSentBy("click ExistingAccountAccessPanelController/actionButton");
+    }
+
+    private static void ConfirmSignInCode(string code)
+    {
+        HostConsole.Execute("type otpInputField " + code);
+        WaitForScreen("ExistingAccountAccessPanelController/actionButtonText: Confirm");
+        HostConsole.Execute("click ExistingAccountAccessPanelController/actionButton");
     }
 
     /// <summary>Runs the line that asks for a one-time code and returns the code the backend prints on its console.</summary>

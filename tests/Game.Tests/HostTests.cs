@@ -7,7 +7,7 @@ using Xunit;
 
 /// <summary>
 /// The host's two starts: the dedicated server scene taking two clients to a result, and the client scene reaching
-/// the home menu signed in against the backend stand-in.
+/// the home menu signed in against the backend stand-in, also after a start-up that could not reach it.
 /// </summary>
 public sealed class HostTests : IDisposable
 {
@@ -72,6 +72,36 @@ public sealed class HostTests : IDisposable
 
         Assert.True(StartupScreenController.HasEnteredHome);
         Assert.False(string.IsNullOrEmpty(state.Session.UserId));
+    }
+
+    [Fact]
+    public void StartupGateRetrySignsInOnceTheBackendIsUp()
+    {
+        int closedPort;
+        using (TcpListener probe = new TcpListener(IPAddress.Loopback, 0))
+        {
+            probe.Start();
+            closedPort = ((IPEndPoint)probe.LocalEndpoint).Port;
+        }
+
+        Environment.SetEnvironmentVariable("UNITY_HTTPS_REDIRECT", "http://127.0.0.1:" + closedPort);
+        EngineLoop.CommandLine = new[] { "host" };
+        ApplicationStateProvider state = HostScenes.BuildClientScene().GetComponentInChildren<ApplicationStateProvider>();
+        HostConsole.Execute("click privacyContinueButton");
+
+        Assert.True(EngineLoop.RunUntil(() => HostConsole.Screen().Contains("StartupGatePanelController/statusText: Unable to connect."), 10f));
+        Assert.Null(state.Session);
+        Assert.Contains("StartupScreenController/playerIdText: ---------", HostConsole.Screen());
+
+        using BackendServer backend = BackendServer.Start();
+        Environment.SetEnvironmentVariable("UNITY_HTTPS_REDIRECT", backend.BaseUrl);
+        HostConsole.Execute("click StartupGatePanelController/retryButton");
+
+        Assert.True(EngineLoop.RunUntil(() => state.IsReady, 10f));
+        Assert.DoesNotContain("StartupGatePanelController/statusText", HostConsole.Screen());
+        Assert.Contains("StartupScreenController/playerIdText: #IX", HostConsole.Screen());
+        HostConsole.Execute("click startButton");
+        Assert.True(StartupScreenController.HasEnteredHome);
     }
 
     private static GameObject Connect(ushort port, string playerId)
