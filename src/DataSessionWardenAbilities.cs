@@ -108,6 +108,27 @@ public abstract class WardenAbilityRuntime : IWardenAbility
         state = WardenAbilityState.Cooldown;
     }
 
+    /// <summary>
+    /// Fires one projectile from the owner's paddle and starts the cooldown; with every projectile
+    /// slot taken nothing fires and the ability stays ready.
+    /// </summary>
+    protected bool TryFireProjectile(WardenAbilityContext context, WardenAbilityProjectileKind definitionId)
+    {
+        if (!IsReady)
+        {
+            return false;
+        }
+
+        Vector2 spawnPosition = context.Simulation.GetPaddlePosition(OwnerSlot);
+        if (!context.Simulation.TrySpawnAbilityProjectile(OwnerSlot, OwnerFaction, definitionId, spawnPosition, out _))
+        {
+            return false;
+        }
+
+        StartCooldown(context.Rules);
+        return true;
+    }
+
     protected void TickCooldown()
     {
         // Stops at zero so the unsigned counter cannot wrap around to 65535.

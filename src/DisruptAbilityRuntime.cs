@@ -1,5 +1,3 @@
-using UnityEngine;
-
 /// <summary>
 /// Fires one orb from the owner's paddle toward the opponent. The simulation slows the opposing
 /// paddle when the orb reaches it; the ability reports Active while that slow lasts.
@@ -43,25 +41,7 @@ public sealed class DisruptAbilityRuntime : WardenAbilityRuntime
 
     public override bool TryActivate(WardenAbilityContext context)
     {
-        if (!IsReady)
-        {
-            return false;
-        }
-
-        Vector2 spawnPosition = context.Simulation.GetPaddlePosition(OwnerSlot);
-        // With every projectile slot taken nothing fires and the ability stays ready.
-        if (!context.Simulation.TrySpawnAbilityProjectile(
-                OwnerSlot,
-                OwnerFaction,
-                WardenAbilityProjectileKind.Disrupt,
-                spawnPosition,
-                out _))
-        {
-            return false;
-        }
-
-        StartCooldown(context.Rules);
-        return true;
+        return TryFireProjectile(context, WardenAbilityProjectileKind.Disrupt);
     }
 
     public static ushort GetCooldownDurationTicks(DataSessionRules rules)

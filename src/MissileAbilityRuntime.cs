@@ -1,5 +1,3 @@
-using UnityEngine;
-
 /// <summary>
 /// Fires one heavy missile straight ahead from the owner's paddle, then starts its cooldown. The
 /// simulation moves it and applies its damage to the first hostile brick in its lane.
@@ -15,25 +13,7 @@ public sealed class MissileAbilityRuntime : WardenAbilityRuntime
 
     public override bool TryActivate(WardenAbilityContext context)
     {
-        if (!IsReady)
-        {
-            return false;
-        }
-
-        Vector2 spawnPosition = context.Simulation.GetPaddlePosition(OwnerSlot);
-        // With every projectile slot taken nothing fires and the ability stays ready.
-        if (!context.Simulation.TrySpawnAbilityProjectile(
-                OwnerSlot,
-                OwnerFaction,
-                WardenAbilityProjectileKind.Missile,
-                spawnPosition,
-                out _))
-        {
-            return false;
-        }
-
-        StartCooldown(context.Rules);
-        return true;
+        return TryFireProjectile(context, WardenAbilityProjectileKind.Missile);
     }
 
     public static ushort GetCooldownDurationTicks(DataSessionRules rules)
