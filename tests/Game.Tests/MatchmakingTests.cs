@@ -17,20 +17,6 @@ public sealed class MatchmakingTests : IDisposable
     private const string SupabaseUrl = "https://your-development-project-ref.supabase.co";
     private const string ApiBaseUrl = "https://api.ixletor.test";
 
-    private static readonly Type[] ServerComponentTypes =
-    {
-        typeof(NetworkSessionController),
-        typeof(DirectTransportService),
-        typeof(NetworkSimulationClock),
-        typeof(ServerHost),
-        typeof(DedicatedServerSessionCoordinator),
-        typeof(DedicatedServerRuntimeService),
-        typeof(DedicatedServerRegistrationService),
-        typeof(DedicatedServerOnlineGameplayBridge),
-        typeof(DedicatedServerOnlineSessionBridge),
-        typeof(DedicatedServerBootstrap)
-    };
-
     private readonly BackendServer backend = BackendServer.Start();
     private readonly string prefsPath = Path.Combine(Path.GetTempPath(), "matchmaking-tests-" + Guid.NewGuid().ToString("N") + ".json");
     private readonly Dictionary<string, string> savedSettings = new Dictionary<string, string>();
@@ -68,15 +54,8 @@ public sealed class MatchmakingTests : IDisposable
     [Fact]
     public void TwoSignedInPlayersArePairedAndMeetOnTheRegisteredServer()
     {
-        // Built inactive and then woken, as a scene loads: each component's Awake finds the others.
-        GameObject server = new GameObject("DedicatedServer");
-        server.SetActive(false);
-        foreach (Type componentType in ServerComponentTypes)
-        {
-            server.AddComponent(componentType);
-        }
-
-        server.SetActive(true);
+        // The server scene as the start loads it: built inactive and then woken, so each Awake finds the others.
+        GameObject server = HostScenes.BuildServerScene();
 
         GameObject bottom = StartClient("PlayerA");
         // The second device has no stored session, so it signs in as a player of its own.
@@ -88,7 +67,7 @@ public sealed class MatchmakingTests : IDisposable
         Assert.True(
             EngineLoop.RunUntil(() => IsInMatch(bottom) && IsInMatch(top), 30f),
             (bottomFlow.Exception ?? topFlow.Exception)?.ToString());
-        Assert.Equal(2, server.GetComponent<ServerHost>().ConnectedPlayerCount);
+        Assert.Equal(2, server.GetComponentInChildren<ServerHost>().ConnectedPlayerCount);
     }
 
     /// <summary>

@@ -13,20 +13,6 @@ public sealed class ServerTests : IDisposable
 {
     private const string SessionId = "local-session";
 
-    private static readonly Type[] ServerComponentTypes =
-    {
-        typeof(NetworkSessionController),
-        typeof(DirectTransportService),
-        typeof(NetworkSimulationClock),
-        typeof(ServerHost),
-        typeof(DedicatedServerSessionCoordinator),
-        typeof(DedicatedServerRuntimeService),
-        typeof(DedicatedServerRegistrationService),
-        typeof(DedicatedServerOnlineGameplayBridge),
-        typeof(DedicatedServerOnlineSessionBridge),
-        typeof(DedicatedServerBootstrap)
-    };
-
     private readonly ushort port = FindFreeUdpPort();
     private readonly ServerHost serverHost;
 
@@ -38,17 +24,10 @@ public sealed class ServerTests : IDisposable
         Environment.SetEnvironmentVariable("IXLETOR_DIRECT_SESSION", "1");
         Environment.SetEnvironmentVariable("PORT", port.ToString());
 
-        // Built inactive and then woken, as a scene loads: each component's Awake finds the others.
-        GameObject server = new GameObject("DedicatedServer");
-        server.SetActive(false);
-        foreach (Type componentType in ServerComponentTypes)
-        {
-            server.AddComponent(componentType);
-        }
+        // The server scene as the start loads it: built inactive and then woken, so each Awake finds the others.
+        GameObject server = HostScenes.BuildServerScene();
 
-        server.SetActive(true);
-
-        serverHost = server.GetComponent<ServerHost>();
+        serverHost = server.GetComponentInChildren<ServerHost>();
         Assert.True(EngineLoop.RunUntil(() => serverHost.ActiveSessionCount == 1, 5f));
     }
 
