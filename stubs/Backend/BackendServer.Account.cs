@@ -7,11 +7,11 @@ using System.Text.Json.Nodes;
 
 /// <summary>
 /// One player account per signed-in user, created by the first bootstrap. Delete account and
-/// return to guest run at once when confirmed; a linked account confirms with a one-time code.
+/// return to guest run at once when confirmed; a linked account requests first and confirms with
+/// a one-time code, a guest confirms its delete alone.
 /// </summary>
 public sealed partial class BackendServer
 {
-    private const int MaxDisplayNameLength = 24;
     private const string DeleteAccount = "delete_account";
     private const string ReturnToGuest = "return_to_guest";
 
@@ -109,9 +109,9 @@ public sealed partial class BackendServer
     private static Reply UpdateProfile(PlayerRecord player, JsonObject body, bool cosmetics)
     {
         string displayName = (Text(body, "displayName") ?? string.Empty).Trim();
-        if (displayName.Length == 0 || displayName.Length > MaxDisplayNameLength)
+        if (displayName.Length == 0)
         {
-            return Error(400, "invalid_display_name", "A display name takes 1 to " + MaxDisplayNameLength + " characters.");
+            return Error(400, "invalid_display_name", "A display name can't be blank.");
         }
 
         DateTimeOffset now = DateTimeOffset.UtcNow;
@@ -145,12 +145,14 @@ public sealed partial class BackendServer
 
     private Reply ConfirmAction(PlayerRecord player, string actionType, JsonObject body)
     {
-        if (player.PendingActionType != actionType)
+        // A guest (no e-mail) deletes at once, as the panel asks: no request, no code.
+        bool linked = player.User.Email != null;
+        if (linked && player.PendingActionType != actionType)
         {
             return Error(409, "action_not_requested", "Request the action before confirming it.");
         }
 
-        if (player.User.Email != null && !TakeCode(actionType + ":" + player.PlayerId, Text(body, "otp"), out _))
+        if (linked && !TakeCode(actionType + ":" + player.PlayerId, Text(body, "otp"), out _))
         {
             return Error(400, "invalid_otp", "The code is wrong or no longer valid.");
         }

@@ -8,7 +8,7 @@ using Xunit;
 
 /// <summary>
 /// The account panels as a player works them on the host's client scene: e-mail sign-in on another device (and a
-/// wrong code there), deleting a linked account, and the profile's name, icon and border; one-time codes read from
+/// wrong code there), deleting a linked or a guest account, and the profile's name, icon and border; one-time codes read from
 /// the backend's console.
 /// </summary>
 public sealed class AccountPanelTests : IDisposable
@@ -76,21 +76,36 @@ public sealed class AccountPanelTests : IDisposable
         Assert.Equal(linkedUserId, state.Session.UserId);
     }
 
-    [Fact]
-    public void DeletingALinkedAccountWithItsCodeLeavesANewGuest()
+    /// <summary>A linked account confirms with the code sent to it; a guest, with no e-mail, by a second press alone.</summary>
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public void DeletingAnAccountLeavesANewGuest(bool linked)
     {
-        LinkEmail("ada@example.com");
+        if (linked)
+        {
+            LinkEmail("ada@example.com");
+        }
+
         AuthSession deleted = state.Session;
 
         HostConsole.Execute("ProfilePanelController.OpenDestructiveSettingsPanel");
         // The status load resets the slider, so it is slid once the panel is idle.
         WaitForScreen("DestructiveActionsPanelController/statusText: Slide to unlock");
         HostConsole.Execute("slide unlockSlider 1");
-        string code = CodeSentBy("click deleteAccountButton");
-        // The code field shows once the request's reply is in.
-        WaitForScreen("A verification code was sent");
-        HostConsole.Execute("type DestructiveActionsPanelController/otpInputField " + code);
-        WaitForScreen("deleteAccountButton [button]");
+        if (linked)
+        {
+            string code = CodeSentBy("click deleteAccountButton");
+            // The code field shows once the request's reply is in.
+            WaitForScreen("A verification code was sent");
+            HostConsole.Execute("type DestructiveActionsPanelController/otpInputField " + code);
+            WaitForScreen("deleteAccountButton [button]");
+        }
+        else
+        {
+            HostConsole.Execute("click deleteAccountButton");
+        }
+
         HostConsole.Execute("click deleteAccountButton");
 
         Assert.True(EngineLoop.RunUntil(() => state.IsReady && state.Session.UserId != deleted.UserId, 10f));
