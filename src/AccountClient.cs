@@ -9,15 +9,15 @@ using UnityEngine;
 /// </summary>
 public sealed class AccountClient : IAccountClient
 {
-    private readonly IJsonHttpClient httpClient;
-    private readonly string baseUrl;
-    private readonly int timeoutSeconds;
+    private readonly AccountWire.Endpoint endpoint;
 
     public AccountClient(string apiBaseUrl, IJsonHttpClient httpClient, int timeoutSeconds = AccountWire.DefaultTimeoutSeconds)
     {
-        baseUrl = AccountWire.NormalizeBaseUrl(apiBaseUrl);
-        this.httpClient = httpClient ?? throw new ArgumentNullException(nameof(httpClient));
-        this.timeoutSeconds = AccountWire.ValidateTimeout(timeoutSeconds);
+        endpoint = new AccountWire.Endpoint(
+            apiBaseUrl,
+            httpClient,
+            timeoutSeconds,
+            (failure, statusCode, errorCode, message) => new AccountClientException(failure, statusCode, errorCode, message));
     }
 
     /// <summary>
@@ -167,12 +167,7 @@ public sealed class AccountClient : IAccountClient
             throw new ArgumentNullException(nameof(session));
         }
 
-        return AccountWire.SendAsync(
-            httpClient,
-            AccountWire.CreateRequest(baseUrl + path, session, body, timeoutSeconds),
-            convert,
-            (failure, statusCode, errorCode, message) => new AccountClientException(failure, statusCode, errorCode, message),
-            cancellationToken);
+        return endpoint.SendAsync(path, session, body, convert, cancellationToken);
     }
 
     [Serializable]

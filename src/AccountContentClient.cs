@@ -9,20 +9,20 @@ using UnityEngine;
 /// </summary>
 public sealed class AccountContentClient : IAccountContentClient
 {
-    private readonly IJsonHttpClient httpClient;
-    private readonly string baseUrl;
-    private readonly int timeoutSeconds;
+    private readonly AccountWire.Endpoint endpoint;
 
     public AccountContentClient(string apiBaseUrl, IJsonHttpClient httpClient, int timeoutSeconds = AccountWire.DefaultTimeoutSeconds)
     {
-        baseUrl = AccountWire.NormalizeBaseUrl(apiBaseUrl);
-        this.httpClient = httpClient ?? throw new ArgumentNullException(nameof(httpClient));
-        this.timeoutSeconds = AccountWire.ValidateTimeout(timeoutSeconds);
+        endpoint = new AccountWire.Endpoint(
+            apiBaseUrl,
+            httpClient,
+            timeoutSeconds,
+            (failure, statusCode, errorCode, message) => new AccountContentClientException(failure, statusCode, errorCode, message));
     }
 
     public Awaitable<AccountInventoryResult> GetInventoryAsync(AuthSession session, CancellationToken cancellationToken)
     {
-        return SendAsync<AccountWire.InventoryData, AccountInventoryResult>(
+        return endpoint.SendAsync<AccountWire.InventoryData, AccountInventoryResult>(
             "/account/inventory",
             RequireSession(session),
             null,
@@ -32,7 +32,7 @@ public sealed class AccountContentClient : IAccountContentClient
 
     public Awaitable<IReadOnlyList<WardenCatalogItem>> GetWardenCatalogAsync(CancellationToken cancellationToken)
     {
-        return SendAsync<WardenCatalogData, IReadOnlyList<WardenCatalogItem>>(
+        return endpoint.SendAsync<WardenCatalogData, IReadOnlyList<WardenCatalogItem>>(
             "/catalog/wardens",
             null,
             null,
@@ -42,7 +42,7 @@ public sealed class AccountContentClient : IAccountContentClient
 
     public Awaitable<IReadOnlyList<AccountShopCatalogItem>> GetShopCatalogAsync(CancellationToken cancellationToken)
     {
-        return SendAsync<ShopCatalogData, IReadOnlyList<AccountShopCatalogItem>>(
+        return endpoint.SendAsync<ShopCatalogData, IReadOnlyList<AccountShopCatalogItem>>(
             "/catalog/shop",
             null,
             null,
@@ -61,7 +61,7 @@ public sealed class AccountContentClient : IAccountContentClient
             wardenId = RequireText(wardenId, nameof(wardenId)),
             idempotencyKey = RequireText(idempotencyKey, nameof(idempotencyKey)),
         };
-        return SendAsync<PurchaseData, WardenPurchaseResult>("/account/wardens/purchase", RequireSession(session), body, ToPurchase, cancellationToken);
+        return endpoint.SendAsync<PurchaseData, WardenPurchaseResult>("/account/wardens/purchase", RequireSession(session), body, ToPurchase, cancellationToken);
     }
 
     public Awaitable<WardenPurchaseResult> PurchaseShopItemAsync(
@@ -75,7 +75,7 @@ public sealed class AccountContentClient : IAccountContentClient
             itemId = RequireText(itemId, nameof(itemId)),
             idempotencyKey = RequireText(idempotencyKey, nameof(idempotencyKey)),
         };
-        return SendAsync<PurchaseData, WardenPurchaseResult>("/account/shop/purchase", RequireSession(session), body, ToPurchase, cancellationToken);
+        return endpoint.SendAsync<PurchaseData, WardenPurchaseResult>("/account/shop/purchase", RequireSession(session), body, ToPurchase, cancellationToken);
     }
 
     public Awaitable<AccountLoadout> UpdateLoadoutAsync(AuthSession session, AccountLoadout loadout, CancellationToken cancellationToken)
@@ -85,7 +85,7 @@ public sealed class AccountContentClient : IAccountContentClient
             throw new ArgumentNullException(nameof(loadout));
         }
 
-        return SendAsync<LoadoutEnvelope, AccountLoadout>(
+        return endpoint.SendAsync<LoadoutEnvelope, AccountLoadout>(
             "/account/loadout",
             RequireSession(session),
             AccountWire.FromLoadout(loadout),
@@ -95,7 +95,7 @@ public sealed class AccountContentClient : IAccountContentClient
 
     public Awaitable<ActiveMissionsResult> GetActiveMissionsAsync(AuthSession session, CancellationToken cancellationToken)
     {
-        return SendAsync<ActiveMissionsData, ActiveMissionsResult>(
+        return endpoint.SendAsync<ActiveMissionsData, ActiveMissionsResult>(
             "/missions/active",
             RequireSession(session),
             null,
@@ -128,7 +128,7 @@ public sealed class AccountContentClient : IAccountContentClient
             items[index] = new ProgressUpdateData { assignmentId = update.AssignmentId, progress = update.Progress };
         }
 
-        return SendAsync<ProgressResultData, MissionProgressUpdateResult>(
+        return endpoint.SendAsync<ProgressResultData, MissionProgressUpdateResult>(
             "/missions/progress",
             RequireSession(session),
             new ProgressRequest { updates = items },
@@ -147,27 +147,11 @@ public sealed class AccountContentClient : IAccountContentClient
             assignmentId = RequireText(assignmentId, nameof(assignmentId)),
             idempotencyKey = RequireText(idempotencyKey, nameof(idempotencyKey)),
         };
-        return SendAsync<ClaimData, MissionClaimResult>(
+        return endpoint.SendAsync<ClaimData, MissionClaimResult>(
             "/missions/claim",
             RequireSession(session),
             body,
             data => new MissionClaimResult(AccountWire.ToMission(data.mission), data.rewardGranted, data.balanceAfter),
-            cancellationToken);
-    }
-
-    private Awaitable<TResult> SendAsync<TWire, TResult>(
-        string path,
-        AuthSession session,
-        object body,
-        Func<TWire, TResult> convert,
-        CancellationToken cancellationToken)
-        where TWire : class
-    {
-        return AccountWire.SendAsync(
-            httpClient,
-            AccountWire.CreateRequest(baseUrl + path, session, body, timeoutSeconds),
-            convert,
-            (failure, statusCode, errorCode, message) => new AccountContentClientException(failure, statusCode, errorCode, message),
             cancellationToken);
     }
 

@@ -5,8 +5,9 @@ using System.Threading;
 using UnityEngine;
 
 /// <summary>
-/// What AccountClient and AccountContentClient share: the request shape, the failure mapping and
-/// the JsonUtility wire types of the account API with their conversion to the result types.
+/// What AccountClient and AccountContentClient share: the endpoint and its send, the failure
+/// mapping (SupabaseAuthClient's too) and the JsonUtility wire types of the account API with their
+/// conversion to the result types.
 /// </summary>
 internal static class AccountWire
 {
@@ -18,130 +19,142 @@ internal static class AccountWire
     /// </summary>
     public delegate Exception FailureFactory(AccountClientFailure failure, long statusCode, string errorCode, string message);
 
-    public static string NormalizeBaseUrl(string apiBaseUrl)
+    /// <summary>
+    /// One API address with its HTTP client, timeout and the owning client's exception type: what
+    /// each account client holds, and the send that maps its failures.
+    /// </summary>
+    public sealed class Endpoint
     {
-        if (string.IsNullOrWhiteSpace(apiBaseUrl) || !Uri.TryCreate(apiBaseUrl.Trim(), UriKind.Absolute, out _))
+        private readonly string baseUrl;
+        private readonly IJsonHttpClient httpClient;
+        private readonly int timeoutSeconds;
+        private readonly FailureFactory createFailure;
+
+        public Endpoint(string apiBaseUrl, IJsonHttpClient httpClient, int timeoutSeconds, FailureFactory createFailure)
         {
-            throw new ArgumentException("API base URL is invalid.", nameof(apiBaseUrl));
+            if (string.IsNullOrWhiteSpace(apiBaseUrl) || !Uri.TryCreate(apiBaseUrl.Trim(), UriKind.Absolute, out _))
+            {
+                throw new ArgumentException("API base URL is invalid.", nameof(apiBaseUrl));
+            }
+
+            if (timeoutSeconds <= 0)
+            {
+                throw new ArgumentOutOfRangeException(nameof(timeoutSeconds), timeoutSeconds, "Account timeout must be positive.");
+            }
+
+            baseUrl = apiBaseUrl.Trim().TrimEnd('/');
+            this.httpClient = httpClient ?? throw new ArgumentNullException(nameof(httpClient));
+            this.timeoutSeconds = timeoutSeconds;
+            this.createFailure = createFailure;
         }
 
-        return apiBaseUrl.Trim().TrimEnd('/');
-    }
-
-    public static int ValidateTimeout(int timeoutSeconds)
-    {
-        if (timeoutSeconds <= 0)
+        /// <summary>
+        /// A null body sends a GET; anything else is POSTed as JSON. A null session sends no bearer
+        /// token, as the public catalogue routes need none.
+        /// </summary>
+        public async Awaitable<TResult> SendAsync<TWire, TResult>(
+            string path,
+            AuthSession session,
+            object body,
+            Func<TWire, TResult> convert,
+            CancellationToken cancellationToken)
+            where TWire : class
         {
-            throw new ArgumentOutOfRangeException(nameof(timeoutSeconds), timeoutSeconds, "Account timeout must be positive.");
-        }
+            Dictionary<string, string> headers = new Dictionary<string, string>
+            {
+                { "Accept", "application/json" },
+            };
+            if (session != null)
+            {
+                headers["Authorization"] = "Bearer " + session.AccessToken;
+            }
 
-        return timeoutSeconds;
+            if (body != null)
+            {
+                headers["Content-Type"] = "application/json";
+            }
+
+            JsonHttpRequest request = body == null
+                ? new JsonHttpRequest(baseUrl + path, "GET", string.Empty, timeoutSeconds, headers)
+                : new JsonHttpRequest(baseUrl + path, "POST", JsonUtility.ToJson(body), timeoutSeconds, headers);
+            JsonHttpResponse response;
+            try
+            {
+                response = await httpClient.SendAsync(request, cancellationToken);
+            }
+            catch (OperationCanceledException)
+            {
+                throw;
+            }
+            catch (Exception)
+            {
+                throw createFailure(AccountClientFailure.Network, 0L, string.Empty, "Account service transport failed.");
+            }
+
+            if (response == null)
+            {
+                throw createFailure(AccountClientFailure.InvalidResponse, 0L, string.Empty, "Account service returned no response.");
+            }
+
+            if (!response.IsSuccess)
+            {
+                throw CreateProtocolFailure(response, "Account", createFailure);
+            }
+
+            if (string.IsNullOrWhiteSpace(response.Body) || response.Body.Length > MaxResponseLength)
+            {
+                throw createFailure(AccountClientFailure.InvalidResponse, response.StatusCode, string.Empty, "Account service returned an invalid response.");
+            }
+
+            try
+            {
+                TWire wire = JsonUtility.FromJson<TWire>(response.Body);
+                if (wire == null)
+                {
+                    throw new FormatException("Response body is empty.");
+                }
+
+                return convert(wire);
+            }
+            catch (Exception exception) when (exception is ArgumentException || exception is FormatException)
+            {
+                throw createFailure(AccountClientFailure.InvalidResponse, response.StatusCode, string.Empty, "Account service returned invalid data: " + exception.Message);
+            }
+        }
     }
 
     /// <summary>
-    /// A null body sends a GET; anything else is POSTed as JSON. A null session sends no bearer
-    /// token, as the public catalogue routes need none.
+    /// The failure an error status stands for, for the account clients and the auth client alike
+    /// (service names which, in the message).
     /// </summary>
-    public static JsonHttpRequest CreateRequest(string url, AuthSession session, object body, int timeoutSeconds)
-    {
-        Dictionary<string, string> headers = new Dictionary<string, string>
-        {
-            { "Accept", "application/json" },
-        };
-        if (session != null)
-        {
-            headers["Authorization"] = "Bearer " + session.AccessToken;
-        }
-
-        if (body == null)
-        {
-            return new JsonHttpRequest(url, "GET", string.Empty, timeoutSeconds, headers);
-        }
-
-        headers["Content-Type"] = "application/json";
-        return new JsonHttpRequest(url, "POST", JsonUtility.ToJson(body), timeoutSeconds, headers);
-    }
-
-    public static async Awaitable<TResult> SendAsync<TWire, TResult>(
-        IJsonHttpClient httpClient,
-        JsonHttpRequest request,
-        Func<TWire, TResult> convert,
-        FailureFactory createFailure,
-        CancellationToken cancellationToken)
-        where TWire : class
-    {
-        JsonHttpResponse response;
-        try
-        {
-            response = await httpClient.SendAsync(request, cancellationToken);
-        }
-        catch (OperationCanceledException)
-        {
-            throw;
-        }
-        catch (Exception)
-        {
-            throw createFailure(AccountClientFailure.Network, 0L, string.Empty, "Account service transport failed.");
-        }
-
-        if (response == null)
-        {
-            throw createFailure(AccountClientFailure.InvalidResponse, 0L, string.Empty, "Account service returned no response.");
-        }
-
-        if (!response.IsSuccess)
-        {
-            throw CreateProtocolFailure(response, createFailure);
-        }
-
-        if (string.IsNullOrWhiteSpace(response.Body) || response.Body.Length > MaxResponseLength)
-        {
-            throw createFailure(AccountClientFailure.InvalidResponse, response.StatusCode, string.Empty, "Account service returned an invalid response.");
-        }
-
-        try
-        {
-            TWire wire = JsonUtility.FromJson<TWire>(response.Body);
-            if (wire == null)
-            {
-                throw new FormatException("Response body is empty.");
-            }
-
-            return convert(wire);
-        }
-        catch (Exception exception) when (exception is ArgumentException || exception is FormatException)
-        {
-            throw createFailure(AccountClientFailure.InvalidResponse, response.StatusCode, string.Empty, "Account service returned invalid data: " + exception.Message);
-        }
-    }
-
-    private static Exception CreateProtocolFailure(JsonHttpResponse response, FailureFactory createFailure)
+    public static Exception CreateProtocolFailure(JsonHttpResponse response, string service, FailureFactory createFailure)
     {
         long statusCode = response.StatusCode;
         string errorCode = ReadErrorCode(response.Body);
         if (statusCode >= 500)
         {
-            return createFailure(AccountClientFailure.Server, statusCode, errorCode, "Account service failed.");
+            return createFailure(AccountClientFailure.Server, statusCode, errorCode, service + " service failed.");
         }
 
         switch (statusCode)
         {
             case 401:
                 // Callers branch on "unauthorized" whether or not the server named it.
-                return createFailure(AccountClientFailure.Unauthorized, statusCode, errorCode.Length == 0 ? "unauthorized" : errorCode, "Account authentication was rejected.");
+                return createFailure(AccountClientFailure.Unauthorized, statusCode, errorCode.Length == 0 ? "unauthorized" : errorCode, service + " authentication was rejected.");
             case 400:
             case 403:
             case 404:
             case 409:
             case 422:
-                return createFailure(AccountClientFailure.Rejected, statusCode, errorCode, "Account request was rejected (" + errorCode + ").");
+                return createFailure(AccountClientFailure.Rejected, statusCode, errorCode, service + " request was rejected (" + errorCode + ").");
             case 429:
-                return createFailure(AccountClientFailure.RateLimited, statusCode, errorCode, "Account request was rate limited.");
+                return createFailure(AccountClientFailure.RateLimited, statusCode, errorCode, service + " request was rate limited.");
             default:
-                return createFailure(AccountClientFailure.InvalidResponse, statusCode, errorCode, "Account service returned an unexpected response.");
+                return createFailure(AccountClientFailure.InvalidResponse, statusCode, errorCode, service + " service returned an unexpected response.");
         }
     }
 
+    /// <summary>Newer auth servers send error_code; older ones, and the account API, only error.</summary>
     private static string ReadErrorCode(string body)
     {
         if (string.IsNullOrWhiteSpace(body) || body.Length > MaxResponseLength)
@@ -152,7 +165,12 @@ internal static class AccountWire
         try
         {
             ErrorData error = JsonUtility.FromJson<ErrorData>(body);
-            return error == null || error.error == null ? string.Empty : error.error;
+            if (error == null)
+            {
+                return string.Empty;
+            }
+
+            return string.IsNullOrWhiteSpace(error.error_code) ? error.error ?? string.Empty : error.error_code;
         }
         catch (ArgumentException)
         {
@@ -279,7 +297,7 @@ internal static class AccountWire
     public static AccountMission ToMission(MissionData data)
     {
         Require(data != null && !string.IsNullOrWhiteSpace(data.assignmentId) && data.definition != null, "mission");
-        MissionDefinitionData definition = data.definition;
+        CachedMissionDefinitionData definition = data.definition;
         return new AccountMission(
             data.assignmentId,
             new AccountMissionDefinition(
@@ -379,6 +397,7 @@ internal static class AccountWire
     [Serializable]
     public sealed class ErrorData
     {
+        public string error_code;
         public string error;
         public string message;
     }
@@ -465,25 +484,10 @@ internal static class AccountWire
     }
 
     [Serializable]
-    public sealed class MissionDefinitionData
-    {
-        public string id;
-        public int catalogVersion;
-        public string periodKind;
-        public string family;
-        public string tier;
-        public string metric;
-        public int target;
-        public string rewardCurrencyId;
-        public int rewardAmount;
-        public int sortOrder;
-    }
-
-    [Serializable]
     public sealed class MissionData
     {
         public string assignmentId;
-        public MissionDefinitionData definition;
+        public CachedMissionDefinitionData definition;
         public string startsAt;
         public string endsAt;
         public int progress;

@@ -156,18 +156,6 @@ public abstract class Paddle : MonoBehaviour
         UpdateFeedbackMovementAmount(horizontalVelocity);
     }
 
-    /// <summary>
-    /// A hit reported by the server carries its strength but not where it landed, so it plays as
-    /// a hit on the middle of the beam.
-    /// </summary>
-    public void PlayAuthoritativeImpact(float intensity)
-    {
-        if (feedback && intensity > 0f)
-        {
-            feedback.PlayPaddleImpact(0.5f);
-        }
-    }
-
     protected void UpdateFeedbackMovementAmount(float horizontalVelocity)
     {
         if (!feedback)

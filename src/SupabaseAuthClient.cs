@@ -115,54 +115,20 @@ public sealed class SupabaseAuthClient : IAuthClient
         }
     }
 
+    /// <summary>
+    /// The account API's mapping; a spent or unknown refresh token comes back as 400 or 401, which
+    /// the coordinator, on Rejected, replaces with a new session.
+    /// </summary>
     private static AuthClientException CreateProtocolException(JsonHttpResponse response)
     {
-        string errorCode = ReadErrorCode(response.Body);
-        long statusCode = response.StatusCode;
-        if (statusCode >= 500)
-        {
-            return new AuthClientException(AuthClientFailure.Server, statusCode, errorCode, "Auth service failed.");
-        }
-
-        switch (statusCode)
-        {
-            // A spent or unknown refresh token comes back as 400; the coordinator replaces the
-            // session on Rejected.
-            case 400:
-            case 401:
-            case 403:
-            case 404:
-            case 422:
-                return new AuthClientException(AuthClientFailure.Rejected, statusCode, errorCode, "Auth request was rejected.");
-            case 429:
-                return new AuthClientException(AuthClientFailure.RateLimited, statusCode, errorCode, "Auth request was rate limited.");
-            default:
-                return new AuthClientException(AuthClientFailure.InvalidResponse, statusCode, errorCode, "Auth service returned an unexpected response.");
-        }
-    }
-
-    private static string ReadErrorCode(string body)
-    {
-        if (string.IsNullOrWhiteSpace(body) || body.Length > MaxResponseLength)
-        {
-            return string.Empty;
-        }
-
-        try
-        {
-            ErrorResponse error = JsonUtility.FromJson<ErrorResponse>(body);
-            // Newer auth servers send error_code; older ones only the OAuth-style error.
-            if (error == null)
-            {
-                return string.Empty;
-            }
-
-            return string.IsNullOrWhiteSpace(error.error_code) ? error.error ?? string.Empty : error.error_code;
-        }
-        catch (ArgumentException)
-        {
-            return string.Empty;
-        }
+        return (AuthClientException)AccountWire.CreateProtocolFailure(
+            response,
+            "Auth",
+            (failure, statusCode, errorCode, message) => new AuthClientException(
+                failure == AccountClientFailure.Unauthorized ? AuthClientFailure.Rejected : Enum.Parse<AuthClientFailure>(failure.ToString()),
+                statusCode,
+                errorCode,
+                message));
     }
 
     private static AuthClientException CreateInvalidResponseException(long statusCode)
@@ -191,12 +157,5 @@ public sealed class SupabaseAuthClient : IAuthClient
     {
         public string id;
         public bool is_anonymous;
-    }
-
-    [Serializable]
-    private sealed class ErrorResponse
-    {
-        public string error_code;
-        public string error;
     }
 }
