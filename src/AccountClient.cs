@@ -26,9 +26,9 @@ public sealed class AccountClient : IAccountClient
     /// </summary>
     public Awaitable<AccountBootstrapResult> BootstrapAsync(AuthSession session, CancellationToken cancellationToken)
     {
-        return SendAsync<BootstrapData, AccountBootstrapResult>(
+        return endpoint.SendAsync<BootstrapData, AccountBootstrapResult>(
             "/account/bootstrap",
-            session,
+            AccountWire.RequireSession(session),
             new AccountWire.EmptyRequest(),
             data => new AccountBootstrapResult(
                 data.created,
@@ -51,9 +51,9 @@ public sealed class AccountClient : IAccountClient
             displayName = displayName ?? string.Empty,
             displayNameUpdatedAt = AccountWire.FormatTimestamp(displayNameUpdatedAtUtc),
         };
-        return SendAsync<PlayerEnvelope, AccountProfileUpdateResult>(
+        return endpoint.SendAsync<PlayerEnvelope, AccountProfileUpdateResult>(
             "/account/profile",
-            session,
+            AccountWire.RequireSession(session),
             body,
             data => new AccountProfileUpdateResult(AccountWire.ToPlayer(data.player)),
             cancellationToken);
@@ -74,9 +74,9 @@ public sealed class AccountClient : IAccountClient
             profileBorderId = profileBorderId ?? string.Empty,
             updatedAt = AccountWire.FormatTimestamp(updatedAtUtc),
         };
-        return SendAsync<PlayerEnvelope, AccountProfileUpdateResult>(
+        return endpoint.SendAsync<PlayerEnvelope, AccountProfileUpdateResult>(
             "/account/profile/cosmetics",
-            session,
+            AccountWire.RequireSession(session),
             body,
             data => new AccountProfileUpdateResult(AccountWire.ToPlayer(data.player)),
             cancellationToken);
@@ -104,9 +104,9 @@ public sealed class AccountClient : IAccountClient
 
     public Awaitable<AccountDestructiveAction> CancelDestructiveActionAsync(AuthSession session, CancellationToken cancellationToken)
     {
-        return SendAsync<ActionEnvelope, AccountDestructiveAction>(
+        return endpoint.SendAsync<ActionEnvelope, AccountDestructiveAction>(
             "/account/destructive-action/cancel",
-            session,
+            AccountWire.RequireSession(session),
             new AccountWire.EmptyRequest(),
             data => AccountWire.ToOptionalAction(data.action) ?? throw new FormatException("Response has no action."),
             cancellationToken);
@@ -115,9 +115,9 @@ public sealed class AccountClient : IAccountClient
     public Awaitable<AccountDestructiveActionStatusResult> GetDestructiveActionStatusAsync(AuthSession session, CancellationToken cancellationToken)
     {
         // A null body makes this a GET; the status has no side effect.
-        return SendAsync<StatusData, AccountDestructiveActionStatusResult>(
+        return endpoint.SendAsync<StatusData, AccountDestructiveActionStatusResult>(
             "/account/destructive-action/status",
-            session,
+            AccountWire.RequireSession(session),
             null,
             data => new AccountDestructiveActionStatusResult(
                 AccountWire.ParseEnum<AccountStatus>(data.accountStatus),
@@ -127,9 +127,9 @@ public sealed class AccountClient : IAccountClient
 
     private Awaitable<AccountDestructiveActionRequestResult> RequestActionAsync(string path, AuthSession session, CancellationToken cancellationToken)
     {
-        return SendAsync<ActionRequestData, AccountDestructiveActionRequestResult>(
+        return endpoint.SendAsync<ActionRequestData, AccountDestructiveActionRequestResult>(
             path,
-            session,
+            AccountWire.RequireSession(session),
             new AccountWire.EmptyRequest(),
             data => new AccountDestructiveActionRequestResult(data.accepted, data.requiresOtp, data.email),
             cancellationToken);
@@ -142,9 +142,9 @@ public sealed class AccountClient : IAccountClient
         CancellationToken cancellationToken)
     {
         // The code may be blank when the request step said none was needed; the server decides.
-        return SendAsync<ConfirmationData, AccountDestructiveActionConfirmationResult>(
+        return endpoint.SendAsync<ConfirmationData, AccountDestructiveActionConfirmationResult>(
             path,
-            session,
+            AccountWire.RequireSession(session),
             new OtpRequest { otp = otp == null ? string.Empty : otp.Trim() },
             data => new AccountDestructiveActionConfirmationResult(
                 AccountWire.ToOptionalAction(data.action),
@@ -152,22 +152,6 @@ public sealed class AccountClient : IAccountClient
                 AccountWire.ToOptionalPlayer(data.player),
                 AccountWire.ToOptionalSession(data.session)),
             cancellationToken);
-    }
-
-    private Awaitable<TResult> SendAsync<TWire, TResult>(
-        string path,
-        AuthSession session,
-        object body,
-        Func<TWire, TResult> convert,
-        CancellationToken cancellationToken)
-        where TWire : class
-    {
-        if (session == null)
-        {
-            throw new ArgumentNullException(nameof(session));
-        }
-
-        return endpoint.SendAsync(path, session, body, convert, cancellationToken);
     }
 
     [Serializable]

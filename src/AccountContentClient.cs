@@ -24,7 +24,7 @@ public sealed class AccountContentClient : IAccountContentClient
     {
         return endpoint.SendAsync<AccountWire.InventoryData, AccountInventoryResult>(
             "/account/inventory",
-            RequireSession(session),
+            AccountWire.RequireSession(session),
             null,
             AccountWire.ToInventory,
             cancellationToken);
@@ -61,7 +61,7 @@ public sealed class AccountContentClient : IAccountContentClient
             wardenId = RequireText(wardenId, nameof(wardenId)),
             idempotencyKey = RequireText(idempotencyKey, nameof(idempotencyKey)),
         };
-        return endpoint.SendAsync<PurchaseData, WardenPurchaseResult>("/account/wardens/purchase", RequireSession(session), body, ToPurchase, cancellationToken);
+        return endpoint.SendAsync<PurchaseData, WardenPurchaseResult>("/account/wardens/purchase", AccountWire.RequireSession(session), body, ToPurchase, cancellationToken);
     }
 
     public Awaitable<WardenPurchaseResult> PurchaseShopItemAsync(
@@ -75,7 +75,7 @@ public sealed class AccountContentClient : IAccountContentClient
             itemId = RequireText(itemId, nameof(itemId)),
             idempotencyKey = RequireText(idempotencyKey, nameof(idempotencyKey)),
         };
-        return endpoint.SendAsync<PurchaseData, WardenPurchaseResult>("/account/shop/purchase", RequireSession(session), body, ToPurchase, cancellationToken);
+        return endpoint.SendAsync<PurchaseData, WardenPurchaseResult>("/account/shop/purchase", AccountWire.RequireSession(session), body, ToPurchase, cancellationToken);
     }
 
     public Awaitable<AccountLoadout> UpdateLoadoutAsync(AuthSession session, AccountLoadout loadout, CancellationToken cancellationToken)
@@ -87,7 +87,7 @@ public sealed class AccountContentClient : IAccountContentClient
 
         return endpoint.SendAsync<LoadoutEnvelope, AccountLoadout>(
             "/account/loadout",
-            RequireSession(session),
+            AccountWire.RequireSession(session),
             AccountWire.FromLoadout(loadout),
             data => AccountWire.ToLoadout(data.loadout),
             cancellationToken);
@@ -97,7 +97,7 @@ public sealed class AccountContentClient : IAccountContentClient
     {
         return endpoint.SendAsync<ActiveMissionsData, ActiveMissionsResult>(
             "/missions/active",
-            RequireSession(session),
+            AccountWire.RequireSession(session),
             null,
             data => new ActiveMissionsResult(
                 data.catalogVersion,
@@ -130,7 +130,7 @@ public sealed class AccountContentClient : IAccountContentClient
 
         return endpoint.SendAsync<ProgressResultData, MissionProgressUpdateResult>(
             "/missions/progress",
-            RequireSession(session),
+            AccountWire.RequireSession(session),
             new ProgressRequest { updates = items },
             data => new MissionProgressUpdateResult(Array.ConvertAll(data.missions ?? Array.Empty<ProgressStateData>(), ToProgressState)),
             cancellationToken);
@@ -149,15 +149,10 @@ public sealed class AccountContentClient : IAccountContentClient
         };
         return endpoint.SendAsync<ClaimData, MissionClaimResult>(
             "/missions/claim",
-            RequireSession(session),
+            AccountWire.RequireSession(session),
             body,
             data => new MissionClaimResult(AccountWire.ToMission(data.mission), data.rewardGranted, data.balanceAfter),
             cancellationToken);
-    }
-
-    private static AuthSession RequireSession(AuthSession session)
-    {
-        return session ?? throw new ArgumentNullException(nameof(session));
     }
 
     private static string RequireText(string value, string parameterName)

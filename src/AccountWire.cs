@@ -123,6 +123,11 @@ internal static class AccountWire
         }
     }
 
+    public static AuthSession RequireSession(AuthSession session)
+    {
+        return session ?? throw new ArgumentNullException(nameof(session));
+    }
+
     /// <summary>
     /// The failure an error status stands for, for the account clients and the auth client alike
     /// (service names which, in the message).
