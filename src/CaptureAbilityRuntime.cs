@@ -85,7 +85,9 @@ public sealed class CaptureAbilityRuntime : WardenAbilityRuntime
 
     public override bool TryActivate(WardenAbilityContext context)
     {
-        if (!IsReady)
+        // The second check stops a fresh start while the window is open or a ball is held (the
+        // window's ticks stand still while it is held), which would forget the held ball.
+        if (!IsReady || activeRemainingTicks > 0)
         {
             return false;
         }

@@ -8,7 +8,8 @@ using Xunit;
 /// Data-only local matches on the Small board, started as IxleTorManager starts them off the
 /// Standard board: the session controller's config goes through NetworkLocalBootstrap into
 /// NetworkLocalLoop, whose DataSessionSimulation the clock ticks each frame. The computer plays
-/// the top slot; in the ability tests it plays both, so balls rally and abilities find targets.
+/// the top slot; in the ability tests it plays both, so balls rally and abilities find targets
+/// (in Capture's the test plays the bottom, as the local input sampler would).
 /// </summary>
 public sealed class GameplayTests : IDisposable
 {
@@ -17,6 +18,7 @@ public sealed class GameplayTests : IDisposable
     private readonly List<NetworkSnapshot> snapshots = new List<NetworkSnapshot>();
     private int checkedCount;
     private NetworkSimulationClock clock;
+    private NetworkLocalLoop loop;
     private DataSessionRules rules;
 
     public GameplayTests()
@@ -93,7 +95,21 @@ public sealed class GameplayTests : IDisposable
     [Fact]
     public void CaptureHoldsTheBallOnTheOwnersPaddleThenSendsItOff()
     {
-        StartMatch(WardenAbilityKind.Capture, WardenAbilityKind.Equaliser, 0u, true);
+        // The bottom is the player: its paddle follows the ball and it presses the ability on every
+        // tick, so presses come while the window is open and while the ball is held. On the Crown
+        // board the rally outlasts the ability's first cooldown.
+        StartMatch(WardenAbilityKind.Capture, WardenAbilityKind.Equaliser, 0u, false, BoardType.Crown);
+        loop.SnapshotStored += snapshot => loop.SubmitInputSample(new NetworkInputSample
+        {
+            tick = (ushort)(snapshot.tick + 1),
+            sourceTick = (ushort)(snapshot.tick + 1),
+            playerSlot = NetworkPlayerSlot.Bottom,
+            abilityPressed = true,
+            paddlePositionX = Mathf.MoveTowards(
+                NetworkPacker.UnpackPosition(snapshot.paddles[0].positionX),
+                NetworkPacker.UnpackPosition(snapshot.balls[0].positionX),
+                rules.paddleMoveSpeed * rules.deltaTime)
+        });
 
         // Payload byte 0 names the captured ball; 255 means none.
         Assert.True(RunUntil(snapshot => BottomAbility(snapshot).payload[0] != byte.MaxValue));
@@ -106,7 +122,8 @@ public sealed class GameplayTests : IDisposable
             NetworkPacker.UnpackPosition(ball.positionX),
             2);
 
-        // Once the hold grace runs out the ball leaves again and the ability cools down.
+        // Once the hold grace runs out the ball leaves again and the ability cools down; a press
+        // while it was held neither restarted the window nor left the ball frozen on the paddle.
         byte ballId = BottomAbility(Last).payload[0];
         Assert.True(RunUntil(snapshot => (WardenAbilityState)BottomAbility(snapshot).state == WardenAbilityState.Cooldown));
         Assert.NotEqual(0f, NetworkPacker.UnpackVelocity(Last.balls[ballId].velocityY));
@@ -160,13 +177,13 @@ public sealed class GameplayTests : IDisposable
     /// Builds the network services of the scene, sets the session as the local match flow does,
     /// and lets the bootstrap start the data simulation.
     /// </summary>
-    private void StartMatch(WardenAbilityKind bottomAbility, WardenAbilityKind topAbility, uint matchSeed, bool computerOnBothSides)
+    private void StartMatch(WardenAbilityKind bottomAbility, WardenAbilityKind topAbility, uint matchSeed, bool computerOnBothSides, BoardType boardType = BoardType.Small)
     {
         GameObject network = new GameObject("LocalNetwork");
         NetworkSessionController session = network.AddComponent<NetworkSessionController>();
         clock = network.AddComponent<NetworkSimulationClock>();
         NetworkSnapshotService snapshotService = network.AddComponent<NetworkSnapshotService>();
-        NetworkLocalLoop loop = network.AddComponent<NetworkLocalLoop>();
+        loop = network.AddComponent<NetworkLocalLoop>();
         NetworkLocalBootstrap bootstrap = network.AddComponent<NetworkLocalBootstrap>();
         SetField(bootstrap, "sessionController", session);
         SetField(bootstrap, "simulationClock", clock);
@@ -185,7 +202,7 @@ public sealed class GameplayTests : IDisposable
         }
 
         SetField(session, "sessionConfig", config);
-        session.UpdateMatchConfig(PlayerMode.PvAI, GameType.SingleBall, BoardType.Small, 1);
+        session.UpdateMatchConfig(PlayerMode.PvAI, GameType.SingleBall, boardType, 1);
         session.UpdateLocalAbilityKinds(bottomAbility, topAbility);
         rules = WardenAbilityPresentationUtility.CreateRules(session.SessionConfig);
 
