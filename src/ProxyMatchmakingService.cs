@@ -113,11 +113,13 @@ public sealed class ProxyMatchmakingService : MonoBehaviour
         while ((string.IsNullOrWhiteSpace(sessionId) || string.IsNullOrWhiteSpace(playerToken))
                && Time.realtimeSinceStartup - matchmakingStartedAt < matchmakingTimeoutSeconds)
         {
-            ThrowIfCancelled(requestVersion);
             // The delay comes before each status call because the enqueue response already counts
             // as the first status.
             await DelayAsync(statusPollIntervalSeconds);
             MatchmakingStatusResponse statusResponse = await GetStatusAsync(session, ticketId);
+            // Checked after the status call, so a ticket this client cancelled ends as a cancel
+            // rather than as a "Cancelled" status error.
+            ThrowIfCancelled(requestVersion);
             ValidateTicketStatus(statusResponse);
             sessionId = statusResponse.sessionId ?? string.Empty;
             playerToken = statusResponse.playerToken ?? string.Empty;

@@ -70,6 +70,26 @@ public sealed class MatchmakingTests : IDisposable
         Assert.Equal(2, server.GetComponentInChildren<ServerHost>().ConnectedPlayerCount);
     }
 
+    [Fact]
+    public void ACancelledQueueReturnsToTheRankedPanelWithoutAnError()
+    {
+        // The client scene as the start loads it, queueing through the matchmaking proxy.
+        EngineLoop.CommandLine = new[] { "host" };
+        Set("IXLETOR_ONLINE_MODE", "ProxyServer");
+        ApplicationStateProvider state = HostScenes.BuildClientScene().GetComponentInChildren<ApplicationStateProvider>();
+        Assert.True(EngineLoop.RunUntil(() => state.IsReady, 10f));
+        HostConsole.Execute("click startButton");
+        HostConsole.Execute("MatchFlowCoordinator.SelectVsOnline");
+        HostConsole.Execute("click findOpponentButton");
+        Assert.True(EngineLoop.RunUntil(() => HostConsole.Screen().Contains("MatchmakingPanelController/statusText: Looking for match..."), 10f));
+
+        HostConsole.Execute("click cancelButton");
+
+        // The queue's next status poll (a second apart) reads the ticket it cancelled.
+        Assert.False(EngineLoop.RunUntil(() => HostConsole.Screen().Contains("onlineErrorText"), 3f), HostConsole.Screen());
+        Assert.Contains("RankedPanelController/findOpponentButton", HostConsole.Screen());
+    }
+
     /// <summary>
     /// What OnlineUIController's proxy flow does: ask the proxy for the server, then connect.
     /// </summary>
