@@ -21,6 +21,6 @@ namespace TMPro
 
         public TextAlignmentOptions alignment { get; set; } = TextAlignmentOptions.TopLeft;
 
-        public TextWrappingModes textWrappingMode { get; set; } = TextWrappingModes.Normal;
+        public TextWrappingModes textWrappingMode { get; set; }
     }
 }

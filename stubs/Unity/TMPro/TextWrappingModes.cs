@@ -4,7 +4,6 @@ namespace TMPro
     /// <summary>Whether a text wraps; held as state.</summary>
     public enum TextWrappingModes
     {
-        NoWrap,
         Normal
     }
 }

@@ -6,7 +6,6 @@ namespace Unity.Services.Multiplayer
     /// </summary>
     public enum RelayProtocol
     {
-        UDP,
         DTLS
     }
 }

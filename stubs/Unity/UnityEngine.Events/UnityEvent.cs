@@ -19,11 +19,6 @@ namespace UnityEngine.Events
             listeners.Remove(call);
         }
 
-        public void RemoveAllListeners()
-        {
-            listeners.Clear();
-        }
-
         /// <summary>Calls a snapshot, so listeners may add or remove listeners while it runs.</summary>
         public void Invoke()
         {

@@ -5,8 +5,6 @@ namespace UnityEngine.Rendering
     public enum ShadowCastingMode
     {
         Off,
-        On,
-        TwoSided,
-        ShadowsOnly
+        On
     }
 }

@@ -4,18 +4,11 @@ using UnityEngine.Events;
 namespace UnityEngine.UI
 {
     /// <summary>
-    /// A value kept between minValue and maxValue (rounded when wholeNumbers); setting value
-    /// to a different number invokes onValueChanged.
+    /// A value kept between 0 and 1; setting value to a different number invokes onValueChanged.
     /// </summary>
     public class Slider : Selectable
     {
         private float current;
-
-        public float minValue { get; set; }
-
-        public float maxValue { get; set; } = 1f;
-
-        public bool wholeNumbers { get; set; }
 
         public UnityEvent<float> onValueChanged { get; set; } = new UnityEvent<float>();
 
@@ -32,12 +25,7 @@ namespace UnityEngine.UI
 
         private void Set(float input, bool notify)
         {
-            float next = Mathf.Clamp(input, minValue, maxValue);
-            if (wholeNumbers)
-            {
-                next = Mathf.Round(next);
-            }
-
+            float next = Mathf.Clamp01(input);
             if (next == current)
             {
                 return;

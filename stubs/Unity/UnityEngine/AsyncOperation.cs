@@ -10,8 +10,6 @@ namespace UnityEngine
 
         public bool isDone { get; private set; }
 
-        public float progress { get; protected set; }
-
         public event Action<AsyncOperation> completed
         {
             add
@@ -35,7 +33,6 @@ namespace UnityEngine
                 return;
             }
 
-            progress = 1f;
             isDone = true;
             Action<AsyncOperation> handlers = completedHandlers;
             completedHandlers = null;

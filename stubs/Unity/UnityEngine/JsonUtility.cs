@@ -51,22 +51,5 @@ namespace UnityEngine
                 throw new ArgumentException("JSON parse error: " + exception.Message, nameof(json), exception);
             }
         }
-
-        public static void FromJsonOverwrite(string json, object objectToOverwrite)
-        {
-            if (string.IsNullOrWhiteSpace(json))
-            {
-                return;
-            }
-
-            try
-            {
-                JsonConvert.PopulateObject(json, objectToOverwrite, settings);
-            }
-            catch (JsonException exception)
-            {
-                throw new ArgumentException("JSON parse error: " + exception.Message, nameof(json), exception);
-            }
-        }
     }
 }

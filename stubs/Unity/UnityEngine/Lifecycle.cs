@@ -45,11 +45,6 @@ namespace UnityEngine
             }
         }
 
-        internal static bool HasMessage(Object target, string message)
-        {
-            return !(FindMessage(target.GetType(), message) is null);
-        }
-
         /// <summary>A new component on an active object: Awake, then OnEnable if enabled.</summary>
         internal static void Activate(Component component)
         {

@@ -4,7 +4,6 @@ namespace UnityEngine
     /// <summary>Faces the camera or follows the transform's Z axis; held as state.</summary>
     public enum LineAlignment
     {
-        View,
         TransformZ
     }
 }

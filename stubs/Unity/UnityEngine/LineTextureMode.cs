@@ -4,10 +4,6 @@ namespace UnityEngine
     /// <summary>How a texture runs along a line; held as state.</summary>
     public enum LineTextureMode
     {
-        Stretch,
-        Tile,
-        DistributePerSegment,
-        RepeatPerSegment,
-        Static
+        Stretch
     }
 }

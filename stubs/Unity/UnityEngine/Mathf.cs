@@ -65,10 +65,6 @@ namespace UnityEngine
 
         public static float Log10(float f) => (float)Math.Log10(f);
 
-        public static float Floor(float f) => (float)Math.Floor(f);
-
-        public static float Round(float f) => (float)Math.Round(f, MidpointRounding.ToEven);
-
         public static int FloorToInt(float f) => (int)Math.Floor(f);
 
         public static int CeilToInt(float f) => (int)Math.Ceiling(f);
@@ -109,7 +105,7 @@ namespace UnityEngine
             return current + Sign(target - current) * maxDelta;
         }
 
-        public static float Repeat(float t, float length) => Clamp(t - Floor(t / length) * length, 0f, length);
+        public static float Repeat(float t, float length) => Clamp(t - (float)Math.Floor(t / length) * length, 0f, length);
 
         public static float PingPong(float t, float length)
         {

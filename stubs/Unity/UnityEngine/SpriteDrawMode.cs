@@ -5,7 +5,6 @@ namespace UnityEngine
     public enum SpriteDrawMode
     {
         Simple,
-        Sliced,
-        Tiled
+        Sliced
     }
 }

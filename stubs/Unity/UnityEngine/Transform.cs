@@ -23,8 +23,19 @@ namespace UnityEngine
 
         public Vector3 position
         {
-            get => parentValue is null ? localPosition : parentValue.TransformPoint(localPosition);
-            set => localPosition = parentValue is null ? value : parentValue.InverseTransformPoint(value);
+            get => parentValue is null ? localPosition : parentValue.position + parentValue.rotation * Vector3.Scale(localPosition, parentValue.lossyScale);
+            set
+            {
+                if (parentValue is null)
+                {
+                    localPosition = value;
+                    return;
+                }
+
+                Vector3 local = Quaternion.Inverse(parentValue.rotation) * (value - parentValue.position);
+                Vector3 scale = parentValue.lossyScale;
+                localPosition = new Vector3(Divide(local.x, scale.x), Divide(local.y, scale.y), Divide(local.z, scale.z));
+            }
         }
 
         public Quaternion rotation
@@ -131,18 +142,6 @@ namespace UnityEngine
             }
 
             return current;
-        }
-
-        public Vector3 TransformPoint(Vector3 point)
-        {
-            return position + rotation * Vector3.Scale(point, lossyScale);
-        }
-
-        public Vector3 InverseTransformPoint(Vector3 point)
-        {
-            Vector3 local = Quaternion.Inverse(rotation) * (point - position);
-            Vector3 scale = lossyScale;
-            return new Vector3(Divide(local.x, scale.x), Divide(local.y, scale.y), Divide(local.z, scale.z));
         }
 
         /// <summary>Turns the object by Euler angles about its own axes.</summary>
