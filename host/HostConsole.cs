@@ -9,6 +9,8 @@ using System.Threading;
 using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
+using UnityEngine.InputSystem;
+using UnityEngine.InputSystem.Controls;
 using UnityEngine.UI;
 using Object = UnityEngine.Object;
 
@@ -40,6 +42,8 @@ public static class HostConsole
                     return Raise(nameof(InputManager.OnLaunchTriggered));
                 case "ability":
                     return Raise(nameof(InputManager.OnAbilityActivationTriggered));
+                case "hold":
+                    return Hold(words.Skip(1).FirstOrDefault(), float.Parse(words.ElementAtOrDefault(2), CultureInfo.InvariantCulture));
                 case "swipe":
                     return Swipe(words.Skip(1).Select(w => float.Parse(w, CultureInfo.InvariantCulture)).ToArray());
                 case "type":
@@ -124,8 +128,8 @@ public static class HostConsole
     }
 
     /// <summary>
-    /// No keyboard or touchscreen is connected to the engine stand-in, so a key (space: launch, E: ability) or a
-    /// finger is given by raising the InputManager event that the device would.
+    /// The keyboard stand-in holds keys down but taps none, and no touchscreen is connected, so a tapped key (space:
+    /// launch, E: ability) or a finger is given by raising the InputManager event that the device would.
     /// </summary>
     private static string Raise(string eventName, params object[] arguments)
     {
@@ -133,6 +137,20 @@ public static class HostConsole
         var handlers = (Delegate)typeof(InputManager).GetField(eventName, BindingFlags.Instance | BindingFlags.NonPublic)?.GetValue(input);
         handlers?.DynamicInvoke(arguments);
         return input == null ? "no active InputManager" : string.Empty;
+    }
+
+    /// <summary>`hold left|right seconds`: the arrow key held down on the keyboard that InputManager reads, to move the paddle.</summary>
+    private static string Hold(string direction, float seconds)
+    {
+        Keyboard keyboard = Keyboard.Connect();
+        KeyControl key = direction == "left" ? keyboard.leftArrowKey : direction == "right" ? keyboard.rightArrowKey : null;
+        if (key == null)
+        {
+            return "hold left or right, not " + direction;
+        }
+
+        key.Hold(seconds);
+        return string.Empty;
     }
 
     /// <summary>`swipe x y dx dy`: a finger down at (x, y) in screen pixels (1080x1920, origin bottom left), lifted dx, dy away.</summary>
@@ -160,7 +178,7 @@ public static class HostConsole
         int dot = target.LastIndexOf('.');
         if (dot <= 0)
         {
-            return "unknown command " + target + " (screen | click <object> | type <object> <text> | slide <object> <value> | launch | ability | swipe x y dx dy | Component.Method [args] | quit)";
+            return "unknown command " + target + " (screen | click <object> | type <object> <text> | slide <object> <value> | launch | ability | hold left|right seconds | swipe x y dx dy | Component.Method [args] | quit)";
         }
 
         string typeName = target.Substring(0, dot);

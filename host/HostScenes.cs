@@ -1,9 +1,12 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using IxleTor.Runtime.Bootstrap;
 using UnityEngine;
+using UnityEngine.Events;
+using UnityEngine.UI;
 
 /// <summary>
 /// The game's two scenes, loaded in code: one GameObject per component the scene holds, under an inactive root,
@@ -55,6 +58,45 @@ public static class HostScenes
     private static readonly Type[] RuntimeTypes = { typeof(Ball), typeof(Paddle), typeof(Brick) };
 
     /// <summary>
+    /// The lists the client scene fills (SceneWiring's rows): a Bottom and a Top ability indicator, a tab per category
+    /// that the panel lists (the loadout its supported ones), an amount per currency, and a screenful of mission and
+    /// ranked rows.
+    /// </summary>
+    private static readonly Dictionary<Type, Func<Component, IList>> ListRows = new Dictionary<Type, Func<Component, IList>>
+    {
+        [typeof(WardenAbilityIndicatorView)] = _ => Enum.GetValues(typeof(PlayerSlot)),
+        [typeof(ShopCategoryButton)] = owner => owner is LoadoutPanelController
+            ? (IList)typeof(LoadoutPanelController).GetField("supportedCategories", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)
+            : Enum.GetValues(typeof(ShopCategory)),
+        [typeof(CurrencyAmountView)] = _ => DuelSharedIds.Currencies.All.ToArray(),
+        [typeof(MissionRowView)] = _ => new object[RowsOnScreen],
+        [typeof(RankedMatchHistoryRowView)] = _ => new object[RowsOnScreen],
+        [typeof(RankedSeasonHistoryCardView)] = _ => new object[RowsOnScreen],
+        [typeof(RankedLeaderboardRowView)] = _ => new object[RowsOnScreen]
+    };
+
+    private const int RowsOnScreen = 5;
+
+    /// <summary>
+    /// The clicks that the scene, not the code, links to a method: the component, its field holding the button's
+    /// object (then the path of a button that the scene holds under it and the code names nowhere) and the method.
+    /// </summary>
+    private static readonly (Type Owner, string Button, string Method)[] ButtonLinks =
+    {
+        (typeof(TutorialUIController), "dismissButton", nameof(TutorialUIController.OnDismiss)),
+        (typeof(TutorialUIController), "skipAllButton", nameof(TutorialUIController.OnSkipAll)),
+        (typeof(TutorialUIController), "finalDismissButton", nameof(TutorialUIController.OnFinalDismiss)),
+        (typeof(GrimoireController), "closeButton", nameof(GrimoireController.Hide)),
+        (typeof(OnlineUIController), "hostPrimaryButton", nameof(OnlineUIController.HandleHostPrimaryAction)),
+        (typeof(OnlineUIController), "joinPrimaryButton", nameof(OnlineUIController.JoinOnlineMatch)),
+        (typeof(OnlineUIController), "onlineRetryButton", nameof(OnlineUIController.RetryOnlineSignIn)),
+        (typeof(HelpUIController), "dualTutorialButton", nameof(HelpUIController.BeginDualTutorial)),
+        (typeof(HelpUIController), "helpPanel/singleTutorialButton", nameof(HelpUIController.BeginSingleTutorial)),
+        (typeof(MatchFlowCoordinator), "gameOverPanel/rematchButton", nameof(MatchFlowCoordinator.StartConfiguredGame)),
+        (typeof(MatchFlowCoordinator), "gameOverPanel/homeButton", nameof(MatchFlowCoordinator.ReturnToHome))
+    };
+
+    /// <summary>
     /// Settings for the client's configuration assets. The defaults pass AppEnvironmentConfig's checks; the https
     /// addresses reach the backend stand-in only through UNITY_HTTPS_REDIRECT.
     /// </summary>
@@ -99,7 +141,15 @@ public static class HostScenes
 
         BuildBricks(root.GetComponentInChildren<BrickGrid>(true));
         BuildCourtEdges(root);
-        return Load(root, ConfigureClient);
+        // The profile component shares its panel's object (its Awake and OnEnable comments), so showing the panel
+        // re-reads the account.
+        ProfilePanelController profile = root.GetComponentInChildren<ProfilePanelController>(true);
+        SceneWiring.SetField(profile, "profilePanel", profile.gameObject);
+        SharePanel("gameOverPanel", (root.GetComponentInChildren<GameOverPanelController>(true), "gameOverRoot"),
+            (root.GetComponentInChildren<MatchFlowCoordinator>(true), "gameOverPanel"));
+        SharePanel("panel", (root.GetComponentInChildren<ExistingAccountAccessPanelController>(true), "panel"),
+            (root.GetComponentInChildren<StartupScreenController>(true), "switchAccountPanel"));
+        return Load(root, ConfigureClient, ListRows);
     }
 
     /// <summary>What the build's configuration assets hold, from settings.</summary>
@@ -122,6 +172,60 @@ public static class HostScenes
 
         FillCosmeticLibrary(root);
         PlaceSpawnPoints(root.GetComponentInChildren<IxleTorManager>(true));
+        LinkButtons(root);
+        FillGameOverPanel(root.GetComponentInChildren<GameOverPanelController>(true));
+        SceneWiring.SetField(root.GetComponentInChildren<PlayerSettingsController>(true), "connectivityIndicators",
+            root.GetComponentsInChildren<ConnectivityIndicatorView>(true).Select(view => view.gameObject).ToArray());
+        // Closed at load, as the scene holds it; opening it runs the profile's OnEnable.
+        root.GetComponentInChildren<ProfilePanelController>(true).gameObject.SetActive(false);
+    }
+
+    /// <summary>One object that several components name by different fields: a child of the first component.</summary>
+    private static void SharePanel(string name, params (Component Owner, string Field)[] fields)
+    {
+        GameObject panel = Child(fields[0].Owner.gameObject, name);
+        foreach ((Component owner, string field) in fields)
+        {
+            SceneWiring.SetField(owner, field, panel);
+        }
+    }
+
+    private static void LinkButtons(GameObject root)
+    {
+        foreach ((Type ownerType, string path, string method) in ButtonLinks)
+        {
+            Component owner = root.GetComponentsInChildren<Component>(true).First(ownerType.IsInstanceOfType);
+            string[] names = path.Split('/');
+            object held = SceneWiring.GetField(owner, names[0]);
+            Transform node = held is GameObject heldObject ? heldObject.transform : ((Component)held).transform;
+            foreach (string name in names.Skip(1))
+            {
+                node = node.Find(name) ? node.Find(name) : Child(node.gameObject, name, typeof(Button)).transform;
+            }
+
+            Button button = node.GetComponent<Button>() ? node.GetComponent<Button>() : node.gameObject.AddComponent<Button>();
+            button.onClick.AddListener((UnityAction)Delegate.CreateDelegate(typeof(UnityAction), owner, method));
+        }
+    }
+
+    /// <summary>
+    /// The game-over panel, hidden until game over: its result texts stand in it, its buttons are the controls that
+    /// the takeover reveals, and its takeover material has an address. The rematch button also hides the panel, a
+    /// second call the scene puts on that button.
+    /// </summary>
+    private static void FillGameOverPanel(GameOverPanelController controller)
+    {
+        var panel = (GameObject)SceneWiring.GetField(controller, "gameOverRoot");
+        foreach (string field in new[] { "stateText", "gameResultText", "takeoverGraphic" })
+        {
+            ((Component)SceneWiring.GetField(controller, field)).transform.SetParent(panel.transform, false);
+        }
+
+        Button[] buttons = panel.GetComponentsInChildren<Button>(true);
+        SceneWiring.SetField(controller, "controlsToRevealAfterTakeover", buttons.Select(button => button.gameObject).ToArray());
+        panel.transform.Find("rematchButton").GetComponent<Button>().onClick.AddListener(() => panel.SetActive(false));
+        SceneWiring.SetField(controller, "takeoverSourceMaterialAddress", "ui/game_over/takeover/material");
+        panel.SetActive(false);
     }
 
     /// <summary>The side walls, and the fallout edges behind each paddle (the top one is Red's side).</summary>
@@ -252,12 +356,12 @@ public static class HostScenes
         return child;
     }
 
-    private static GameObject Load(GameObject root, Action<GameObject> configure)
+    private static GameObject Load(GameObject root, Action<GameObject> configure, IReadOnlyDictionary<Type, Func<Component, IList>> listRows = null)
     {
         Type[] sceneLevel = ClientStartupTypes.Concat(ClientMatchTypes).Concat(ClientOnlineTypes).Concat(ClientPanelTypes)
             .Concat(RuntimeTypes).Append(typeof(ServerHost)).Append(typeof(DedicatedServerRuntimeService))
             .Append(typeof(DedicatedServerRegistrationService)).Append(typeof(DedicatedServerBootstrap)).ToArray();
-        new SceneWiring(sceneLevel, root).WireAll();
+        new SceneWiring(sceneLevel, root, listRows).WireAll();
         configure?.Invoke(root);
         root.SetActive(true);
         return root;

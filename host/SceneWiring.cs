@@ -22,6 +22,7 @@ public sealed class SceneWiring
     private static readonly Assembly EngineAssembly = typeof(MonoBehaviour).Assembly;
 
     private readonly Type[] sceneLevelTypes;
+    private readonly IReadOnlyDictionary<Type, Func<Component, IList>> listRows;
     private readonly List<Component> sceneComponents;
     private readonly Dictionary<string, GameObject> sharedObjects = new Dictionary<string, GameObject>();
 
@@ -30,9 +31,14 @@ public sealed class SceneWiring
     /// instance or stays empty, never an object of its own.
     /// </param>
     /// <param name="sceneRoot">The scene's root, whose components are the candidates for those fields.</param>
-    public SceneWiring(IEnumerable<Type> sceneLevelTypes, GameObject sceneRoot)
+    /// <param name="listRows">
+    /// The row, tab and indicator views that the scene lists in array fields, each with the keys of the rows that a
+    /// component's list holds: one row per key, the key set in the row's first serialized field of its type.
+    /// </param>
+    public SceneWiring(IEnumerable<Type> sceneLevelTypes, GameObject sceneRoot, IReadOnlyDictionary<Type, Func<Component, IList>> listRows = null)
     {
         this.sceneLevelTypes = sceneLevelTypes.ToArray();
+        this.listRows = listRows ?? new Dictionary<Type, Func<Component, IList>>();
         sceneComponents = sceneRoot.GetComponentsInChildren<Component>(true).ToList();
     }
 
@@ -86,8 +92,9 @@ public sealed class SceneWiring
                     continue;
                 }
 
+                // An empty array is what the field's initialiser leaves before the scene's list is put in.
                 object current = field.GetValue(target);
-                if (current is Object unityObject ? unityObject : current != null)
+                if (current is Object unityObject ? unityObject : current != null && !(current is Array { Length: 0 }))
                 {
                     continue;
                 }
@@ -111,7 +118,9 @@ public sealed class SceneWiring
 
         if (fieldType.IsArray)
         {
-            return Array.CreateInstance(fieldType.GetElementType(), 0);
+            return context != null && !inPrefab && listRows.TryGetValue(fieldType.GetElementType(), out Func<Component, IList> keys)
+                ? BuildRows(fieldType.GetElementType(), fieldName, keys(context), context, depth)
+                : Array.CreateInstance(fieldType.GetElementType(), 0);
         }
 
         if (fieldType.IsGenericType && fieldType.GetGenericTypeDefinition() == typeof(List<>))
@@ -231,6 +240,28 @@ public sealed class SceneWiring
         }
 
         return created;
+    }
+
+    /// <summary>The list's rows, one per key and named after it, under an object named after the field.</summary>
+    private Array BuildRows(Type rowType, string fieldName, IList keys, Component context, int depth)
+    {
+        GameObject list = new GameObject(fieldName);
+        list.transform.SetParent(context.transform, false);
+        Array rows = Array.CreateInstance(rowType, keys.Count);
+        for (int index = 0; index < keys.Count; index++)
+        {
+            object key = keys[index];
+            GameObject row = new GameObject(key?.ToString() ?? (index + 1).ToString());
+            row.transform.SetParent(list.transform, false);
+            Component view = row.AddComponent(rowType);
+            FieldInfo keyField = key == null ? null : rowType.GetFields(InstanceFields)
+                .FirstOrDefault(f => f.FieldType == key.GetType() && f.IsDefined(typeof(SerializeField)));
+            keyField?.SetValue(view, key);
+            Wire(view, view, depth + 1, false);
+            rows.SetValue(view, index);
+        }
+
+        return rows;
     }
 
     /// <summary>A prefab asset named after the field, holding the component that the field (or its name) asks for.</summary>

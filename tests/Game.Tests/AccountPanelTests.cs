@@ -120,6 +120,7 @@ public sealed class AccountPanelTests : IDisposable
     /// <summary>Links an e-mail to the signed-in account through the profile panel.</summary>
     private void LinkEmail(string email)
     {
+        HostConsole.Execute("ProfilePanelController.OpenProfilePanel");
         HostConsole.Execute("click linkOpenButton");
         HostConsole.Execute("type linkEmailInputField " + email);
         HostConsole.Execute("type linkOtpInputField " + CodeSentBy("click linkActionButton"));

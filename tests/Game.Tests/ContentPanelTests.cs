@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using UnityEngine;
+using UnityEngine.UI;
 using Xunit;
 using Object = UnityEngine.Object;
 
@@ -64,6 +65,14 @@ public sealed class ContentPanelTests : IDisposable
         var account = new AccountClient(ApiBaseUrl, new UnityWebRequestJsonHttpClient());
         Assert.True(EngineLoop.RunUntil(() => Run(account.BootstrapAsync(state.Session, CancellationToken.None)).Loadout.WardenId == "missile", 10f));
         Assert.Contains("LoadoutPanelController/selectedStatusText: Equipped", HostConsole.Screen());
+
+        // In a match the ability HUD's gauge fills as the missile cools down and empties once it is fired.
+        StartMatchAgainstTheComputer();
+        WardenAbilityIndicatorView bottom = Object.FindObjectsByType<WardenAbilityIndicatorView>().First(view => view.PlayerSlot == PlayerSlot.Bottom);
+        Material gauge = ((Image)SceneWiring.GetField(bottom, "fillImage")).material;
+        int fillAmount = Shader.PropertyToID("_FillAmount");
+        Assert.True(EngineLoop.RunUntil(() => HostConsole.Execute("launch") == string.Empty && gauge.GetFloat(fillAmount) == 1f, 30f));
+        Assert.True(EngineLoop.RunUntil(() => HostConsole.Execute("ability") == string.Empty && gauge.GetFloat(fillAmount) < 0.5f, 10f));
     }
 
     [Fact]
@@ -73,19 +82,17 @@ public sealed class ContentPanelTests : IDisposable
         HostConsole.Execute("click autoClaimMissionsToggle");
         for (int match = 0; match < 3; match++)
         {
-            foreach (string line in new[] { "SelectVsAI", "SelectNormalAI", "SelectSmallBoard", "SelectSingleBall" })
-            {
-                HostConsole.Execute("MatchFlowCoordinator." + line);
-            }
-
+            StartMatchAgainstTheComputer();
             IxleTorManager manager = Object.FindAnyObjectByType<IxleTorManager>();
             Assert.True(EngineLoop.RunUntil(() => HostConsole.Execute("launch") == string.Empty && manager.CurrentState == GameState.GameOver, 30f));
-            HostConsole.Execute("MatchFlowCoordinator.ReturnToHome");
+            // The game-over panel's home button shows once the takeover is over.
+            Assert.True(EngineLoop.RunUntil(() => HostConsole.Execute("click gameOverPanel/homeButton") == string.Empty, 10f));
+            Assert.DoesNotContain("gameOverPanel", HostConsole.Screen());
         }
 
         HostConsole.Execute("click MissionPanelController/openButton");
         Assert.True(EngineLoop.RunUntil(() => HostConsole.Screen().Contains("MissionPanelController/claimAllButton [button]"), 10f));
-        HostConsole.Execute("click claimAllButton");
+        Assert.Equal(string.Empty, HostConsole.Execute("click dailyRows/1/claimButton"));
 
         Assert.True(EngineLoop.RunUntil(() => state.Account.Wallets.First(wallet => wallet.CurrencyId == Shards).Balance == 1050, 10f));
     }
@@ -97,6 +104,14 @@ public sealed class ContentPanelTests : IDisposable
 
         Assert.True(EngineLoop.RunUntil(() => HostConsole.Screen().Contains("RankedPanelController/nextRankText: Next Rank: Bronze 2"), 10f));
         Assert.Contains("RankedPanelController/rankStatusText: Rank up in 3 consecutive wins", HostConsole.Screen());
+    }
+
+    private static void StartMatchAgainstTheComputer()
+    {
+        foreach (string line in new[] { "SelectVsAI", "SelectNormalAI", "SelectSmallBoard", "SelectSingleBall" })
+        {
+            HostConsole.Execute("MatchFlowCoordinator." + line);
+        }
     }
 
     /// <summary>A (re)launch of the client scene on the same PlayerPrefs file, signed in and at the home menu.</summary>

@@ -62,6 +62,15 @@ public sealed class LocalPlayTests : IDisposable
         Assert.True(ended);
         string winner = manager.WinningFaction == BrickFaction.Blue ? "Azure Wins!" : "Crimson Wins!";
         Assert.Contains("gameResultText: " + winner, HostConsole.Screen());
+
+        // The takeover over, the panel's rematch button starts the match again and hides the panel; in it the bottom
+        // player holds the right arrow key a while, and the paddle moves right.
+        Assert.True(EngineLoop.RunUntil(() => HostConsole.Execute("click gameOverPanel/rematchButton") == string.Empty, 10f));
+        Assert.DoesNotContain("gameResultText", HostConsole.Screen());
+        Assert.True(EngineLoop.RunUntil(() => manager.CurrentState == GameState.Starting, 10f));
+        float startX = manager.BottomPlayerPaddle.transform.position.x;
+        HostConsole.Execute("hold right 0.5");
+        Assert.True(EngineLoop.RunUntil(() => manager.BottomPlayerPaddle.transform.position.x > startX + 0.5f, 5f));
     }
 
     [Fact]

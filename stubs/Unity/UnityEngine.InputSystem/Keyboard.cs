@@ -3,10 +3,15 @@ using UnityEngine.InputSystem.Controls;
 
 namespace UnityEngine.InputSystem
 {
-    /// <summary>A keyboard. None is connected here, so current is null.</summary>
+    /// <summary>A keyboard. None is connected until the start connects one to hold its keys; a reset disconnects it.</summary>
     public class Keyboard
     {
-        public static Keyboard current { get; }
+        static Keyboard()
+        {
+            EngineLoop.Resetting += () => current = null;
+        }
+
+        public static Keyboard current { get; private set; }
 
         public KeyControl leftArrowKey { get; } = new KeyControl();
 
@@ -19,5 +24,11 @@ namespace UnityEngine.InputSystem
         public KeyControl eKey { get; } = new KeyControl();
 
         public KeyControl spaceKey { get; } = new KeyControl();
+
+        /// <summary>The connected keyboard, connected now if none was.</summary>
+        public static Keyboard Connect()
+        {
+            return current ??= new Keyboard();
+        }
     }
 }
