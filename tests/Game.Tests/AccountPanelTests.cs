@@ -47,6 +47,10 @@ public sealed class AccountPanelTests : IDisposable
     public void EmailSignInOnAFreshDeviceRestoresTheLinkedAccount()
     {
         LinkEmail("ada@example.com");
+        HostConsole.Execute("ProfilePanelController.OpenNameUpdatePanel");
+        HostConsole.Execute("type nameInputField Ada");
+        HostConsole.Execute("ProfilePanelController.ConfirmNameUpdate");
+        Assert.True(EngineLoop.RunUntil(() => Bootstrap(state.Session).Player.DisplayName == "Ada", 10f));
         AccountPlayer linked = state.Account.Player;
 
         ConfirmSignInCode(RequestSignInCodeOnAnotherDevice("ada@example.com"));
@@ -54,6 +58,8 @@ public sealed class AccountPanelTests : IDisposable
         WaitForScreen("ExistingAccountAccessPanelController/statusText: Account restored.");
         Assert.Equal(linked.AuthUserId, state.Session.UserId);
         Assert.Equal(linked.PlayerCode, state.Account.Player.PlayerCode);
+        HostConsole.Execute("ProfilePanelController.OpenProfilePanel");
+        Assert.Contains("ProfilePanelController/playerNameText: Ada", HostConsole.Screen());
     }
 
     [Fact]

@@ -83,13 +83,13 @@ public sealed class LocalPlayTests : IDisposable
         Assert.Equal(BoardType.Tutorial, manager.BoardType);
         Assert.Contains("popupTitleText: Welcome to IxleTor", HostConsole.Screen());
 
-        HostConsole.Execute("TutorialUIController.OnSkipAll");
+        Assert.Equal(string.Empty, HostConsole.Execute("click skipAllButton"));
         Assert.True(TutorialPrefs.HasBeenCompleted);
         HostConsole.Execute("MatchFlowCoordinator.ReturnToHome");
         HostConsole.Execute("HelpUIController.ShowHelpPanel");
         Assert.True(((GameObject)SceneWiring.GetField(scene.GetComponentInChildren<HelpUIController>(), "dualTutorialButton")).activeSelf);
 
-        HostConsole.Execute("HelpUIController.BeginDualTutorial");
+        Assert.Equal(string.Empty, HostConsole.Execute("click dualTutorialButton"));
         Assert.Equal(GameType.DualBall, manager.GameType);
         Assert.Contains("popupTitleText: Dual Ball Tutorial", HostConsole.Screen());
     }
