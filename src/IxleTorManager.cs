@@ -72,9 +72,11 @@ public class IxleTorManager : MonoBehaviour
     public NetworkSessionController SessionController => sessionController;
     public BrickGrid BrickGrid => duelBrickGrid;
     /// <summary>
-    /// Any board other than Standard is simulated through the local network path.
+    /// An online session takes the network path whatever its board; locally, any board other than
+    /// Standard and Tutorial (both run on Unity physics) is simulated through it.
     /// </summary>
-    public bool UseLocalNetworkSimulation => boardType != BoardType.Standard;
+    public bool UseLocalNetworkSimulation =>
+        playerMode == PlayerMode.OnlinePvP || boardType is not (BoardType.Standard or BoardType.Tutorial);
     public float GamepadLaunchAimThreshold => gamepadLaunchAimThreshold;
     public float TouchSwipeLaunchThresholdPixels => touchSwipeLaunchThresholdPixels;
     /// <summary>

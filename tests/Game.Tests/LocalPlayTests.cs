@@ -6,7 +6,7 @@ using UnityEngine;
 using Xunit;
 
 /// <summary>
-/// Play on one device from the client start: a two-player match served to its result, the tutorial's first stages,
+/// Play on one device from the client start: a two-player match served to its result, the tutorial through its stages,
 /// a setting kept across a relaunch, and the help panel's tutorial offer.
 /// </summary>
 public sealed class LocalPlayTests : IDisposable
@@ -65,24 +65,61 @@ public sealed class LocalPlayTests : IDisposable
     }
 
     [Fact]
-    public void TutorialAcceptedFromHomeShowsItsFirstStageAndOffersTheDualTutorialOnceDone()
+    public void TutorialGoesStageByStageToCompletedThenTheDualTutorialHandsItsBallToTheComputer()
     {
         GameObject scene = LaunchToHome();
         IxleTorManager manager = scene.GetComponentInChildren<IxleTorManager>();
-
         HostConsole.Execute("HelpUIController.AcceptTutorial");
         Assert.Equal(BoardType.Tutorial, manager.BoardType);
-        Assert.Contains("popupTitleText: Welcome to IxleTor", HostConsole.Screen());
+        // The match is played once its opening wait (15 seconds of game time) is over, the ball still resting.
+        Assert.True(EngineLoop.RunUntil(() => manager.CurrentState == GameState.Playing, 10f, 0.05f));
+        Ball ball = manager.PrimaryBall;
+        PlayerPaddle paddle = manager.BottomPlayerPaddle;
+        BallFalloutTrigger computerEdge = UnityEngine.Object.FindObjectsByType<BallFalloutTrigger>().Single(e => e.Faction == BrickFaction.Red);
 
-        HostConsole.Execute("TutorialUIController.OnSkipAll");
+        // The ball rests under the first popup; once it is dismissed, the player moves (no device reports a key here: the
+        // paddle's body is given the velocity the move key gives it, kept by Unity between fixed steps) and the ball is
+        // sent at the frozen paddle, stopped again under the next popup.
+        Assert.True(AtStage("Welcome to IxleTor") && ball.Body.linearVelocity == Vector2.zero);
+        HostConsole.Execute("TutorialUIController.OnDismiss");
+        Assert.True(EngineLoop.RunUntil(() =>
+        {
+            paddle.Body.linearVelocity = paddle.IsFrozen ? Vector2.zero : new Vector2(-5f, 0f);
+            return AtStage("The Breaker");
+        }, 5f));
+        Assert.True(paddle.IsFrozen && ball.Body.linearVelocity == Vector2.zero);
+
+        // Each contact Unity would report moves it on: the ball meets the paddle, then a brick, then falls out past the
+        // computer, which the player then serves.
+        HostConsole.Execute("TutorialUIController.OnDismiss");
+        Assert.True(ball.Body.linearVelocity.y < 0f);
+        StandardBoardTests.Collide(ball, paddle.PaddleCollider);
+        Assert.True(AtStage("Damage and Conversion"));
+        HostConsole.Execute("TutorialUIController.OnDismiss");
+        Assert.True(manager.BrickGrid.TryGetBrick(new BrickLocation(BrickRow.Centre, BrickColumn.Centre), out Brick brick));
+        StandardBoardTests.Enter(ball, brick.BrickCollider);
+        Assert.True(AtStage("Energy and Overflow") && !paddle.IsFrozen);
+        HostConsole.Execute("TutorialUIController.OnDismiss");
+        StandardBoardTests.Enter(ball, computerEdge.GetComponent<Collider2D>());
+        Assert.True(AtStage("Warden Launch"));
+        HostConsole.Execute("TutorialUIController.OnDismiss");
+        HostConsole.Execute("swipe 540 300 100 540");
+        Assert.True(EngineLoop.RunUntil(() => AtStage("Crown"), 5f));
+        HostConsole.Execute("TutorialUIController.OnDismiss");
+        Assert.True(AtStage("Good luck and have fun!"));
+        HostConsole.Execute("TutorialUIController.OnFinalDismiss");
         Assert.True(TutorialPrefs.HasBeenCompleted);
+        Assert.True(ball.Body.linearVelocity.y > 0f);
+
         HostConsole.Execute("MatchFlowCoordinator.ReturnToHome");
         HostConsole.Execute("HelpUIController.ShowHelpPanel");
         Assert.True(((GameObject)SceneWiring.GetField(scene.GetComponentInChildren<HelpUIController>(), "dualTutorialButton")).activeSelf);
-
         HostConsole.Execute("HelpUIController.BeginDualTutorial");
         Assert.Equal(GameType.DualBall, manager.GameType);
-        Assert.Contains("popupTitleText: Dual Ball Tutorial", HostConsole.Screen());
+        Assert.True(AtStage("Dual Ball Tutorial"));
+        Assert.True(EngineLoop.RunUntil(() => manager.IsMatchActive, 5f));
+        HostConsole.Execute("TutorialUIController.OnFinalDismiss");
+        Assert.True(EngineLoop.RunUntil(() => manager.SecondaryBall.Body.linearVelocity.y < 0f, 5f));
     }
 
     [Fact]
@@ -118,6 +155,12 @@ public sealed class LocalPlayTests : IDisposable
         onboarding = HiddenOnboardingPanel(SignIn());
         HostConsole.Execute("click startButton");
         Assert.False(onboarding.activeSelf);
+    }
+
+    /// <summary>The tutorial's popup shows the stage of that title.</summary>
+    private static bool AtStage(string title)
+    {
+        return HostConsole.Screen().Contains("popupTitleText: " + title);
     }
 
     /// <summary>The client start signed in and on the home menu, as HostTests reaches it.</summary>

@@ -131,7 +131,7 @@ public sealed class StandardBoardTests : IDisposable
     }
 
     /// <summary>A contact as Unity reports it: OnCollisionEnter2D to the scripts on both objects, each given the other's collider.</summary>
-    private static void Collide(Ball ball, Collider2D other)
+    internal static void Collide(Ball ball, Collider2D other)
     {
         Vector2 point = other.ClosestPoint(ball.transform.position);
         Send(ball.gameObject, "OnCollisionEnter2D", new Collision2D(other, point));
@@ -139,7 +139,7 @@ public sealed class StandardBoardTests : IDisposable
     }
 
     /// <summary>The ball entering a trigger: OnTriggerEnter2D to both objects, each given the other's collider.</summary>
-    private static void Enter(Ball ball, Collider2D trigger)
+    internal static void Enter(Ball ball, Collider2D trigger)
     {
         Send(ball.gameObject, "OnTriggerEnter2D", trigger);
         Send(trigger.gameObject, "OnTriggerEnter2D", ball.BallCollider);
