@@ -2577,6 +2577,24 @@ public sealed class DataSessionSimulation : IDuelSessionSimulation
         };
     }
 
+    private static NetworkInputSample KeepEarlierPresses(NetworkInputSample earlier, NetworkInputSample later)
+    {
+        if (earlier.launchPressed && !later.launchPressed)
+        {
+            later.launchPressed = true;
+            later.aimInput = earlier.aimInput;
+        }
+
+        if (earlier.swipeCompleted && !later.swipeCompleted)
+        {
+            later.swipeCompleted = true;
+            later.swipeVector = earlier.swipeVector;
+        }
+
+        later.abilityPressed |= earlier.abilityPressed;
+        return later;
+    }
+
     private static void UpdateRemoteInputState(NetworkInputSample input, ref RemoteInputState remoteInputState)
     {
         remoteInputState.latestMoveInput = input.moveInput;
@@ -3179,17 +3197,19 @@ public sealed class DataSessionSimulation : IDuelSessionSimulation
             return;
         }
 
-        // When several samples share a tick for a slot, the last one queued wins.
+        // When several samples share a tick for a slot, the last one queued wins, keeping a press
+        // that only an earlier one carries: frames outnumber ticks, and remote samples arrive
+        // several together, so a launch or ability frame is often not the tick's last.
         foreach (NetworkInputSample sample in samples)
         {
             switch (sample.playerSlot)
             {
                 case NetworkPlayerSlot.Bottom:
-                    bottomInput = sample;
+                    bottomInput = bottomHasFreshSample ? KeepEarlierPresses(bottomInput, sample) : sample;
                     bottomHasFreshSample = true;
                     break;
                 case NetworkPlayerSlot.Top:
-                    topInput = sample;
+                    topInput = topHasFreshSample ? KeepEarlierPresses(topInput, sample) : sample;
                     topHasFreshSample = true;
                     break;
             }

@@ -669,6 +669,8 @@ public sealed class DedicatedServerBootstrap : MonoBehaviour
             sessionId = sessionId,
             playerMode = PlayerMode.OnlinePvP,
             gameType = gameType,
+            // Online PvP plays the Standard board, as AssignedSessionResponse falls back to.
+            boardType = BoardType.Standard,
             maxPlayers = 2,
             tickRate = defaultTickRate > 0 ? defaultTickRate : (byte)60,
             snapshotRate = snapshotRate,

@@ -131,6 +131,9 @@ public sealed class RelayOnlineGameplayBridge : MonoBehaviour
                 inputSample.playerSlot = message.SenderPlayerSlot;
                 if (simulationClock != null)
                 {
+                    // The packet carries no tick: the sample is stamped with the tick it is filed
+                    // under, as ServerHost does, since the simulation files samples by their tick.
+                    inputSample.tick = simulationClock.CurrentTick;
                     localLoop?.SubmitInputSample(inputSample, simulationClock.CurrentTick);
                 }
                 break;

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading.Tasks;
@@ -7,11 +8,14 @@ using UnityEngine;
 using Xunit;
 
 /// <summary>
-/// A host and a guest on loopback, joined through the game's Relay and direct transports.
+/// A host and a guest on loopback, joined through the game's Relay and direct transports; a Relay match hosted from the
+/// client start, served by its guest.
 /// </summary>
 public sealed class TransportTests : IDisposable
 {
     private const string SessionId = "transport-session";
+
+    private readonly string prefsPath = Path.Combine(Path.GetTempPath(), "transport-tests-" + Guid.NewGuid().ToString("N") + ".json");
 
     public TransportTests()
     {
@@ -22,6 +26,9 @@ public sealed class TransportTests : IDisposable
     public void Dispose()
     {
         EngineLoop.Reset();
+        Environment.SetEnvironmentVariable("UNITY_HTTPS_REDIRECT", null);
+        Environment.SetEnvironmentVariable("UNITY_PLAYERPREFS_PATH", null);
+        File.Delete(prefsPath);
     }
 
     [Fact]
@@ -49,6 +56,51 @@ public sealed class TransportTests : IDisposable
         Assert.Equal(NetworkPlayerSlot.Top, hostReceived[0].SenderPlayerSlot);
         Assert.Equal(new byte[] { 1, 2 }, guestReceived[0].Payload);
         Assert.Equal(NetworkPlayerSlot.Bottom, guestReceived[0].SenderPlayerSlot);
+    }
+
+    [Fact]
+    public void RelayGuestServesTheBallOnTheHostsDataSimulation()
+    {
+        // The host is the client start, signed in against the backend stand-in; the guest a Relay peer that sends input.
+        using BackendServer backend = BackendServer.Start();
+        Environment.SetEnvironmentVariable("UNITY_HTTPS_REDIRECT", backend.BaseUrl);
+        Environment.SetEnvironmentVariable("UNITY_PLAYERPREFS_PATH", prefsPath);
+        GameObject host = HostScenes.BuildClientScene();
+        IxleTorManager manager = host.GetComponentInChildren<IxleTorManager>();
+        HostConsole.Execute("click privacyContinueButton");
+        Assert.True(EngineLoop.RunUntil(() => host.GetComponentInChildren<ApplicationStateProvider>().IsReady, 10f));
+        HostConsole.Execute("click startButton");
+        HostConsole.Execute("MatchFlowCoordinator.SelectVsOnline");
+        HostConsole.Execute("click findOpponentButton");
+        HostConsole.Execute("OnlineUIController.OpenHostPanel");
+        HostConsole.Execute("OnlineUIController.HandleHostPrimaryAction");
+        Assert.True(EngineLoop.RunUntil(() => host.GetComponentInChildren<RelayTransportService>().IsHostTransportActive, 5f));
+
+        GameObject guest = CreateRelayPeer("RelayGuest");
+        RelayTransportService guestTransport = guest.GetComponent<RelayTransportService>();
+        _ = guest.GetComponent<RelaySessionCoordinator>().JoinOnlinePvPAsync(manager.SessionController.SessionConfig.joinCode, GameType.SingleBall);
+        Assert.True(EngineLoop.RunUntil(() => guestTransport.CanSendToRemotePeer, 5f));
+        HostConsole.Execute("OnlineUIController.HandleHostPrimaryAction");
+        Assert.True(manager.LocalNetworkBootstrap.IsUsingDataOnlySimulation);
+
+        // The host serves whenever it holds the ball, until the guest (the top paddle) does: its launch then serves.
+        ServeCoordinator serve = host.GetComponentInChildren<ServeCoordinator>();
+        Assert.True(EngineLoop.RunUntil(() =>
+        {
+            HostConsole.Execute("launch");
+            return serve.TryGetHeldBallForPaddle(manager.TopPlayerPaddle, out _);
+        }, 20f, 0.05f));
+        // The guest's launch frame and its next frame, reaching the host together (between two of its ticks).
+        foreach (bool launchPressed in new[] { true, false })
+        {
+            guestTransport.TrySendToRemotePeer(
+                NetworkMessageType.InputSample,
+                NetworkDeliveryType.UnreliableSequenced,
+                NetworkProtocolSerializer.SerializeInputPacket(NetworkInputBuilder.BuildPacket(new NetworkInputSample { launchPressed = launchPressed })));
+        }
+
+        Assert.True(EngineLoop.RunUntil(() => !serve.TryGetHeldBallForPaddle(manager.TopPlayerPaddle, out _), 5f));
+        Assert.True(manager.PrimaryBall.Body.linearVelocity.y < 0f);
     }
 
     [Fact]
