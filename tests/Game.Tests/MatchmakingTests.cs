@@ -10,7 +10,8 @@ using Xunit;
 
 /// <summary>
 /// An online match through matchmaking: a hosted dedicated server registers with the backend
-/// stand-in, two signed-in clients queue through the proxy, are paired and meet on that server.
+/// stand-in, two signed-in clients queue through the proxy, are paired and meet on that server, where the client
+/// start's court follows the server's snapshots.
 /// </summary>
 public sealed class MatchmakingTests : IDisposable
 {
@@ -57,17 +58,35 @@ public sealed class MatchmakingTests : IDisposable
         // The server scene as the start loads it: built inactive and then woken, so each Awake finds the others.
         GameObject server = HostScenes.BuildServerScene();
 
-        GameObject bottom = StartClient("PlayerA");
+        // The first device is the client start, queueing from its ranked hub as a player would.
+        Set("IXLETOR_ONLINE_MODE", "ProxyServer");
+        GameObject bottom = HostScenes.BuildClientScene();
+        Assert.True(EngineLoop.RunUntil(() => bottom.GetComponentInChildren<ApplicationStateProvider>().IsReady, 10f));
+        foreach (string line in new[] { "click startButton", "MatchFlowCoordinator.SelectVsOnline", "click findOpponentButton" })
+        {
+            HostConsole.Execute(line);
+        }
+
         // The second device has no stored session, so it signs in as a player of its own.
         new PlayerPrefsAuthSessionRepository("your-development-project-ref").Clear();
         GameObject top = StartClient("PlayerB");
+        List<NetworkTransportMessage> topMessages = new List<NetworkTransportMessage>();
+        top.GetComponent<DirectTransportService>().MessageReceived += topMessages.Add;
 
-        Task bottomFlow = QueueAndConnect(bottom);
         Task topFlow = QueueAndConnect(top);
-        Assert.True(
-            EngineLoop.RunUntil(() => IsInMatch(bottom) && IsInMatch(top), 30f),
-            (bottomFlow.Exception ?? topFlow.Exception)?.ToString());
+        Assert.True(EngineLoop.RunUntil(() => IsInMatch(bottom) && IsInMatch(top), 30f), topFlow.Exception?.ToString());
         Assert.Equal(2, server.GetComponentInChildren<ServerHost>().ConnectedPlayerCount);
+
+        // The server serves once its opening wait is over; the ball may be held before the client start's match-found
+        // sequence is done, so both players serve whenever they hold it. The client start's court follows the server.
+        IxleTorManager bottomManager = bottom.GetComponentInChildren<IxleTorManager>();
+        byte[] launch = NetworkProtocolSerializer.SerializeInputPacket(NetworkInputBuilder.BuildPacket(new NetworkInputSample { launchPressed = true }));
+        Assert.True(EngineLoop.RunUntil(() =>
+        {
+            HostConsole.Execute("launch");
+            top.GetComponent<DirectTransportService>().TrySendToServer(NetworkMessageType.InputSample, NetworkDeliveryType.UnreliableSequenced, launch);
+            return ServerTests.ShowsServerState(bottomManager, topMessages);
+        }, 10f, 0.05f));
     }
 
     /// <summary>
@@ -122,7 +141,7 @@ public sealed class MatchmakingTests : IDisposable
 
     private static bool IsInMatch(GameObject client)
     {
-        return client.GetComponent<NetworkSessionController>().SessionState == NetworkSessionState.InMatch;
+        return client.GetComponentInChildren<NetworkSessionController>().SessionState == NetworkSessionState.InMatch;
     }
 
     private static void SetField(object target, string field, object value)

@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using UnityEngine;
@@ -7,13 +9,14 @@ using Xunit;
 
 /// <summary>
 /// The dedicated server as DedicatedServerBootstrap starts a direct session, on loopback, joined by
-/// clients built from the game's own dedicated-client classes.
+/// clients built from the game's own dedicated-client classes, and by the client start, whose court follows the server.
 /// </summary>
 public sealed class ServerTests : IDisposable
 {
     private const string SessionId = "local-session";
 
     private readonly ushort port = FindFreeUdpPort();
+    private readonly string prefsPath = Path.Combine(Path.GetTempPath(), "server-tests-" + Guid.NewGuid().ToString("N") + ".json");
     private readonly ServerHost serverHost;
 
     public ServerTests()
@@ -36,14 +39,23 @@ public sealed class ServerTests : IDisposable
         EngineLoop.Reset();
         Environment.SetEnvironmentVariable("IXLETOR_DIRECT_SESSION", null);
         Environment.SetEnvironmentVariable("PORT", null);
+        Environment.SetEnvironmentVariable("IXLETOR_ONLINE_MODE", null);
+        Environment.SetEnvironmentVariable("UNITY_HTTPS_REDIRECT", null);
+        Environment.SetEnvironmentVariable("UNITY_PLAYERPREFS_PATH", null);
+        File.Delete(prefsPath);
     }
 
     [Fact]
     public void DirectSessionPlaysAndEndsWithAResultWhenAPlayerLeaves()
     {
         List<NetworkTransportMessage> bottomMessages = new List<NetworkTransportMessage>();
-        GameObject bottom = Connect("local-bottom", "local-bottom-token", bottomMessages);
-        GameObject top = Connect("local-top", "local-top-token", new List<NetworkTransportMessage>());
+        GameObject bottom = Connect(BareClient("local-bottom"), "local-bottom", bottomMessages);
+        // The top player is the client start (a direct connection needs no sign-in; its other calls reach the stand-in).
+        using BackendServer backend = BackendServer.Start();
+        Environment.SetEnvironmentVariable("UNITY_HTTPS_REDIRECT", backend.BaseUrl);
+        Environment.SetEnvironmentVariable("IXLETOR_ONLINE_MODE", "DirectServer");
+        Environment.SetEnvironmentVariable("UNITY_PLAYERPREFS_PATH", prefsPath);
+        GameObject top = Connect(HostScenes.BuildClientScene(), "local-top", new List<NetworkTransportMessage>());
         Assert.True(EngineLoop.RunUntil(() => IsInMatch(bottom) && IsInMatch(top), 5f));
 
         // The client proposes its paddle position; the server accepts it and echoes it in snapshots.
@@ -53,6 +65,10 @@ public sealed class ServerTests : IDisposable
             NetworkDeliveryType.UnreliableSequenced,
             NetworkProtocolSerializer.SerializeInputPacket(NetworkInputBuilder.BuildPacket(input)));
         Assert.True(EngineLoop.RunUntil(() => bottomMessages.Exists(IsSnapshotWithBottomPaddleMoved), 5f));
+
+        // The server serves once its opening wait is over; the client start's court follows its snapshots.
+        IxleTorManager topManager = top.GetComponentInChildren<IxleTorManager>();
+        Assert.True(EngineLoop.RunUntil(() => ShowsServerState(topManager, bottomMessages), 10f, 0.05f));
 
         bool cleaned = false;
         ServerSessionState finalState = ServerSessionState.Created;
@@ -64,7 +80,7 @@ public sealed class ServerTests : IDisposable
             result = sessionResult;
         };
         // The top player leaves: its Disconnect notice reaches the server just before its transport stops.
-        top.GetComponent<DedicatedServerOnlineSessionBridge>().LeaveDedicatedMatch();
+        top.GetComponentInChildren<DedicatedServerOnlineSessionBridge>().LeaveDedicatedMatch();
 
         Assert.True(EngineLoop.RunUntil(() => cleaned, 5f));
         Assert.Equal(ServerSessionState.Completed, finalState);
@@ -80,12 +96,12 @@ public sealed class ServerTests : IDisposable
     [Fact]
     public void ThirdClientIsRejectedOnceBothSeatsAreTaken()
     {
-        GameObject bottom = Connect("local-bottom", "local-bottom-token", new List<NetworkTransportMessage>());
-        GameObject top = Connect("local-top", "local-top-token", new List<NetworkTransportMessage>());
+        GameObject bottom = Connect(BareClient("local-bottom"), "local-bottom", new List<NetworkTransportMessage>());
+        GameObject top = Connect(BareClient("local-top"), "local-top", new List<NetworkTransportMessage>());
         Assert.True(EngineLoop.RunUntil(() => IsInMatch(bottom) && IsInMatch(top), 5f));
 
         string failure = null;
-        GameObject third = Connect("third-player", "third-token", new List<NetworkTransportMessage>());
+        GameObject third = Connect(BareClient("third-player"), "third-player", new List<NetworkTransportMessage>());
         third.GetComponent<DedicatedServerSessionCoordinator>().SessionFailed += message => failure = message;
 
         Assert.True(EngineLoop.RunUntil(() => failure != null, 5f));
@@ -93,28 +109,56 @@ public sealed class ServerTests : IDisposable
         Assert.Equal(2, serverHost.ConnectedPlayerCount);
     }
 
-    private GameObject Connect(string playerId, string playerToken, List<NetworkTransportMessage> received)
+    /// <summary>The game's dedicated-client classes on one object.</summary>
+    private static GameObject BareClient(string name)
     {
-        GameObject client = new GameObject(playerId);
+        GameObject client = new GameObject(name);
         client.AddComponent<NetworkSessionController>();
-        DirectTransportService transport = client.AddComponent<DirectTransportService>();
-        DedicatedServerSessionCoordinator coordinator = client.AddComponent<DedicatedServerSessionCoordinator>();
+        client.AddComponent<DirectTransportService>();
+        client.AddComponent<DedicatedServerSessionCoordinator>();
         client.AddComponent<DedicatedServerOnlineSessionBridge>();
-        transport.MessageReceived += received.Add;
-        _ = coordinator.ConnectToDedicatedServerAsync(new DedicatedServerConnectInfo
+        return client;
+    }
+
+    /// <summary>Connects the client to the direct session as the player, whose preset token is its id's.</summary>
+    private GameObject Connect(GameObject client, string playerId, List<NetworkTransportMessage> received)
+    {
+        client.GetComponentInChildren<DirectTransportService>().MessageReceived += received.Add;
+        _ = client.GetComponentInChildren<DedicatedServerSessionCoordinator>().ConnectToDedicatedServerAsync(new DedicatedServerConnectInfo
         {
             host = "127.0.0.1",
             port = port,
             sessionId = SessionId,
             playerId = playerId,
-            playerToken = playerToken
+            playerToken = playerId + "-token"
         });
         return client;
     }
 
+    /// <summary>
+    /// The client's court shows the latest snapshot the server sent: its ball moving as the server's, and its bricks,
+    /// each with the server's health.
+    /// </summary>
+    internal static bool ShowsServerState(IxleTorManager client, List<NetworkTransportMessage> serverMessages)
+    {
+        int last = serverMessages.FindLastIndex(message => message.MessageType == NetworkMessageType.Snapshot);
+        if (last < 0 || !client.PrimaryBall)
+        {
+            return false;
+        }
+
+        NetworkSnapshot snapshot = NetworkProtocolSerializer.DeserializeSnapshot(serverMessages[last].Payload);
+        Vector2 velocity = NetworkBallSnapshotBuilder.GetVelocity(snapshot.balls[0]);
+        return velocity != Vector2.zero
+            && (client.PrimaryBall.Body.linearVelocity - velocity).sqrMagnitude < 0.0001f
+            && client.BrickGrid.AuthoredBricks.Count(brick => brick.gameObject.activeSelf) == snapshot.bricks.Length
+            && snapshot.bricks.All(state => client.BrickGrid.TryGetBrick(NetworkBrickSnapshotBuilder.GetLocation(state), out Brick brick)
+                && brick.gameObject.activeSelf && brick.CurrentHealth == NetworkBrickSnapshotBuilder.GetHealth(state));
+    }
+
     private static bool IsInMatch(GameObject client)
     {
-        return client.GetComponent<NetworkSessionController>().SessionState == NetworkSessionState.InMatch;
+        return client.GetComponentInChildren<NetworkSessionController>().SessionState == NetworkSessionState.InMatch;
     }
 
     private static bool IsSnapshotWithBottomPaddleMoved(NetworkTransportMessage message)
