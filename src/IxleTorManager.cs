@@ -149,10 +149,10 @@ public class IxleTorManager : MonoBehaviour
             return;
         }
 
-        // Serve input is handled here only for an active local match on a Standard board. Any
-        // other board runs through local network simulation. Resetting the threshold state means a
-        // half-finished swipe or stick push does not carry over and trigger a launch once serving
-        // resumes.
+        // Serve input is handled here only for an active local match on a Standard or Tutorial
+        // board. Any other board, and online play, runs through network simulation. Resetting the
+        // threshold state means a half-finished swipe or stick push does not carry over and trigger
+        // a launch once serving resumes.
         if (!IsMatchActive || localInputRouter == null || UseLocalNetworkSimulation)
         {
             serveCoordinator.ResetLaunchThresholdState();

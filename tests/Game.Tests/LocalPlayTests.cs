@@ -45,12 +45,10 @@ public sealed class LocalPlayTests : IDisposable
         HostConsole.Execute("MatchFlowCoordinator.SelectSingleBall");
 
         // Nobody moves a paddle: the bottom player serves with the launch key, the top one with a finger on its half.
-        // Each is given on two frames running: the clock ticks on the fixed step (50 a second), and the input of a
-        // frame that runs no tick is replaced by the next frame's (the last sample of a tick wins).
         int frame = 0;
         bool ended = EngineLoop.RunUntil(() =>
         {
-            if (++frame % 30 < 2)
+            if (++frame % 30 == 0)
             {
                 HostConsole.Execute("launch");
                 HostConsole.Execute("swipe 540 1500 100 -300");
