@@ -330,11 +330,12 @@ public sealed class BallLifecycleCoordinator : MonoBehaviour
             yield break;
         }
 
-        serveCoordinator?.ClearPendingServeBalls();
         ixleTorManager.SetMatchState(GameState.Playing);
-        // Tutorial boards enter Playing but leave the ball resting.
+        // Tutorial boards enter Playing but leave the ball resting, or held for the player's serve
+        // when the tutorial has already sent it out of play.
         if (ixleTorManager.BoardType != BoardType.Tutorial)
         {
+            serveCoordinator?.ClearPendingServeBalls();
             ball.Launch();
             serveCoordinator?.NotifyBallLaunched(ball);
         }

@@ -69,8 +69,7 @@ public sealed class LocalPlayTests : IDisposable
         IxleTorManager manager = scene.GetComponentInChildren<IxleTorManager>();
         HostConsole.Execute("HelpUIController.AcceptTutorial");
         Assert.Equal(BoardType.Tutorial, manager.BoardType);
-        // The match is played once its opening wait (15 seconds of game time) is over, the ball still resting.
-        Assert.True(EngineLoop.RunUntil(() => manager.CurrentState == GameState.Playing, 10f, 0.05f));
+        Assert.True(EngineLoop.RunUntil(() => manager.IsMatchActive, 5f));
         Ball ball = manager.PrimaryBall;
         PlayerPaddle paddle = manager.BottomPlayerPaddle;
         BallFalloutTrigger computerEdge = UnityEngine.Object.FindObjectsByType<BallFalloutTrigger>().Single(e => e.Faction == BrickFaction.Red);
@@ -101,8 +100,18 @@ public sealed class LocalPlayTests : IDisposable
         StandardBoardTests.Enter(ball, computerEdge.GetComponent<Collider2D>());
         Assert.True(AtStage("Warden Launch"));
         HostConsole.Execute("TutorialUIController.OnDismiss");
-        HostConsole.Execute("swipe 540 300 100 540");
-        Assert.True(EngineLoop.RunUntil(() => AtStage("Crown"), 5f));
+        // The player's serve is taken once the match's opening wait (15 seconds of game time) is over; the ball is held
+        // till then.
+        int frame = 0;
+        Assert.True(EngineLoop.RunUntil(() =>
+        {
+            if (++frame % 30 == 0)
+            {
+                HostConsole.Execute("swipe 540 300 100 540");
+            }
+
+            return AtStage("Crown");
+        }, 5f, 0.05f));
         HostConsole.Execute("TutorialUIController.OnDismiss");
         Assert.True(AtStage("Good luck and have fun!"));
         HostConsole.Execute("TutorialUIController.OnFinalDismiss");

@@ -77,16 +77,8 @@ public sealed class MatchmakingTests : IDisposable
         Assert.True(EngineLoop.RunUntil(() => IsInMatch(bottom) && IsInMatch(top), 30f), topFlow.Exception?.ToString());
         Assert.Equal(2, server.GetComponentInChildren<ServerHost>().ConnectedPlayerCount);
 
-        // The server serves once its opening wait is over; the ball may be held before the client start's match-found
-        // sequence is done, so both players serve whenever they hold it. The client start's court follows the server.
         IxleTorManager bottomManager = bottom.GetComponentInChildren<IxleTorManager>();
-        byte[] launch = NetworkProtocolSerializer.SerializeInputPacket(NetworkInputBuilder.BuildPacket(new NetworkInputSample { launchPressed = true }));
-        Assert.True(EngineLoop.RunUntil(() =>
-        {
-            HostConsole.Execute("launch");
-            top.GetComponent<DirectTransportService>().TrySendToServer(NetworkMessageType.InputSample, NetworkDeliveryType.UnreliableSequenced, launch);
-            return ServerTests.ShowsServerState(bottomManager, topMessages);
-        }, 10f, 0.05f));
+        Assert.True(EngineLoop.RunUntil(() => ServerTests.ServesAndShowsServerState(bottomManager, top, topMessages), 10f, 0.05f));
     }
 
     /// <summary>

@@ -66,9 +66,8 @@ public sealed class ServerTests : IDisposable
             NetworkProtocolSerializer.SerializeInputPacket(NetworkInputBuilder.BuildPacket(input)));
         Assert.True(EngineLoop.RunUntil(() => bottomMessages.Exists(IsSnapshotWithBottomPaddleMoved), 5f));
 
-        // The server serves once its opening wait is over; the client start's court follows its snapshots.
         IxleTorManager topManager = top.GetComponentInChildren<IxleTorManager>();
-        Assert.True(EngineLoop.RunUntil(() => ShowsServerState(topManager, bottomMessages), 10f, 0.05f));
+        Assert.True(EngineLoop.RunUntil(() => ServesAndShowsServerState(topManager, bottom, bottomMessages), 10f, 0.05f));
 
         bool cleaned = false;
         ServerSessionState finalState = ServerSessionState.Created;
@@ -136,11 +135,18 @@ public sealed class ServerTests : IDisposable
     }
 
     /// <summary>
-    /// The client's court shows the latest snapshot the server sent: its ball moving as the server's, and its bricks,
-    /// each with the server's health.
+    /// One frame of a match that the server serves once its opening wait is over: both players serve whenever they hold
+    /// the ball (it may come back before the client start's match-found sequence is over), and true once the client
+    /// start's court shows the latest snapshot the server sent: its ball moving as the server's, and its bricks, each
+    /// with the server's health.
     /// </summary>
-    internal static bool ShowsServerState(IxleTorManager client, List<NetworkTransportMessage> serverMessages)
+    internal static bool ServesAndShowsServerState(IxleTorManager client, GameObject otherClient, List<NetworkTransportMessage> serverMessages)
     {
+        HostConsole.Execute("launch");
+        otherClient.GetComponent<DirectTransportService>().TrySendToServer(
+            NetworkMessageType.InputSample,
+            NetworkDeliveryType.UnreliableSequenced,
+            NetworkProtocolSerializer.SerializeInputPacket(NetworkInputBuilder.BuildPacket(new NetworkInputSample { launchPressed = true })));
         int last = serverMessages.FindLastIndex(message => message.MessageType == NetworkMessageType.Snapshot);
         if (last < 0 || !client.PrimaryBall)
         {
