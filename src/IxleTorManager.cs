@@ -72,9 +72,11 @@ public class IxleTorManager : MonoBehaviour
     public NetworkSessionController SessionController => sessionController;
     public BrickGrid BrickGrid => duelBrickGrid;
     /// <summary>
-    /// Any board other than Standard is simulated through the local network path.
+    /// An online session takes the network path whatever its board; locally, any board other than
+    /// Standard and Tutorial (both run on Unity physics) is simulated through it.
     /// </summary>
-    public bool UseLocalNetworkSimulation => boardType != BoardType.Standard;
+    public bool UseLocalNetworkSimulation =>
+        playerMode == PlayerMode.OnlinePvP || boardType is not (BoardType.Standard or BoardType.Tutorial);
     public float GamepadLaunchAimThreshold => gamepadLaunchAimThreshold;
     public float TouchSwipeLaunchThresholdPixels => touchSwipeLaunchThresholdPixels;
     /// <summary>
@@ -147,10 +149,10 @@ public class IxleTorManager : MonoBehaviour
             return;
         }
 
-        // Serve input is handled here only for an active local match on a Standard board. Any
-        // other board runs through local network simulation. Resetting the threshold state means a
-        // half-finished swipe or stick push does not carry over and trigger a launch once serving
-        // resumes.
+        // Serve input is handled here only for an active local match on a Standard or Tutorial
+        // board. Any other board, and online play, runs through network simulation. Resetting the
+        // threshold state means a half-finished swipe or stick push does not carry over and trigger
+        // a launch once serving resumes.
         if (!IsMatchActive || localInputRouter == null || UseLocalNetworkSimulation)
         {
             serveCoordinator.ResetLaunchThresholdState();
