@@ -21,11 +21,15 @@ public static class HostScenes
         typeof(AccountLoadoutSyncController), typeof(ProfileSnapshotProvider)
     };
 
+    /// <summary>
+    /// In the order of the project's script execution order where it matters: the input router routes a frame's input
+    /// before IxleTorManager serves from it (the sampler clears it in LateUpdate).
+    /// </summary>
     private static readonly Type[] ClientMatchTypes =
     {
-        typeof(IxleTorManager), typeof(MatchFlowCoordinator), typeof(ServeCoordinator), typeof(BallLifecycleCoordinator),
-        typeof(RuntimeCompositionCoordinator), typeof(MatchPresentationCoordinator), typeof(BrickGrid),
-        typeof(InputManager), typeof(LocalInputRouter), typeof(NetworkSessionController), typeof(NetworkSimulationClock),
+        typeof(InputManager), typeof(LocalInputRouter), typeof(IxleTorManager), typeof(MatchFlowCoordinator),
+        typeof(ServeCoordinator), typeof(BallLifecycleCoordinator), typeof(RuntimeCompositionCoordinator),
+        typeof(MatchPresentationCoordinator), typeof(BrickGrid), typeof(NetworkSessionController), typeof(NetworkSimulationClock),
         typeof(NetworkLocalBootstrap), typeof(NetworkLocalLoop), typeof(NetworkLocalInputSampler),
         typeof(NetworkSnapshotService), typeof(NetworkSnapshotApplyDriver), typeof(NetworkInputPlaybackService),
         typeof(NetworkGameplayInputAdapter), typeof(NetworkPaddleInputDriver), typeof(NetworkLaunchInputDriver),

@@ -78,9 +78,9 @@ public sealed class StandardBoardTests : IDisposable
         ServeCoordinator serve = UnityEngine.Object.FindAnyObjectByType<ServeCoordinator>();
         BallFalloutTrigger[] edges = UnityEngine.Object.FindObjectsByType<BallFalloutTrigger>();
 
-        // The opening ball gets past the computer; the player serves up and to the right with a swipe.
+        // The opening ball gets past the computer; the player serves up and to the right with the launch key.
         Enter(ball, edges.Single(e => e.Faction == BrickFaction.Red).GetComponent<Collider2D>());
-        HostConsole.Execute("swipe 540 300 100 540");
+        HostConsole.Execute("launch");
         Assert.True(EngineLoop.RunUntil(() => ball.Body.linearVelocity.y > 0f, 5f, FrameSeconds));
 
         // Unity's step moves both bodies by the velocities the game sets; the computer's paddle, chasing where the
