@@ -7,44 +7,28 @@ using UnityEngine;
 using Xunit;
 
 /// <summary>
-/// The account panels as a player works them on the host's client scene: e-mail sign-in on another device (and a
+/// The account panels as a player works them on the host's client scene: e-mail sign-in on another device (after a
 /// wrong code there), deleting a linked or a guest account, and the profile's name, icon and border; one-time codes read from
 /// the backend's console.
 /// </summary>
-public sealed class AccountPanelTests : IDisposable
+public sealed class AccountPanelTests : ClientStartTest
 {
-    private readonly BackendServer backend = BackendServer.Start();
-    private readonly string prefsPath = Path.Combine(Path.GetTempPath(), "account-panel-tests-" + Guid.NewGuid().ToString("N") + ".json");
     private readonly string otherDevicePrefsPath = Path.Combine(Path.GetTempPath(), "account-panel-tests-" + Guid.NewGuid().ToString("N") + ".json");
-    private readonly string previousRedirect = Environment.GetEnvironmentVariable("UNITY_HTTPS_REDIRECT");
-    private readonly string previousPrefsPath = Environment.GetEnvironmentVariable("UNITY_PLAYERPREFS_PATH");
     private ApplicationStateProvider state;
 
     public AccountPanelTests()
     {
-        Environment.SetEnvironmentVariable("UNITY_HTTPS_REDIRECT", backend.BaseUrl);
-        Environment.SetEnvironmentVariable("UNITY_PLAYERPREFS_PATH", prefsPath);
-        EngineLoop.Reset();
-        EngineLoop.Attach();
-        EngineLoop.CommandLine = new[] { "host" };
-        state = HostScenes.BuildClientScene().GetComponentInChildren<ApplicationStateProvider>();
-        HostConsole.Execute("click privacyContinueButton");
-        Assert.True(EngineLoop.RunUntil(() => state.IsReady, 10f));
+        state = SignIn().GetComponentInChildren<ApplicationStateProvider>();
     }
 
-    public void Dispose()
+    public override void Dispose()
     {
-        EngineLoop.Reset();
-        EngineLoop.CommandLine = Environment.GetCommandLineArgs();
-        Environment.SetEnvironmentVariable("UNITY_HTTPS_REDIRECT", previousRedirect);
-        Environment.SetEnvironmentVariable("UNITY_PLAYERPREFS_PATH", previousPrefsPath);
-        backend.Dispose();
-        File.Delete(prefsPath);
+        base.Dispose();
         File.Delete(otherDevicePrefsPath);
     }
 
     [Fact]
-    public void EmailSignInOnAFreshDeviceRestoresTheLinkedAccount()
+    public void AWrongEmailSignInCodeIsRefusedAndTheSentCodeStillSignsIn()
     {
         LinkEmail("ada@example.com");
         HostConsole.Execute("ProfilePanelController.OpenNameUpdatePanel");
@@ -52,21 +36,6 @@ public sealed class AccountPanelTests : IDisposable
         HostConsole.Execute("ProfilePanelController.ConfirmNameUpdate");
         Assert.True(EngineLoop.RunUntil(() => Bootstrap(state.Session).Player.DisplayName == "Ada", 10f));
         AccountPlayer linked = state.Account.Player;
-
-        ConfirmSignInCode(RequestSignInCodeOnAnotherDevice("ada@example.com"));
-
-        WaitForScreen("ExistingAccountAccessPanelController/statusText: Account restored.");
-        Assert.Equal(linked.AuthUserId, state.Session.UserId);
-        Assert.Equal(linked.PlayerCode, state.Account.Player.PlayerCode);
-        HostConsole.Execute("ProfilePanelController.OpenProfilePanel");
-        Assert.Contains("ProfilePanelController/playerNameText: Ada", HostConsole.Screen());
-    }
-
-    [Fact]
-    public void AWrongEmailSignInCodeIsRefusedAndTheSentCodeStillSignsIn()
-    {
-        LinkEmail("ada@example.com");
-        string linkedUserId = state.Session.UserId;
         string code = RequestSignInCodeOnAnotherDevice("ada@example.com");
 
         ConfirmSignInCode(code == "000000" ? "111111" : "000000");
@@ -79,7 +48,10 @@ public sealed class AccountPanelTests : IDisposable
         // The backend spends a code only on a right try, so the one sent still works.
         ConfirmSignInCode(code);
         WaitForScreen("ExistingAccountAccessPanelController/statusText: Account restored.");
-        Assert.Equal(linkedUserId, state.Session.UserId);
+        Assert.Equal(linked.AuthUserId, state.Session.UserId);
+        Assert.Equal(linked.PlayerCode, state.Account.Player.PlayerCode);
+        HostConsole.Execute("ProfilePanelController.OpenProfilePanel");
+        Assert.Contains("ProfilePanelController/playerNameText: Ada", HostConsole.Screen());
     }
 
     /// <summary>A linked account confirms with the code sent to it; a guest, with no e-mail, by a second press alone.</summary>
@@ -205,12 +177,9 @@ public sealed class AccountPanelTests : IDisposable
         Assert.True(EngineLoop.RunUntil(() => HostConsole.Screen().Contains(text), 10f), "not on screen: " + text);
     }
 
-    private AccountBootstrapResult Bootstrap(AuthSession session)
+    private static AccountBootstrapResult Bootstrap(AuthSession session)
     {
         string apiBaseUrl = UnityEngine.Object.FindAnyObjectByType<AppEnvironmentProvider>().Config.ApiBaseUrl;
-        Awaitable<AccountBootstrapResult>.Awaiter awaiter = new AccountClient(apiBaseUrl, new UnityWebRequestJsonHttpClient())
-            .BootstrapAsync(session, CancellationToken.None).GetAwaiter();
-        Assert.True(EngineLoop.RunUntil(() => awaiter.IsCompleted, 10f));
-        return awaiter.GetResult();
+        return Run(new AccountClient(apiBaseUrl, new UnityWebRequestJsonHttpClient()).BootstrapAsync(session, CancellationToken.None));
     }
 }

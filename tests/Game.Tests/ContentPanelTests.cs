@@ -1,5 +1,3 @@
-using System;
-using System.IO;
 using System.Linq;
 using System.Threading;
 using UnityEngine;
@@ -11,31 +9,16 @@ using Object = UnityEngine.Object;
 /// The home menu's content panels (loadout, shop, missions, ranked hub) worked as a user would, through the host's
 /// client scene and console lines, against the backend stand-in.
 /// </summary>
-public sealed class ContentPanelTests : IDisposable
+public sealed class ContentPanelTests : ClientStartTest
 {
     private const string ApiBaseUrl = "https://api.game-backend.example/ixletor";
     private const string Shards = "circuit_shard";
 
-    private readonly BackendServer backend = BackendServer.Start();
-    private readonly string prefsPath = Path.Combine(Path.GetTempPath(), "content-panel-tests-" + Guid.NewGuid().ToString("N") + ".json");
     private ApplicationStateProvider state;
 
     public ContentPanelTests()
     {
-        Environment.SetEnvironmentVariable("UNITY_HTTPS_REDIRECT", backend.BaseUrl);
-        Environment.SetEnvironmentVariable("UNITY_PLAYERPREFS_PATH", prefsPath);
-        EngineLoop.CommandLine = new[] { "host" };
         StartClient();
-    }
-
-    public void Dispose()
-    {
-        EngineLoop.Reset();
-        EngineLoop.CommandLine = Environment.GetCommandLineArgs();
-        Environment.SetEnvironmentVariable("UNITY_HTTPS_REDIRECT", null);
-        Environment.SetEnvironmentVariable("UNITY_PLAYERPREFS_PATH", null);
-        backend.Dispose();
-        File.Delete(prefsPath);
     }
 
     [Fact]
@@ -118,11 +101,7 @@ public sealed class ContentPanelTests : IDisposable
     private void StartClient()
     {
         EngineLoop.Reset();
-        EngineLoop.Attach();
-        state = HostScenes.BuildClientScene().GetComponentInChildren<ApplicationStateProvider>();
-        HostConsole.Execute("click privacyContinueButton");
-        Assert.True(EngineLoop.RunUntil(() => state.IsReady, 10f));
-        HostConsole.Execute("click startButton");
+        state = SignInToHome().GetComponentInChildren<ApplicationStateProvider>();
     }
 
     /// <summary>The console path of the panel's button for that item, once the panel's catalogue has loaded.</summary>
@@ -139,12 +118,5 @@ public sealed class ContentPanelTests : IDisposable
         }
 
         return "\"" + path + "\"";
-    }
-
-    private static T Run<T>(Awaitable<T> awaitable)
-    {
-        Awaitable<T>.Awaiter awaiter = awaitable.GetAwaiter();
-        Assert.True(EngineLoop.RunUntil(() => awaiter.IsCompleted, 10f));
-        return awaiter.GetResult();
     }
 }

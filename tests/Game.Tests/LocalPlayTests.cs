@@ -1,5 +1,3 @@
-using System;
-using System.IO;
 using System.Linq;
 using TMPro;
 using UnityEngine;
@@ -9,36 +7,12 @@ using Xunit;
 /// Play on one device from the client start: a two-player match served to its result, the tutorial through its stages,
 /// a setting kept across a relaunch, and the help panel's tutorial offer.
 /// </summary>
-public sealed class LocalPlayTests : IDisposable
+public sealed class LocalPlayTests : ClientStartTest
 {
-    private readonly string prefsPath = Path.Combine(Path.GetTempPath(), "local-play-tests-" + Guid.NewGuid().ToString("N") + ".json");
-    private readonly BackendServer backend = BackendServer.Start();
-    private readonly string previousPrefsPath = Environment.GetEnvironmentVariable("UNITY_PLAYERPREFS_PATH");
-    private readonly string previousRedirect = Environment.GetEnvironmentVariable("UNITY_HTTPS_REDIRECT");
-
-    public LocalPlayTests()
-    {
-        Environment.SetEnvironmentVariable("UNITY_PLAYERPREFS_PATH", prefsPath);
-        Environment.SetEnvironmentVariable("UNITY_HTTPS_REDIRECT", backend.BaseUrl);
-        EngineLoop.CommandLine = new[] { "host" };
-        EngineLoop.Reset();
-        EngineLoop.Attach();
-    }
-
-    public void Dispose()
-    {
-        EngineLoop.Reset();
-        EngineLoop.CommandLine = Environment.GetCommandLineArgs();
-        Environment.SetEnvironmentVariable("UNITY_HTTPS_REDIRECT", previousRedirect);
-        Environment.SetEnvironmentVariable("UNITY_PLAYERPREFS_PATH", previousPrefsPath);
-        backend.Dispose();
-        File.Delete(prefsPath);
-    }
-
     [Fact]
     public void TwoPlayerLocalMatchServedByBothPlayersReachesAResult()
     {
-        GameObject scene = LaunchToHome();
+        GameObject scene = SignInToHome();
         IxleTorManager manager = scene.GetComponentInChildren<IxleTorManager>();
         HostConsole.Execute("MatchFlowCoordinator.SelectVsLocal");
         HostConsole.Execute("MatchFlowCoordinator.SelectSmallBoard");
@@ -74,7 +48,7 @@ public sealed class LocalPlayTests : IDisposable
     [Fact]
     public void TutorialGoesStageByStageToCompletedThenTheDualTutorialHandsItsBallToTheComputer()
     {
-        GameObject scene = LaunchToHome();
+        GameObject scene = SignInToHome();
         IxleTorManager manager = scene.GetComponentInChildren<IxleTorManager>();
         HostConsole.Execute("HelpUIController.AcceptTutorial");
         Assert.Equal(BoardType.Tutorial, manager.BoardType);
@@ -173,24 +147,6 @@ public sealed class LocalPlayTests : IDisposable
     private static bool AtStage(string title)
     {
         return HostConsole.Screen().Contains("popupTitleText: " + title);
-    }
-
-    /// <summary>The client start signed in and on the home menu, as HostTests reaches it.</summary>
-    private static GameObject LaunchToHome()
-    {
-        GameObject scene = SignIn();
-        HostConsole.Execute("click startButton");
-        EngineLoop.Step(1f / 60f);
-        return scene;
-    }
-
-    private static GameObject SignIn()
-    {
-        GameObject scene = HostScenes.BuildClientScene();
-        ApplicationStateProvider state = scene.GetComponentInChildren<ApplicationStateProvider>();
-        HostConsole.Execute("click privacyContinueButton");
-        Assert.True(EngineLoop.RunUntil(() => state.IsReady, 10f));
-        return scene;
     }
 
     /// <summary>The offer panel as the scene holds it, hidden until HelpUIController shows it (the host's scene starts every panel shown).</summary>

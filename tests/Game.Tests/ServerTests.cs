@@ -1,9 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using UnityEngine;
 using Xunit;
 
@@ -11,38 +8,30 @@ using Xunit;
 /// The dedicated server as DedicatedServerBootstrap starts a direct session, on loopback, joined by
 /// clients built from the game's own dedicated-client classes, and by the client start, whose court follows the server.
 /// </summary>
-public sealed class ServerTests : IDisposable
+public sealed class ServerTests : ClientStartTest
 {
     private const string SessionId = "local-session";
 
     private readonly ushort port = FindFreeUdpPort();
-    private readonly string prefsPath = Path.Combine(Path.GetTempPath(), "server-tests-" + Guid.NewGuid().ToString("N") + ".json");
     private readonly ServerHost serverHost;
 
     public ServerTests()
     {
-        EngineLoop.Reset();
-        EngineLoop.Attach();
         // The variables DedicatedServerBootstrap reads for a direct session and its port.
         Environment.SetEnvironmentVariable("IXLETOR_DIRECT_SESSION", "1");
         Environment.SetEnvironmentVariable("PORT", port.ToString());
 
         // The server scene as the start loads it: built inactive and then woken, so each Awake finds the others.
-        GameObject server = HostScenes.BuildServerScene();
-
-        serverHost = server.GetComponentInChildren<ServerHost>();
+        serverHost = HostScenes.BuildServerScene().GetComponentInChildren<ServerHost>();
         Assert.True(EngineLoop.RunUntil(() => serverHost.ActiveSessionCount == 1, 5f));
     }
 
-    public void Dispose()
+    public override void Dispose()
     {
-        EngineLoop.Reset();
+        base.Dispose();
         Environment.SetEnvironmentVariable("IXLETOR_DIRECT_SESSION", null);
         Environment.SetEnvironmentVariable("PORT", null);
         Environment.SetEnvironmentVariable("IXLETOR_ONLINE_MODE", null);
-        Environment.SetEnvironmentVariable("UNITY_HTTPS_REDIRECT", null);
-        Environment.SetEnvironmentVariable("UNITY_PLAYERPREFS_PATH", null);
-        File.Delete(prefsPath);
     }
 
     [Fact]
@@ -51,10 +40,7 @@ public sealed class ServerTests : IDisposable
         List<NetworkTransportMessage> bottomMessages = new List<NetworkTransportMessage>();
         GameObject bottom = Connect(BareClient("local-bottom"), "local-bottom", bottomMessages);
         // The top player is the client start (a direct connection needs no sign-in; its other calls reach the stand-in).
-        using BackendServer backend = BackendServer.Start();
-        Environment.SetEnvironmentVariable("UNITY_HTTPS_REDIRECT", backend.BaseUrl);
         Environment.SetEnvironmentVariable("IXLETOR_ONLINE_MODE", "DirectServer");
-        Environment.SetEnvironmentVariable("UNITY_PLAYERPREFS_PATH", prefsPath);
         GameObject top = Connect(HostScenes.BuildClientScene(), "local-top", new List<NetworkTransportMessage>());
         Assert.True(EngineLoop.RunUntil(() => IsInMatch(bottom) && IsInMatch(top), 5f));
 
@@ -143,7 +129,7 @@ public sealed class ServerTests : IDisposable
     internal static bool ServesAndShowsServerState(IxleTorManager client, GameObject otherClient, List<NetworkTransportMessage> serverMessages)
     {
         HostConsole.Execute("launch");
-        otherClient.GetComponent<DirectTransportService>().TrySendToServer(
+        otherClient.GetComponentInChildren<DirectTransportService>().TrySendToServer(
             NetworkMessageType.InputSample,
             NetworkDeliveryType.UnreliableSequenced,
             NetworkProtocolSerializer.SerializeInputPacket(NetworkInputBuilder.BuildPacket(new NetworkInputSample { launchPressed = true })));
@@ -162,11 +148,6 @@ public sealed class ServerTests : IDisposable
                 && brick.gameObject.activeSelf && brick.CurrentHealth == NetworkBrickSnapshotBuilder.GetHealth(state));
     }
 
-    private static bool IsInMatch(GameObject client)
-    {
-        return client.GetComponentInChildren<NetworkSessionController>().SessionState == NetworkSessionState.InMatch;
-    }
-
     private static bool IsSnapshotWithBottomPaddleMoved(NetworkTransportMessage message)
     {
         if (message.MessageType != NetworkMessageType.Snapshot)
@@ -176,11 +157,5 @@ public sealed class ServerTests : IDisposable
 
         NetworkSnapshot snapshot = NetworkProtocolSerializer.DeserializeSnapshot(message.Payload);
         return Math.Abs(NetworkPacker.UnpackPosition(snapshot.paddles[0].positionX) - 1f) < 0.01f;
-    }
-
-    private static ushort FindFreeUdpPort()
-    {
-        using UdpClient probe = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
-        return (ushort)((IPEndPoint)probe.Client.LocalEndPoint).Port;
     }
 }

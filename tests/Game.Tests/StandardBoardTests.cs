@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Linq;
 using System.Reflection;
 using UnityEngine;
@@ -9,31 +8,9 @@ using Xunit;
 /// A match against the computer on the Standard board, which runs on Unity physics: started from the client scene as a
 /// player would, with the contacts Unity's physics would report sent by the test, so that the game's own rules run.
 /// </summary>
-public sealed class StandardBoardTests : IDisposable
+public sealed class StandardBoardTests : ClientStartTest
 {
     private const float FrameSeconds = 1f / 60f;
-
-    private readonly string prefsPath = Path.Combine(Path.GetTempPath(), "standard-tests-" + Guid.NewGuid().ToString("N") + ".json");
-    private readonly BackendServer backend = BackendServer.Start();
-
-    public StandardBoardTests()
-    {
-        Environment.SetEnvironmentVariable("UNITY_PLAYERPREFS_PATH", prefsPath);
-        Environment.SetEnvironmentVariable("UNITY_HTTPS_REDIRECT", backend.BaseUrl);
-        EngineLoop.Reset();
-        EngineLoop.Attach();
-        EngineLoop.CommandLine = new[] { "host" };
-    }
-
-    public void Dispose()
-    {
-        EngineLoop.Reset();
-        EngineLoop.CommandLine = Environment.GetCommandLineArgs();
-        Environment.SetEnvironmentVariable("UNITY_HTTPS_REDIRECT", null);
-        Environment.SetEnvironmentVariable("UNITY_PLAYERPREFS_PATH", null);
-        backend.Dispose();
-        File.Delete(prefsPath);
-    }
 
     [Fact]
     public void BlueBallConvertingTheRedCrownEndsTheMatchWithThePlayerWinning()
@@ -109,11 +86,7 @@ public sealed class StandardBoardTests : IDisposable
     /// <summary>The client start to a Standard-board single-ball match against the computer, played once the ball is launched.</summary>
     private static IxleTorManager StartMatch()
     {
-        IxleTorManager manager = HostScenes.BuildClientScene().GetComponentInChildren<IxleTorManager>();
-        ApplicationStateProvider state = UnityEngine.Object.FindAnyObjectByType<ApplicationStateProvider>();
-        HostConsole.Execute("click privacyContinueButton");
-        Assert.True(EngineLoop.RunUntil(() => state.IsReady, 10f));
-        HostConsole.Execute("click startButton");
+        IxleTorManager manager = SignInToHome().GetComponentInChildren<IxleTorManager>();
         foreach (string choice in new[] { "SelectVsAI", "SelectNormalAI", "SelectStandardBoard", "SelectSingleBall" })
         {
             HostConsole.Execute("MatchFlowCoordinator." + choice);
