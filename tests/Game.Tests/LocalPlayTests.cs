@@ -12,8 +12,7 @@ public sealed class LocalPlayTests : ClientStartTest
     [Fact]
     public void TwoPlayerLocalMatchServedByBothPlayersReachesAResult()
     {
-        GameObject scene = SignInToHome();
-        IxleTorManager manager = scene.GetComponentInChildren<IxleTorManager>();
+        IxleTorManager manager = SignInToHome().GetComponentInChildren<IxleTorManager>();
         HostConsole.Execute("MatchFlowCoordinator.SelectVsLocal");
         HostConsole.Execute("MatchFlowCoordinator.SelectSmallBoard");
         HostConsole.Execute("MatchFlowCoordinator.SelectSingleBall");
