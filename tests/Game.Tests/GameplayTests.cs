@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Reflection;
 using UnityEngine;
 using Xunit;
 
@@ -185,10 +184,10 @@ public sealed class GameplayTests : IDisposable
         NetworkSnapshotService snapshotService = network.AddComponent<NetworkSnapshotService>();
         loop = network.AddComponent<NetworkLocalLoop>();
         NetworkLocalBootstrap bootstrap = network.AddComponent<NetworkLocalBootstrap>();
-        SetField(bootstrap, "sessionController", session);
-        SetField(bootstrap, "simulationClock", clock);
-        SetField(bootstrap, "snapshotService", snapshotService);
-        SetField(bootstrap, "localLoop", loop);
+        SceneWiring.SetField(bootstrap, "sessionController", session);
+        SceneWiring.SetField(bootstrap, "simulationClock", clock);
+        SceneWiring.SetField(bootstrap, "snapshotService", snapshotService);
+        SceneWiring.SetField(bootstrap, "localLoop", loop);
 
         NetworkSessionConfig config = session.SessionConfig;
         config.matchSeed = matchSeed;
@@ -201,7 +200,7 @@ public sealed class GameplayTests : IDisposable
             };
         }
 
-        SetField(session, "sessionConfig", config);
+        SceneWiring.SetField(session, "sessionConfig", config);
         session.UpdateMatchConfig(PlayerMode.PvAI, GameType.SingleBall, boardType, 1);
         session.UpdateLocalAbilityKinds(bottomAbility, topAbility);
         rules = WardenAbilityPresentationUtility.CreateRules(session.SessionConfig);
@@ -311,13 +310,5 @@ public sealed class GameplayTests : IDisposable
         }
 
         return value;
-    }
-
-    /// <summary>
-    /// Sets a serialized field as the scene would hold it.
-    /// </summary>
-    private static void SetField(object target, string name, object value)
-    {
-        target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(target, value);
     }
 }
