@@ -13,7 +13,7 @@ using Xunit;
 public abstract class ClientStartTest : IDisposable
 {
     protected readonly BackendServer backend = BackendServer.Start();
-    protected readonly string prefsPath = Path.Combine(Path.GetTempPath(), "client-start-tests-" + Guid.NewGuid().ToString("N") + ".json");
+    private readonly string prefsPath = Path.Combine(Path.GetTempPath(), "client-start-tests-" + Guid.NewGuid().ToString("N") + ".json");
 
     protected ClientStartTest()
     {
