@@ -20,6 +20,8 @@ using Object = UnityEngine.Object;
 /// </summary>
 public static class HostConsole
 {
+    private const float DefaultSwipeSeconds = 0.25f;
+
     /// <summary>Runs one line; returns what it prints (empty when nothing).</summary>
     public static string Execute(string line)
     {
@@ -128,14 +130,14 @@ public static class HostConsole
     }
 
     /// <summary>
-    /// The keyboard stand-in holds keys down but taps none, and no touchscreen is connected, so a tapped key (space:
-    /// launch, E: ability) or a finger is given by raising the InputManager event that the device would.
+    /// The keyboard stand-in holds keys down but taps none, so a tapped key (space: launch, E: ability) is given by
+    /// raising the InputManager event that the device would.
     /// </summary>
-    private static string Raise(string eventName, params object[] arguments)
+    private static string Raise(string eventName)
     {
         InputManager input = Object.FindAnyObjectByType<InputManager>();
         var handlers = (Delegate)typeof(InputManager).GetField(eventName, BindingFlags.Instance | BindingFlags.NonPublic)?.GetValue(input);
-        handlers?.DynamicInvoke(arguments);
+        handlers?.DynamicInvoke();
         return input == null ? "no active InputManager" : string.Empty;
     }
 
@@ -153,12 +155,19 @@ public static class HostConsole
         return string.Empty;
     }
 
-    /// <summary>`swipe x y dx dy`: a finger down at (x, y) in screen pixels (1080x1920, origin bottom left), lifted dx, dy away.</summary>
+    /// <summary>
+    /// `swipe x y dx dy [seconds]`: a finger down at (x, y) in screen pixels (1080x1920, origin bottom left) on the
+    /// touchscreen that InputManager reads, dragged dx, dy away across the frames of that many seconds (a quarter by
+    /// default), then lifted.
+    /// </summary>
     private static string Swipe(float[] values)
     {
         var start = new Vector2(values[0], values[1]);
-        Raise(nameof(InputManager.OnStartTouch), start, Time.time, true);
-        return Raise(nameof(InputManager.OnEndTouch), start + new Vector2(values[2], values[3]), Time.time, true);
+        float seconds = values.Length > 4 ? values[4] : DefaultSwipeSeconds;
+        TouchControl finger = Touchscreen.Connect().touches[0];
+        finger.press.Hold(seconds);
+        finger.position.Move(start, start + new Vector2(values[2], values[3]), seconds);
+        return string.Empty;
     }
 
     /// <summary>The active component on an object named target, or whose path ends with target (e.g. Panel/okButton).</summary>
@@ -178,7 +187,7 @@ public static class HostConsole
         int dot = target.LastIndexOf('.');
         if (dot <= 0)
         {
-            return "unknown command " + target + " (screen | click <object> | type <object> <text> | slide <object> <value> | launch | ability | hold left|right seconds | swipe x y dx dy | Component.Method [args] | quit)";
+            return "unknown command " + target + " (screen | click <object> | type <object> <text> | slide <object> <value> | launch | ability | hold left|right seconds | swipe x y dx dy [seconds] | Component.Method [args] | quit)";
         }
 
         string typeName = target.Substring(0, dot);

@@ -64,7 +64,7 @@ public static class HostScenes
     /// <summary>
     /// The lists the client scene fills (SceneWiring's rows): a Bottom and a Top ability indicator, a tab per category
     /// that the panel lists (the loadout its supported ones), an amount per currency, and a screenful of mission and
-    /// ranked rows.
+    /// ranked rows, and an option button per profile icon and border.
     /// </summary>
     private static readonly Dictionary<Type, Func<Component, IList>> ListRows = new Dictionary<Type, Func<Component, IList>>
     {
@@ -76,10 +76,57 @@ public static class HostScenes
         [typeof(MissionRowView)] = _ => new object[RowsOnScreen],
         [typeof(RankedMatchHistoryRowView)] = _ => new object[RowsOnScreen],
         [typeof(RankedSeasonHistoryCardView)] = _ => new object[RowsOnScreen],
-        [typeof(RankedLeaderboardRowView)] = _ => new object[RowsOnScreen]
+        [typeof(RankedLeaderboardRowView)] = _ => new object[RowsOnScreen],
+        [typeof(ProfileVisualOptionButton)] = _ => Cosmetics.Select(cosmetic => cosmetic.Id).ToArray()
     };
 
     private const int RowsOnScreen = 5;
+
+    /// <summary>The profile icons and borders that the build's library asset lists (the ids the code names), owned by default or not.</summary>
+    private static readonly (ProfileCosmeticType Type, string Id, bool OwnedByDefault)[] Cosmetics =
+    {
+        (ProfileCosmeticType.Icon, "arbiter_core", true), (ProfileCosmeticType.Icon, "arbiter_crown", false),
+        (ProfileCosmeticType.Border, "wardens_pledge_a", true), (ProfileCosmeticType.Border, "wardens_pledge_c", false)
+    };
+
+    /// <summary>
+    /// What stands under which panel where a component shows its fields in one of several (SceneWiring puts a
+    /// component's fields under its only panel by itself): the component, the panel, and the fields (panels too) that
+    /// the code shows in it. The mission toast's effect root holds none of the toast.
+    /// </summary>
+    private static readonly (Type Owner, string Panel, string[] Fields)[] PanelContents =
+    {
+        (typeof(HelpUIController), "helpPanel", new[] { "dualTutorialButton" }),
+        (typeof(StartupScreenController), "startupScreenRoot",
+            new[] { "startButton", "switchAccountButton", "exitButton", "welcomeText", "playerIdText", "privacyNoticePanel" }),
+        (typeof(StartupScreenController), "privacyNoticePanel", new[] { "privacyContinueButton", "privacyPolicyButton", "privacyExitButton" }),
+        (typeof(RankedPanelController), "onlineRoot", new[] { "rankedPanelRoot" }),
+        (typeof(RankedPanelController), "rankedPanelRoot", new[]
+        {
+            "dismissButton", "matchTabButton", "historyTabButton", "leaderboardTabButton", "matchTabImage", "historyTabImage",
+            "leaderboardTabImage", "viewRanksButton", "findOpponentButton", "changeLoadoutButton", "matchPanel", "historyPanel",
+            "leaderboardPanel", "rankPanel"
+        }),
+        (typeof(RankedPanelController), "matchPanel",
+            new[] { "currentLeagueImage", "currentRankNumberImage", "rankStatusText", "nextRankText", "rankRewardText", "loadoutStripView" }),
+        (typeof(RankedPanelController), "historyPanel", new[] { "matchHistoryRows", "noMatchHistoryText", "seasonHistoryCards", "noSeasonHistoryText" }),
+        (typeof(RankedPanelController), "leaderboardPanel", new[] { "leaderboardRows" }),
+        (typeof(OnlineUIController), "onlineRoot", new[]
+        {
+            "onlineStatusText", "onlineLoadingPanel", "onlineSessionChoicePanel", "onlineHostPanel", "onlineJoinPanel", "onlineErrorPanel"
+        }),
+        (typeof(OnlineUIController), "onlineHostPanel", new[] { "hostJoinCodeText", "hostSessionIdText", "hostPrimaryButton", "hostPrimaryButtonLabel" }),
+        (typeof(OnlineUIController), "onlineJoinPanel",
+            new[] { "onlineJoinTitleText", "joinCodeTitleText", "joinSessionStatusText", "joinCodeInput", "joinPrimaryButton" }),
+        (typeof(OnlineUIController), "onlineErrorPanel", new[] { "onlineErrorText", "onlineRetryButton" }),
+        (typeof(ProfilePanelController), "nameUpdatePanel", new[] { "nameInputField", "nameWarningText" }),
+        (typeof(ProfilePanelController), "imageSelectPanel", new[] { "optionButtons" }),
+        (typeof(ProfilePanelController), "linkEmailPanel", new[]
+        {
+            "linkEmailInputField", "linkOtpInputField", "linkActionButton", "linkActionButtonText", "linkCooldownText", "linkPanelDismissButton"
+        }),
+        (typeof(MissionProgressOverlayController), "completionVfxRoot", Array.Empty<string>())
+    };
 
     /// <summary>
     /// The clicks that the scene, not the code, links to a method: the component, its field holding the button's
@@ -96,6 +143,8 @@ public static class HostScenes
         (typeof(OnlineUIController), "onlineRetryButton", nameof(OnlineUIController.RetryOnlineSignIn)),
         (typeof(HelpUIController), "dualTutorialButton", nameof(HelpUIController.BeginDualTutorial)),
         (typeof(HelpUIController), "helpPanel/singleTutorialButton", nameof(HelpUIController.BeginSingleTutorial)),
+        (typeof(HelpUIController), "onboardingPanel/acceptButton", nameof(HelpUIController.AcceptTutorial)),
+        (typeof(HelpUIController), "onboardingPanel/skipButton", nameof(HelpUIController.SkipTutorialPrompt)),
         (typeof(MatchFlowCoordinator), "gameOverPanel/rematchButton", nameof(MatchFlowCoordinator.StartConfiguredGame)),
         (typeof(MatchFlowCoordinator), "gameOverPanel/homeButton", nameof(MatchFlowCoordinator.ReturnToHome))
     };
@@ -146,9 +195,10 @@ public static class HostScenes
         BuildBricks(root.GetComponentInChildren<BrickGrid>(true));
         BuildCourtEdges(root);
         // The profile component shares its panel's object (its Awake and OnEnable comments), so showing the panel
-        // re-reads the account.
+        // re-reads the account; the destructive actions panel names that object too.
         ProfilePanelController profile = root.GetComponentInChildren<ProfilePanelController>(true);
         SceneWiring.SetField(profile, "profilePanel", profile.gameObject);
+        SceneWiring.SetField(root.GetComponentInChildren<DestructiveActionsPanelController>(true), "profilePanelRoot", profile.gameObject);
         SharePanel("gameOverPanel", (root.GetComponentInChildren<GameOverPanelController>(true), "gameOverRoot"),
             (root.GetComponentInChildren<MatchFlowCoordinator>(true), "gameOverPanel"));
         SharePanel("panel", (root.GetComponentInChildren<ExistingAccountAccessPanelController>(true), "panel"),
@@ -180,8 +230,6 @@ public static class HostScenes
         FillGameOverPanel(root.GetComponentInChildren<GameOverPanelController>(true));
         SceneWiring.SetField(root.GetComponentInChildren<PlayerSettingsController>(true), "connectivityIndicators",
             root.GetComponentsInChildren<ConnectivityIndicatorView>(true).Select(view => view.gameObject).ToArray());
-        // Closed at load, as the scene holds it; opening it runs the profile's OnEnable.
-        root.GetComponentInChildren<ProfilePanelController>(true).gameObject.SetActive(false);
     }
 
     /// <summary>One object that several components name by different fields: a child of the first component.</summary>
@@ -213,23 +261,16 @@ public static class HostScenes
     }
 
     /// <summary>
-    /// The game-over panel, hidden until game over: its result texts stand in it, its buttons are the controls that
-    /// the takeover reveals, and its takeover material has an address. The rematch button also hides the panel, a
-    /// second call the scene puts on that button.
+    /// The game-over panel: its buttons are the controls that the takeover reveals, and its takeover material has an
+    /// address. The rematch button also hides the panel, a second call the scene puts on that button.
     /// </summary>
     private static void FillGameOverPanel(GameOverPanelController controller)
     {
         var panel = (GameObject)SceneWiring.GetField(controller, "gameOverRoot");
-        foreach (string field in new[] { "stateText", "gameResultText", "takeoverGraphic" })
-        {
-            ((Component)SceneWiring.GetField(controller, field)).transform.SetParent(panel.transform, false);
-        }
-
         Button[] buttons = panel.GetComponentsInChildren<Button>(true);
         SceneWiring.SetField(controller, "controlsToRevealAfterTakeover", buttons.Select(button => button.gameObject).ToArray());
         panel.transform.Find("rematchButton").GetComponent<Button>().onClick.AddListener(() => panel.SetActive(false));
         SceneWiring.SetField(controller, "takeoverSourceMaterialAddress", "ui/game_over/takeover/material");
-        panel.SetActive(false);
     }
 
     /// <summary>The side walls, and the fallout edges behind each paddle (the top one is Red's side).</summary>
@@ -274,19 +315,15 @@ public static class HostScenes
     }
 
     /// <summary>
-    /// The profile icons and borders the build's library asset lists (the ids and addresses the code names): one asset,
-    /// shared by every component that holds the library.
+    /// The cosmetic library asset, with the addresses the code names: one asset, shared by every component that holds
+    /// the library; each profile option button shows the icon or border of its id.
     /// </summary>
     private static void FillCosmeticLibrary(GameObject root)
     {
         var library = ScriptableObject.CreateInstance<ProfileCosmeticLibrary>();
-        SceneWiring.SetField(library, "entries", new[]
-        {
-            CosmeticEntry(ProfileCosmeticType.Icon, "arbiter_core", "profile/default/icons/arbiter_core/", true),
-            CosmeticEntry(ProfileCosmeticType.Icon, "arbiter_crown", "profile/default/icons/arbiter_crown/", false),
-            CosmeticEntry(ProfileCosmeticType.Border, "wardens_pledge_a", "profile/default/borders/wardens_pledge_a/", true),
-            CosmeticEntry(ProfileCosmeticType.Border, "wardens_pledge_c", "profile/default/borders/wardens_pledge_c/", false)
-        });
+        SceneWiring.SetField(library, "entries", Cosmetics.Select(cosmetic => CosmeticEntry(cosmetic.Type, cosmetic.Id,
+            (cosmetic.Type == ProfileCosmeticType.Icon ? "profile/default/icons/" : "profile/default/borders/") + cosmetic.Id + "/",
+            cosmetic.OwnedByDefault)).ToArray());
         foreach (Component component in root.GetComponentsInChildren<Component>(true))
         {
             foreach (FieldInfo field in component.GetType().GetFields(BindingFlags.Instance | BindingFlags.NonPublic)
@@ -294,6 +331,11 @@ public static class HostScenes
             {
                 field.SetValue(component, library);
             }
+        }
+
+        foreach (ProfileVisualOptionButton option in root.GetComponentsInChildren<ProfileVisualOptionButton>(true))
+        {
+            SceneWiring.SetField(option, "cosmeticType", Cosmetics.First(cosmetic => cosmetic.Id == option.CosmeticId).Type);
         }
     }
 
@@ -365,8 +407,10 @@ public static class HostScenes
         Type[] sceneLevel = ClientStartupTypes.Concat(ClientMatchTypes).Concat(ClientOnlineTypes).Concat(ClientPanelTypes)
             .Concat(RuntimeTypes).Append(typeof(ServerHost)).Append(typeof(DedicatedServerRuntimeService))
             .Append(typeof(DedicatedServerRegistrationService)).Append(typeof(DedicatedServerBootstrap)).ToArray();
-        new SceneWiring(sceneLevel, root, listRows).WireAll();
+        var wiring = new SceneWiring(sceneLevel, root, listRows);
+        wiring.WireAll();
         configure?.Invoke(root);
+        wiring.PlacePanels(PanelContents);
         root.SetActive(true);
         return root;
     }

@@ -14,6 +14,11 @@ public sealed class SceneWiring
 {
     private const BindingFlags InstanceFields = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
     private const string PrefabSuffix = "Prefab";
+    private const string OpenButtonPrefix = "open";
+
+    // A panel (a GameObject field that the code shows and hides) is named panel or popup, or ends in Panel or Root.
+    private static readonly string[] PanelNames = { "panel", "popup" };
+    private static readonly string[] PanelSuffixes = { "Panel", "Root" };
 
     // Nested views hold views of their own; the cap stops a type that (indirectly) holds itself.
     private const int MaximumDepth = 6;
@@ -22,6 +27,7 @@ public sealed class SceneWiring
     private static readonly Assembly EngineAssembly = typeof(MonoBehaviour).Assembly;
 
     private readonly Type[] sceneLevelTypes;
+    private readonly GameObject sceneRoot;
     private readonly IReadOnlyDictionary<Type, Func<Component, IList>> listRows;
     private readonly List<Component> sceneComponents;
     private readonly Dictionary<string, GameObject> sharedObjects = new Dictionary<string, GameObject>();
@@ -39,6 +45,7 @@ public sealed class SceneWiring
     {
         this.sceneLevelTypes = sceneLevelTypes.ToArray();
         this.listRows = listRows ?? new Dictionary<Type, Func<Component, IList>>();
+        this.sceneRoot = sceneRoot;
         sceneComponents = sceneRoot.GetComponentsInChildren<Component>(true).ToList();
     }
 
@@ -52,6 +59,66 @@ public sealed class SceneWiring
                 Wire(component, component, 0, false);
             }
         }
+    }
+
+    /// <summary>
+    /// What a panel shows stands under that panel, and every panel, which the code opens, is closed at load. A
+    /// component's objects, each named after its field, go under the panel that contents names for them; a component
+    /// that contents doesn't name puts them under its one panel of its own, if it has one, but for its open button.
+    /// </summary>
+    /// <param name="contents">A component, one of its panel fields, and the fields (panels too) that stand under it.</param>
+    public void PlacePanels(IEnumerable<(Type Owner, string Panel, string[] Fields)> contents)
+    {
+        var listed = contents.ToArray();
+        var panels = new List<GameObject>();
+        foreach (Component component in sceneRoot.GetComponentsInChildren<Component>(true).Where(c => c.GetType().Assembly == GameAssembly))
+        {
+            Dictionary<string, GameObject> own = PanelsOf(component);
+            panels.AddRange(own.Values);
+            var rows = listed.Where(row => row.Owner.IsInstanceOfType(component)).ToArray();
+            foreach ((Type _, string panel, string[] fields) in rows)
+            {
+                foreach (string field in fields)
+                {
+                    component.transform.Find(field).SetParent(own[panel].transform, false);
+                }
+            }
+
+            GameObject[] children = own.Values.Where(panel => panel.transform.parent == component.transform).ToArray();
+            if (rows.Length > 0 || children.Length != 1)
+            {
+                continue;
+            }
+
+            foreach (Transform child in component.GetComponentsInChildren<Transform>(true).Where(t => t.parent == component.transform).ToArray())
+            {
+                if (!own.ContainsValue(child.gameObject) && !child.name.StartsWith(OpenButtonPrefix, StringComparison.Ordinal))
+                {
+                    child.SetParent(children[0].transform, false);
+                }
+            }
+        }
+
+        panels.ForEach(panel => panel.SetActive(false));
+    }
+
+    /// <summary>The component's panels that the scene holds, by field name.</summary>
+    private static Dictionary<string, GameObject> PanelsOf(Component component)
+    {
+        var panels = new Dictionary<string, GameObject>();
+        for (Type type = component.GetType(); type != null && type.Assembly == GameAssembly; type = type.BaseType)
+        {
+            foreach (FieldInfo field in type.GetFields(InstanceFields).Where(f => f.FieldType == typeof(GameObject)
+                         && (PanelNames.Contains(f.Name) || PanelSuffixes.Any(suffix => f.Name.EndsWith(suffix, StringComparison.Ordinal)))))
+            {
+                if (field.GetValue(component) is GameObject panel && panel)
+                {
+                    panels[field.Name] = panel;
+                }
+            }
+        }
+
+        return panels;
     }
 
     /// <summary>Sets a field as the inspector would; a text value for an enum field names the member.</summary>

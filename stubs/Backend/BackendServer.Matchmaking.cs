@@ -335,11 +335,11 @@ public sealed partial class BackendServer
             PlayerRecord top = session.Top.Player;
             if (winnerId == bottom.PlayerId)
             {
-                RecordRankedResult(bottom, top);
+                RecordRankedResult(session, bottom, top);
             }
             else if (winnerId == top.PlayerId)
             {
-                RecordRankedResult(top, bottom);
+                RecordRankedResult(session, top, bottom);
             }
         }
 

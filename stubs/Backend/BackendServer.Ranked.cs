@@ -108,9 +108,10 @@ public sealed partial class BackendServer
     }
 
     /// <summary>
-    /// Records one finished ranked match for both players, newest first in their histories.
+    /// Records one finished ranked match for both players, newest first in their histories: the bottom seat plays
+    /// the azure side, the top seat the crimson.
     /// </summary>
-    private static void RecordRankedResult(PlayerRecord winner, PlayerRecord loser)
+    private static void RecordRankedResult(MatchSession session, PlayerRecord winner, PlayerRecord loser)
     {
         DateTimeOffset now = DateTimeOffset.UtcNow;
         winner.Wins++;
@@ -130,14 +131,16 @@ public sealed partial class BackendServer
         loser.LossStreak++;
         loser.WinStreak = 0;
         loser.RankProgress = Math.Max(0, loser.RankProgress - 1);
-        foreach ((PlayerRecord player, PlayerRecord opponent) in new[] { (winner, loser), (loser, winner) })
+        foreach (PlayerRecord player in new[] { winner, loser })
         {
             player.RankUpdatedAt = now;
             player.MatchHistory.Insert(0, new JsonObject
             {
+                ["matchId"] = session.Id,
                 ["completedAt"] = Iso(now),
                 ["won"] = player == winner,
-                ["opponent"] = RankedIdentityJson(opponent),
+                ["azurePlayer"] = RankedIdentityJson(session.Bottom.Player),
+                ["crimsonPlayer"] = RankedIdentityJson(session.Top.Player),
             });
             if (player.MatchHistory.Count > MatchHistoryLength)
             {

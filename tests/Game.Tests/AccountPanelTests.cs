@@ -40,15 +40,16 @@ public sealed class AccountPanelTests : ClientStartTest
 
         ConfirmSignInCode(code == "000000" ? "111111" : "000000");
 
-        WaitForScreen("ExistingAccountAccessPanelController/statusText: Unable to verify that code. Request a new code if needed.");
+        WaitForScreen("panel/statusText: Unable to verify that code. Request a new code if needed.");
         Assert.Null(state.Session);
         string projectRef = UnityEngine.Object.FindAnyObjectByType<AppEnvironmentProvider>().Config.SupabaseProjectRef;
         Assert.False(new PlayerPrefsAuthSessionRepository(projectRef).TryLoad(out _));
 
         // The backend spends a code only on a right try, so the one sent still works.
+        // The panel closes once the account is restored.
         ConfirmSignInCode(code);
-        WaitForScreen("ExistingAccountAccessPanelController/statusText: Account restored.");
-        Assert.Equal(linked.AuthUserId, state.Session.UserId);
+        Assert.True(EngineLoop.RunUntil(() => state.Session?.UserId == linked.AuthUserId, 10f));
+        Assert.DoesNotContain("panel/statusText", HostConsole.Screen());
         Assert.Equal(linked.PlayerCode, state.Account.Player.PlayerCode);
         HostConsole.Execute("ProfilePanelController.OpenProfilePanel");
         Assert.Contains("ProfilePanelController/playerNameText: Ada", HostConsole.Screen());
@@ -69,14 +70,14 @@ public sealed class AccountPanelTests : ClientStartTest
 
         HostConsole.Execute("ProfilePanelController.OpenDestructiveSettingsPanel");
         // The status load resets the slider, so it is slid once the panel is idle.
-        WaitForScreen("DestructiveActionsPanelController/statusText: Slide to unlock");
+        WaitForScreen("panelRoot/statusText: Slide to unlock");
         HostConsole.Execute("slide unlockSlider 1");
         if (linked)
         {
             string code = CodeSentBy("click deleteAccountButton");
             // The code field shows once the request's reply is in.
             WaitForScreen("A verification code was sent");
-            HostConsole.Execute("type DestructiveActionsPanelController/otpInputField " + code);
+            HostConsole.Execute("type panelRoot/otpInputField " + code);
             WaitForScreen("deleteAccountButton [button]");
         }
         else
@@ -100,8 +101,8 @@ public sealed class AccountPanelTests : ClientStartTest
         HostConsole.Execute("type nameInputField Ada");
         HostConsole.Execute("ProfilePanelController.ConfirmNameUpdate");
         HostConsole.Execute("ProfilePanelController.OpenImageSelectPanel");
-        HostConsole.Execute("ProfilePanelController.SelectPendingCosmetic Icon arbiter_crown");
-        HostConsole.Execute("ProfilePanelController.SelectPendingCosmetic Border wardens_pledge_c");
+        Assert.Equal(string.Empty, HostConsole.Execute("click arbiter_crown"));
+        Assert.Equal(string.Empty, HostConsole.Execute("click wardens_pledge_c"));
         HostConsole.Execute("ProfilePanelController.ConfirmImageSelection");
 
         Assert.True(EngineLoop.RunUntil(() => Bootstrap(state.Session).Player.DisplayName == "Ada", 10f));
@@ -113,7 +114,9 @@ public sealed class AccountPanelTests : ClientStartTest
     /// <summary>Links an e-mail to the signed-in account through the profile panel.</summary>
     private void LinkEmail(string email)
     {
+        // Once shown, the panel's first frame closes its edit panels (its Start), so the player taps after it.
         HostConsole.Execute("ProfilePanelController.OpenProfilePanel");
+        EngineLoop.Step(1f / 60f);
         HostConsole.Execute("click linkOpenButton");
         HostConsole.Execute("type linkEmailInputField " + email);
         HostConsole.Execute("type linkOtpInputField " + CodeSentBy("click linkActionButton"));
@@ -133,14 +136,14 @@ public sealed class AccountPanelTests : ClientStartTest
         state = HostScenes.BuildClientScene().GetComponentInChildren<ApplicationStateProvider>();
         HostConsole.Execute("click ExistingAccountAccessPanelController/openButton");
         HostConsole.Execute("type emailInputField " + email);
-        return CodeSentBy("click ExistingAccountAccessPanelController/actionButton");
+        return CodeSentBy("click ExistingAccountAccessPanelController/panel/actionButton");
     }
 
     private static void ConfirmSignInCode(string code)
     {
         HostConsole.Execute("type otpInputField " + code);
-        WaitForScreen("ExistingAccountAccessPanelController/actionButtonText: Confirm");
-        HostConsole.Execute("click ExistingAccountAccessPanelController/actionButton");
+        WaitForScreen("panel/actionButtonText: Confirm");
+        HostConsole.Execute("click ExistingAccountAccessPanelController/panel/actionButton");
     }
 
     /// <summary>Runs the line that asks for a one-time code and returns the code the backend prints on its console.</summary>

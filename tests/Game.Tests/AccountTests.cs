@@ -61,16 +61,16 @@ public sealed class AccountTests : ClientStartTest
         ApplicationStateProvider state = HostScenes.BuildClientScene().GetComponentInChildren<ApplicationStateProvider>();
         HostConsole.Execute("click privacyContinueButton");
 
-        Assert.True(EngineLoop.RunUntil(() => HostConsole.Screen().Contains("StartupGatePanelController/statusText: Unable to connect."), 10f));
+        Assert.True(EngineLoop.RunUntil(() => HostConsole.Screen().Contains("panel/statusText: Unable to connect."), 10f));
         Assert.Null(state.Session);
-        Assert.Contains("StartupScreenController/playerIdText: ---------", HostConsole.Screen());
+        Assert.Contains("startupScreenRoot/playerIdText: ---------", HostConsole.Screen());
 
         Environment.SetEnvironmentVariable("UNITY_HTTPS_REDIRECT", backend.BaseUrl);
-        HostConsole.Execute("click StartupGatePanelController/retryButton");
+        HostConsole.Execute("click StartupGatePanelController/panel/retryButton");
 
         Assert.True(EngineLoop.RunUntil(() => state.IsReady, 10f));
-        Assert.DoesNotContain("StartupGatePanelController/statusText", HostConsole.Screen());
-        Assert.Contains("StartupScreenController/playerIdText: #IX", HostConsole.Screen());
+        Assert.DoesNotContain("panel/statusText", HostConsole.Screen());
+        Assert.Contains("startupScreenRoot/playerIdText: #IX", HostConsole.Screen());
         HostConsole.Execute("click startButton");
         Assert.True(StartupScreenController.HasEnteredHome);
     }

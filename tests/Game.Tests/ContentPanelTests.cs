@@ -28,7 +28,7 @@ public sealed class ContentPanelTests : ClientStartTest
         Assert.Equal(string.Empty, HostConsole.Execute("click " + ItemButtonPath<ShopPanelController>("missile")));
         HostConsole.Execute("click purchaseButton");
 
-        Assert.True(EngineLoop.RunUntil(() => HostConsole.Screen().Contains("statusPopup/messageText: Missile purchased."), 10f));
+        Assert.True(EngineLoop.RunUntil(() => HostConsole.Screen().Contains("popup/messageText: Missile purchased."), 10f));
         Assert.Contains(state.Account.Entitlements, item => item.ItemId == "missile");
         Assert.Equal(500, state.Account.Wallets.First(wallet => wallet.CurrencyId == Shards).Balance);
     }
@@ -43,14 +43,15 @@ public sealed class ContentPanelTests : ClientStartTest
 
         HostConsole.Execute("click LoadoutPanelController/openButton");
         Assert.Equal(string.Empty, HostConsole.Execute("click " + ItemButtonPath<LoadoutPanelController>("missile")));
-        HostConsole.Execute("click LoadoutPanelController/selectButton");
+        HostConsole.Execute("click LoadoutPanelController/panel/selectButton");
 
         var account = new AccountClient(ApiBaseUrl, new UnityWebRequestJsonHttpClient());
         Assert.True(EngineLoop.RunUntil(() => Run(account.BootstrapAsync(state.Session, CancellationToken.None)).Loadout.WardenId == "missile", 10f));
-        Assert.Contains("LoadoutPanelController/selectedStatusText: Equipped", HostConsole.Screen());
+        Assert.Contains("panel/selectedStatusText: Equipped", HostConsole.Screen());
 
-        // In a match the ability HUD's gauge fills as the missile cools down and empties once it is fired.
-        StartMatchAgainstTheComputer();
+        // In a match the ability HUD's gauge fills as the missile cools down and empties once it is fired (on the Crown
+        // board the match outlasts the cooldown).
+        StartMatchAgainstTheComputer("SelectCrownBoard");
         WardenAbilityIndicatorView bottom = Object.FindObjectsByType<WardenAbilityIndicatorView>().First(view => view.PlayerSlot == PlayerSlot.Bottom);
         Material gauge = ((Image)SceneWiring.GetField(bottom, "fillImage")).material;
         int fillAmount = Shader.PropertyToID("_FillAmount");
@@ -62,7 +63,9 @@ public sealed class ContentPanelTests : ClientStartTest
     public void MatchesCompleteAMissionWhoseRewardIsClaimedInTheMissionPanel()
     {
         // With auto-claim off the reward waits for the panel's claim.
-        HostConsole.Execute("click autoClaimMissionsToggle");
+        HostConsole.Execute("PlayerSettingsController.OpenSettingsPanel");
+        Assert.Equal(string.Empty, HostConsole.Execute("click autoClaimMissionsToggle"));
+        HostConsole.Execute("PlayerSettingsController.CloseSettingsPanel");
         for (int match = 0; match < 3; match++)
         {
             StartMatchAgainstTheComputer();
@@ -74,7 +77,7 @@ public sealed class ContentPanelTests : ClientStartTest
         }
 
         HostConsole.Execute("click MissionPanelController/openButton");
-        Assert.True(EngineLoop.RunUntil(() => HostConsole.Screen().Contains("MissionPanelController/claimAllButton [button]"), 10f));
+        Assert.True(EngineLoop.RunUntil(() => HostConsole.Screen().Contains("panel/claimAllButton [button]"), 10f));
         Assert.Equal(string.Empty, HostConsole.Execute("click dailyRows/1/claimButton"));
 
         Assert.True(EngineLoop.RunUntil(() => state.Account.Wallets.First(wallet => wallet.CurrencyId == Shards).Balance == 1050, 10f));
@@ -85,13 +88,13 @@ public sealed class ContentPanelTests : ClientStartTest
     {
         HostConsole.Execute("RankedPanelController.OpenHub");
 
-        Assert.True(EngineLoop.RunUntil(() => HostConsole.Screen().Contains("RankedPanelController/nextRankText: Next Rank: Bronze 2"), 10f));
-        Assert.Contains("RankedPanelController/rankStatusText: Rank up in 3 consecutive wins", HostConsole.Screen());
+        Assert.True(EngineLoop.RunUntil(() => HostConsole.Screen().Contains("matchPanel/nextRankText: Next Rank: Bronze 2"), 10f));
+        Assert.Contains("matchPanel/rankStatusText: Rank up in 3 consecutive wins", HostConsole.Screen());
     }
 
-    private static void StartMatchAgainstTheComputer()
+    private static void StartMatchAgainstTheComputer(string board = "SelectSmallBoard")
     {
-        foreach (string line in new[] { "SelectVsAI", "SelectNormalAI", "SelectSmallBoard", "SelectSingleBall" })
+        foreach (string line in new[] { "SelectVsAI", "SelectNormalAI", board, "SelectSingleBall" })
         {
             HostConsole.Execute("MatchFlowCoordinator." + line);
         }

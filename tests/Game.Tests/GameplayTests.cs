@@ -77,10 +77,25 @@ public sealed class GameplayTests : IDisposable
     }
 
     [Fact]
-    public void BarrageFiresPairsFromBothEndsOfThePaddleWhileActive()
+    public void BarrageFiresAllItsVolleysInPairsFromBothEndsOfThePaddleOverItsActiveTime()
     {
-        StartMatch(WardenAbilityKind.Barrage, WardenAbilityKind.Equaliser, 0u, true);
-        Assert.True(RunUntil(snapshot => CountProjectiles(snapshot, WardenAbilityProjectileKind.Barrage) == 2));
+        StartMatch(WardenAbilityKind.Barrage, WardenAbilityKind.Equaliser, 0u, true, BoardType.Crown);
+        // Payload byte 2 counts the volleys fired; the ability starts cooling down.
+        var activeTicks = new HashSet<ushort>();
+        byte volleys = 0;
+        bool Track(NetworkSnapshot snapshot)
+        {
+            NetworkWardenAbilityState barrage = BottomAbility(snapshot);
+            if ((WardenAbilityState)barrage.state == WardenAbilityState.Active)
+            {
+                activeTicks.Add(snapshot.tick);
+                volleys = barrage.payload[2];
+            }
+
+            return activeTicks.Count > 0 && (WardenAbilityState)barrage.state == WardenAbilityState.Cooldown;
+        }
+
+        Assert.True(RunUntil(snapshot => Track(snapshot) | CountProjectiles(snapshot, WardenAbilityProjectileKind.Barrage) == 2));
 
         NetworkAbilityProjectileState[] pair = FindProjectiles(Last, WardenAbilityProjectileKind.Barrage);
         float paddleX = NetworkPacker.UnpackPosition(Last.paddles[0].positionX);
@@ -89,6 +104,12 @@ public sealed class GameplayTests : IDisposable
         Assert.Equal(paddleX - rules.paddleHalfWidth, leftX, 2);
         Assert.Equal(paddleX + rules.paddleHalfWidth, rightX, 2);
         Assert.Equal(WardenAbilityState.Active, (WardenAbilityState)BottomAbility(Last).state);
+
+        // One simulation step a tick: the ten volleys all come within its active time (on the Crown board the rally
+        // outlasts it).
+        Assert.True(RunUntil(Track));
+        Assert.Equal(10, volleys);
+        Assert.Equal(BarrageAbilityRuntime.GetActiveDurationTicks(rules), activeTicks.Count);
     }
 
     [Fact]
@@ -173,21 +194,23 @@ public sealed class GameplayTests : IDisposable
     private NetworkSnapshot Previous => snapshots[checkedCount - 2];
 
     /// <summary>
-    /// Builds the network services of the scene, sets the session as the local match flow does,
-    /// and lets the bootstrap start the data simulation.
+    /// Builds the network services of the scene, woken as the scene wakes them (the bootstrap, which wires the loop,
+    /// before the loop), sets the session as the local match flow does, and lets the bootstrap start the data simulation.
     /// </summary>
     private void StartMatch(WardenAbilityKind bottomAbility, WardenAbilityKind topAbility, uint matchSeed, bool computerOnBothSides, BoardType boardType = BoardType.Small)
     {
         GameObject network = new GameObject("LocalNetwork");
+        network.SetActive(false);
         NetworkSessionController session = network.AddComponent<NetworkSessionController>();
         clock = network.AddComponent<NetworkSimulationClock>();
         NetworkSnapshotService snapshotService = network.AddComponent<NetworkSnapshotService>();
-        loop = network.AddComponent<NetworkLocalLoop>();
         NetworkLocalBootstrap bootstrap = network.AddComponent<NetworkLocalBootstrap>();
+        loop = network.AddComponent<NetworkLocalLoop>();
         SceneWiring.SetField(bootstrap, "sessionController", session);
         SceneWiring.SetField(bootstrap, "simulationClock", clock);
         SceneWiring.SetField(bootstrap, "snapshotService", snapshotService);
         SceneWiring.SetField(bootstrap, "localLoop", loop);
+        network.SetActive(true);
 
         NetworkSessionConfig config = session.SessionConfig;
         config.matchSeed = matchSeed;
@@ -206,7 +229,6 @@ public sealed class GameplayTests : IDisposable
         rules = WardenAbilityPresentationUtility.CreateRules(session.SessionConfig);
 
         loop.SnapshotStored += snapshots.Add;
-        bootstrap.WireServices();
         Assert.True(bootstrap.ConfigureAuthoritativeSimulation());
         clock.SetAutomaticRun(true);
     }

@@ -17,13 +17,17 @@ public sealed class LocalPlayTests : ClientStartTest
         HostConsole.Execute("MatchFlowCoordinator.SelectSmallBoard");
         HostConsole.Execute("MatchFlowCoordinator.SelectSingleBall");
 
-        // Nobody moves a paddle: the bottom player serves with the launch key, the top one with a finger on its half.
+        // Nobody moves a paddle: the bottom player serves with the launch key, the top one with a finger dragged on its
+        // half (while a finger is down the screen's touches route both players, so the key waits till it is lifted).
         int frame = 0;
         bool ended = EngineLoop.RunUntil(() =>
         {
-            if (++frame % 30 == 0)
+            if (++frame % 60 == 0)
             {
                 HostConsole.Execute("launch");
+            }
+            else if (frame % 60 == 30)
+            {
                 HostConsole.Execute("swipe 540 1500 100 -300");
             }
 
@@ -35,21 +39,28 @@ public sealed class LocalPlayTests : ClientStartTest
         Assert.Contains("gameResultText: " + winner, HostConsole.Screen());
 
         // The takeover over, the panel's rematch button starts the match again and hides the panel; in it the bottom
-        // player holds the right arrow key a while, and the paddle moves right.
+        // player holds the right arrow key a while, and the paddle moves right; the top player's finger held on the
+        // right of the screen moves the top paddle right too.
         Assert.True(EngineLoop.RunUntil(() => HostConsole.Execute("click gameOverPanel/rematchButton") == string.Empty, 10f));
         Assert.DoesNotContain("gameResultText", HostConsole.Screen());
         Assert.True(EngineLoop.RunUntil(() => manager.CurrentState == GameState.Starting, 10f));
         float startX = manager.BottomPlayerPaddle.transform.position.x;
         HostConsole.Execute("hold right 0.5");
         Assert.True(EngineLoop.RunUntil(() => manager.BottomPlayerPaddle.transform.position.x > startX + 0.5f, 5f));
+        float topStartX = manager.TopPlayerPaddle.transform.position.x;
+        HostConsole.Execute("swipe 900 1500 0 0 0.5");
+        Assert.True(EngineLoop.RunUntil(() => manager.TopPlayerPaddle.transform.position.x > topStartX + 0.5f, 5f));
     }
 
     [Fact]
     public void TutorialGoesStageByStageToCompletedThenTheDualTutorialHandsItsBallToTheComputer()
     {
-        GameObject scene = SignInToHome();
-        IxleTorManager manager = scene.GetComponentInChildren<IxleTorManager>();
-        HostConsole.Execute("HelpUIController.AcceptTutorial");
+        IxleTorManager manager = SignInToHome().GetComponentInChildren<IxleTorManager>();
+        // The help panel offers the two-player tutorial only once the single one is completed; the first start's offer
+        // starts the single one.
+        HostConsole.Execute("HelpUIController.ShowHelpPanel");
+        Assert.StartsWith("no active button", HostConsole.Execute("click dualTutorialButton"));
+        Assert.Equal(string.Empty, HostConsole.Execute("click acceptButton"));
         Assert.Equal(BoardType.Tutorial, manager.BoardType);
         Assert.True(EngineLoop.RunUntil(() => manager.IsMatchActive, 5f));
         Ball ball = manager.PrimaryBall;
@@ -98,7 +109,6 @@ public sealed class LocalPlayTests : ClientStartTest
 
         HostConsole.Execute("MatchFlowCoordinator.ReturnToHome");
         HostConsole.Execute("HelpUIController.ShowHelpPanel");
-        Assert.True(((GameObject)SceneWiring.GetField(scene.GetComponentInChildren<HelpUIController>(), "dualTutorialButton")).activeSelf);
         Assert.Equal(string.Empty, HostConsole.Execute("click dualTutorialButton"));
         Assert.Equal(GameType.DualBall, manager.GameType);
         Assert.True(AtStage("Dual Ball Tutorial"));
@@ -130,29 +140,21 @@ public sealed class LocalPlayTests : ClientStartTest
     [Fact]
     public void TutorialOfferShowsOnceOnEnteringHomeUntilSkipped()
     {
-        GameObject onboarding = HiddenOnboardingPanel(SignIn());
+        SignIn();
+        Assert.DoesNotContain("onboardingPanel", HostConsole.Screen());
         HostConsole.Execute("click startButton");
-        Assert.True(onboarding.activeSelf);
-        HostConsole.Execute("HelpUIController.SkipTutorialPrompt");
-        Assert.False(onboarding.activeSelf);
+        Assert.Equal(string.Empty, HostConsole.Execute("click onboardingPanel/skipButton"));
+        Assert.DoesNotContain("onboardingPanel", HostConsole.Screen());
 
         EngineLoop.Reset();
-        onboarding = HiddenOnboardingPanel(SignIn());
+        SignIn();
         HostConsole.Execute("click startButton");
-        Assert.False(onboarding.activeSelf);
+        Assert.DoesNotContain("onboardingPanel", HostConsole.Screen());
     }
 
     /// <summary>The tutorial's popup shows the stage of that title.</summary>
     private static bool AtStage(string title)
     {
         return HostConsole.Screen().Contains("popupTitleText: " + title);
-    }
-
-    /// <summary>The offer panel as the scene holds it, hidden until HelpUIController shows it (the host's scene starts every panel shown).</summary>
-    private static GameObject HiddenOnboardingPanel(GameObject scene)
-    {
-        var panel = (GameObject)SceneWiring.GetField(scene.GetComponentInChildren<HelpUIController>(), "onboardingPanel");
-        panel.SetActive(false);
-        return panel;
     }
 }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Threading;
 using System.Threading.Tasks;
 using UnityEngine;
 using Xunit;
@@ -7,7 +8,7 @@ using Xunit;
 /// <summary>
 /// An online match through matchmaking: a hosted dedicated server registers with the backend
 /// stand-in, two signed-in clients queue through the proxy, are paired and meet on that server, where the client
-/// start's court follows the server's snapshots.
+/// start's court follows the server's snapshots, and play to a result that the ranked history shows.
 /// </summary>
 public sealed class MatchmakingTests : ClientStartTest
 {
@@ -43,6 +44,7 @@ public sealed class MatchmakingTests : ClientStartTest
 
         // The first device queues from its ranked hub as a player would.
         GameObject bottom = SignInToHome();
+        NameOnTheBackend(bottom, "Ada");
         HostConsole.Execute("MatchFlowCoordinator.SelectVsOnline");
         HostConsole.Execute("click findOpponentButton");
 
@@ -50,6 +52,7 @@ public sealed class MatchmakingTests : ClientStartTest
         new PlayerPrefsAuthSessionRepository("your-development-project-ref").Clear();
         GameObject top = HostScenes.BuildClientScene();
         Assert.True(EngineLoop.RunUntil(() => top.GetComponentInChildren<ApplicationStateProvider>().IsReady, 10f));
+        NameOnTheBackend(top, "Grace");
         List<NetworkTransportMessage> topMessages = new List<NetworkTransportMessage>();
         top.GetComponentInChildren<DirectTransportService>().MessageReceived += topMessages.Add;
 
@@ -59,6 +62,20 @@ public sealed class MatchmakingTests : ClientStartTest
 
         IxleTorManager bottomManager = bottom.GetComponentInChildren<IxleTorManager>();
         Assert.True(EngineLoop.RunUntil(() => ServerTests.ServesAndShowsServerState(bottomManager, top, topMessages), 10f, 0.05f));
+
+
+        // Played to its result, which the server reports to the proxy; back home, the ranked hub's history row names
+        // both players on their sides (the first to queue sits at the bottom, on the azure side).
+        Assert.True(EngineLoop.RunUntil(() =>
+        {
+            ServerTests.ServesAndShowsServerState(bottomManager, top, topMessages);
+            return bottomManager.CurrentState == GameState.GameOver;
+        }, 60f, 0.05f));
+        Assert.True(EngineLoop.RunUntil(() => HostConsole.Execute("click gameOverPanel/homeButton") == string.Empty, 10f));
+        HostConsole.Execute("MatchFlowCoordinator.SelectVsOnline");
+        HostConsole.Execute("click historyTabButton");
+        Assert.True(EngineLoop.RunUntil(() => HostConsole.Screen().Contains("azureIdentityView/playerNameText: Ada")
+            && HostConsole.Screen().Contains("crimsonIdentityView/playerNameText: Grace"), 10f), HostConsole.Screen());
     }
 
     [Fact]
@@ -67,13 +84,13 @@ public sealed class MatchmakingTests : ClientStartTest
         SignInToHome();
         HostConsole.Execute("MatchFlowCoordinator.SelectVsOnline");
         HostConsole.Execute("click findOpponentButton");
-        Assert.True(EngineLoop.RunUntil(() => HostConsole.Screen().Contains("MatchmakingPanelController/statusText: Looking for match..."), 10f));
+        Assert.True(EngineLoop.RunUntil(() => HostConsole.Screen().Contains("matchmakingRoot/statusText: Looking for match..."), 10f));
 
         HostConsole.Execute("click cancelButton");
 
         // The queue's next status poll (a second apart) reads the ticket it cancelled.
         Assert.False(EngineLoop.RunUntil(() => HostConsole.Screen().Contains("onlineErrorText"), 3f), HostConsole.Screen());
-        Assert.Contains("RankedPanelController/findOpponentButton", HostConsole.Screen());
+        Assert.Contains("rankedPanelRoot/findOpponentButton", HostConsole.Screen());
     }
 
     /// <summary>
@@ -86,6 +103,14 @@ public sealed class MatchmakingTests : ClientStartTest
         await client.GetComponentInChildren<DedicatedServerSessionCoordinator>().ConnectToDedicatedServerAsync(
             connectInfo,
             matchmaking.ServerConnectTimeoutSeconds);
+    }
+
+    /// <summary>The player's name, as set on another device before this match.</summary>
+    private static void NameOnTheBackend(GameObject client, string displayName)
+    {
+        string apiBaseUrl = client.GetComponentInChildren<AppEnvironmentProvider>().Config.ApiBaseUrl;
+        Run(new AccountClient(apiBaseUrl, new UnityWebRequestJsonHttpClient()).UpdateProfileAsync(
+            client.GetComponentInChildren<ApplicationStateProvider>().Session, displayName, DateTimeOffset.UtcNow, CancellationToken.None));
     }
 
     private void Set(string name, string value)

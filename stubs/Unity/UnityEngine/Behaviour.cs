@@ -21,6 +21,9 @@ namespace UnityEngine
             }
         }
 
-        public bool isActiveAndEnabled => enabledSelf && owner != null && owner.activeInHierarchy;
+        /// <summary>As in Unity, a script counts as active and enabled only once its OnEnable has been sent.</summary>
+        public bool isActiveAndEnabled => this is MonoBehaviour behaviour
+            ? behaviour.enableSent
+            : enabledSelf && owner != null && owner.activeInHierarchy;
     }
 }
