@@ -70,36 +70,37 @@ public sealed class SceneWiring
     public void PlacePanels(IEnumerable<(Type Owner, string Panel, string[] Fields)> contents)
     {
         var listed = contents.ToArray();
-        var panels = new List<GameObject>();
+        var allPanels = new List<GameObject>();
         foreach (Component component in sceneRoot.GetComponentsInChildren<Component>(true).Where(c => c.GetType().Assembly == GameAssembly))
         {
-            Dictionary<string, GameObject> own = PanelsOf(component);
-            panels.AddRange(own.Values);
+            Dictionary<string, GameObject> panels = PanelsOf(component);
+            allPanels.AddRange(panels.Values);
             var rows = listed.Where(row => row.Owner.IsInstanceOfType(component)).ToArray();
             foreach ((Type _, string panel, string[] fields) in rows)
             {
                 foreach (string field in fields)
                 {
-                    component.transform.Find(field).SetParent(own[panel].transform, false);
+                    component.transform.Find(field).SetParent(panels[panel].transform, false);
                 }
             }
 
-            GameObject[] children = own.Values.Where(panel => panel.transform.parent == component.transform).ToArray();
-            if (rows.Length > 0 || children.Length != 1)
+            // Its own panels are those made for it; a shared one stands under the component that named it first.
+            GameObject[] ownPanels = panels.Values.Where(panel => panel.transform.parent == component.transform).ToArray();
+            if (rows.Length > 0 || ownPanels.Length != 1)
             {
                 continue;
             }
 
             foreach (Transform child in component.GetComponentsInChildren<Transform>(true).Where(t => t.parent == component.transform).ToArray())
             {
-                if (!own.ContainsValue(child.gameObject) && !child.name.StartsWith(OpenButtonPrefix, StringComparison.Ordinal))
+                if (!panels.ContainsValue(child.gameObject) && !child.name.StartsWith(OpenButtonPrefix, StringComparison.Ordinal))
                 {
-                    child.SetParent(children[0].transform, false);
+                    child.SetParent(ownPanels[0].transform, false);
                 }
             }
         }
 
-        panels.ForEach(panel => panel.SetActive(false));
+        allPanels.ForEach(panel => panel.SetActive(false));
     }
 
     /// <summary>The component's panels that the scene holds, by field name.</summary>
