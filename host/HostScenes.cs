@@ -150,6 +150,30 @@ public static class HostScenes
     };
 
     /// <summary>
+    /// Buttons that the scene links to hiding the panel they stand in, a call the code doesn't make: the rematch
+    /// button's second call, and the help panel's close (HelpUIController hides its panel only when a tutorial begins).
+    /// </summary>
+    private static readonly (Type Owner, string Button)[] PanelCloseButtons =
+    {
+        (typeof(MatchFlowCoordinator), "gameOverPanel/rematchButton"),
+        (typeof(HelpUIController), "helpPanel/closeButton")
+    };
+
+    /// <summary>
+    /// Scene objects that stand under another component's panel, so they show and take taps only with it: the home
+    /// menu holds the home panels' open buttons (each under an object named after its component), the match panel
+    /// the ability HUD (no field: the component's own object).
+    /// </summary>
+    private static readonly (Type Owner, string Panel, Type Holder, string Field)[] PanelsHolding =
+    {
+        (typeof(MatchFlowCoordinator), "homeMenuPanel", typeof(LoadoutPanelController), "openButton"),
+        (typeof(MatchFlowCoordinator), "homeMenuPanel", typeof(ShopPanelController), "openButton"),
+        (typeof(MatchFlowCoordinator), "homeMenuPanel", typeof(MissionPanelController), "openButton"),
+        (typeof(MatchFlowCoordinator), "homeMenuPanel", typeof(ExistingAccountAccessPanelController), "openButton"),
+        (typeof(MatchFlowCoordinator), "gamePanel", typeof(WardenAbilityHudController), null)
+    };
+
+    /// <summary>
     /// Settings for the client's configuration assets. The defaults pass AppEnvironmentConfig's checks; the https
     /// addresses reach the backend stand-in only through UNITY_HTTPS_REDIRECT.
     /// </summary>
@@ -227,6 +251,7 @@ public static class HostScenes
         FillCosmeticLibrary(root);
         PlaceSpawnPoints(root.GetComponentInChildren<IxleTorManager>(true));
         LinkButtons(root);
+        PlaceUnderPanels(root);
         FillGameOverPanel(root.GetComponentInChildren<GameOverPanelController>(true));
         SceneWiring.SetField(root.GetComponentInChildren<PlayerSettingsController>(true), "connectivityIndicators",
             root.GetComponentsInChildren<ConnectivityIndicatorView>(true).Select(view => view.gameObject).ToArray());
@@ -246,30 +271,62 @@ public static class HostScenes
     {
         foreach ((Type ownerType, string path, string method) in ButtonLinks)
         {
-            Component owner = root.GetComponentsInChildren<Component>(true).First(ownerType.IsInstanceOfType);
-            string[] names = path.Split('/');
-            object held = SceneWiring.GetField(owner, names[0]);
-            Transform node = held is GameObject heldObject ? heldObject.transform : ((Component)held).transform;
-            foreach (string name in names.Skip(1))
+            Component owner = SceneComponent(root, ownerType);
+            SceneButton(owner, path).onClick.AddListener((UnityAction)Delegate.CreateDelegate(typeof(UnityAction), owner, method));
+        }
+
+        foreach ((Type ownerType, string path) in PanelCloseButtons)
+        {
+            Component owner = SceneComponent(root, ownerType);
+            var panel = (GameObject)SceneWiring.GetField(owner, path.Split('/')[0]);
+            SceneButton(owner, path).onClick.AddListener(() => panel.SetActive(false));
+        }
+    }
+
+    private static Component SceneComponent(GameObject root, Type type)
+    {
+        return root.GetComponentsInChildren<Component>(true).First(type.IsInstanceOfType);
+    }
+
+    /// <summary>The button at path: the owner's field holding its object, then the names of the objects under it.</summary>
+    private static Button SceneButton(Component owner, string path)
+    {
+        string[] names = path.Split('/');
+        object held = SceneWiring.GetField(owner, names[0]);
+        Transform node = held is GameObject heldObject ? heldObject.transform : ((Component)held).transform;
+        foreach (string name in names.Skip(1))
+        {
+            node = node.Find(name) ? node.Find(name) : Child(node.gameObject, name, typeof(Button)).transform;
+        }
+
+        return node.GetComponent<Button>() ? node.GetComponent<Button>() : node.gameObject.AddComponent<Button>();
+    }
+
+    private static void PlaceUnderPanels(GameObject root)
+    {
+        foreach ((Type ownerType, string panelField, Type holderType, string field) in PanelsHolding)
+        {
+            var panel = (GameObject)SceneWiring.GetField(SceneComponent(root, ownerType), panelField);
+            Component holder = SceneComponent(root, holderType);
+            if (field == null)
             {
-                node = node.Find(name) ? node.Find(name) : Child(node.gameObject, name, typeof(Button)).transform;
+                holder.transform.SetParent(panel.transform, false);
+                continue;
             }
 
-            Button button = node.GetComponent<Button>() ? node.GetComponent<Button>() : node.gameObject.AddComponent<Button>();
-            button.onClick.AddListener((UnityAction)Delegate.CreateDelegate(typeof(UnityAction), owner, method));
+            ((Component)SceneWiring.GetField(holder, field)).transform.SetParent(Child(panel, holderType.Name).transform, false);
         }
     }
 
     /// <summary>
     /// The game-over panel: its buttons are the controls that the takeover reveals, and its takeover material has an
-    /// address. The rematch button also hides the panel, a second call the scene puts on that button.
+    /// address.
     /// </summary>
     private static void FillGameOverPanel(GameOverPanelController controller)
     {
         var panel = (GameObject)SceneWiring.GetField(controller, "gameOverRoot");
         Button[] buttons = panel.GetComponentsInChildren<Button>(true);
         SceneWiring.SetField(controller, "controlsToRevealAfterTakeover", buttons.Select(button => button.gameObject).ToArray());
-        panel.transform.Find("rematchButton").GetComponent<Button>().onClick.AddListener(() => panel.SetActive(false));
         SceneWiring.SetField(controller, "takeoverSourceMaterialAddress", "ui/game_over/takeover/material");
     }
 

@@ -134,7 +134,7 @@ public sealed class AccountPanelTests : ClientStartTest
         EngineLoop.Reset();
         Environment.SetEnvironmentVariable("UNITY_PLAYERPREFS_PATH", otherDevicePrefsPath);
         state = HostScenes.BuildClientScene().GetComponentInChildren<ApplicationStateProvider>();
-        HostConsole.Execute("click ExistingAccountAccessPanelController/openButton");
+        HostConsole.Execute("click switchAccountButton");
         HostConsole.Execute("type emailInputField " + email);
         return CodeSentBy("click ExistingAccountAccessPanelController/panel/actionButton");
     }

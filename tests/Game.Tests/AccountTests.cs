@@ -59,6 +59,8 @@ public sealed class AccountTests : ClientStartTest
 
         Environment.SetEnvironmentVariable("UNITY_HTTPS_REDIRECT", "http://127.0.0.1:" + closedPort);
         ApplicationStateProvider state = HostScenes.BuildClientScene().GetComponentInChildren<ApplicationStateProvider>();
+        // The home menu's panels take no tap before the privacy notice is accepted.
+        Assert.StartsWith("no active button", HostConsole.Execute("click ShopPanelController/openButton"));
         HostConsole.Execute("click privacyContinueButton");
 
         Assert.True(EngineLoop.RunUntil(() => HostConsole.Screen().Contains("panel/statusText: Unable to connect."), 10f));

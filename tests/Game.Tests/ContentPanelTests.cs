@@ -52,7 +52,9 @@ public sealed class ContentPanelTests : ClientStartTest
         // In a match the ability HUD's gauge fills as the missile cools down and empties once it is fired (on the Crown
         // board the match outlasts the cooldown).
         StartMatchAgainstTheComputer("SelectCrownBoard");
-        WardenAbilityIndicatorView bottom = Object.FindObjectsByType<WardenAbilityIndicatorView>().First(view => view.PlayerSlot == PlayerSlot.Bottom);
+        // The HUD stands in the match panel, which shows once the match begins.
+        WardenAbilityIndicatorView bottom = null;
+        Assert.True(EngineLoop.RunUntil(() => (bottom = Object.FindObjectsByType<WardenAbilityIndicatorView>().FirstOrDefault(view => view.PlayerSlot == PlayerSlot.Bottom)) != null, 10f));
         Material gauge = ((Image)SceneWiring.GetField(bottom, "fillImage")).material;
         int fillAmount = Shader.PropertyToID("_FillAmount");
         Assert.True(EngineLoop.RunUntil(() => HostConsole.Execute("launch") == string.Empty && gauge.GetFloat(fillAmount) == 1f, 30f));
