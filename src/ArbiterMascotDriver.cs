@@ -808,6 +808,7 @@ public sealed class ArbiterMascotDriver : MonoBehaviour
             fragments[i].wobbleDirection = GetStableDirection(i);
         }
 
+        EnsureInitialized();
         ResetToActivePreset();
     }
 
