@@ -269,7 +269,7 @@ public sealed class ArbiterMascotUIDriver : MonoBehaviour
         if (!materialInstance)
             return;
 
-        // Destroy is deferred and only allowed in play mode. In edit mode (OnDisable, context
+        // Destroy is deferred and only allowed in play mode. In edit mode (OnDestroy, context
         // menu) the instance has to be removed immediately.
         if (Application.isPlaying)
             Destroy(materialInstance);
@@ -800,10 +800,10 @@ public sealed class ArbiterMascotUIDriver : MonoBehaviour
         ResetToActivePreset();
     }
 
-    private void OnDisable()
+    private void OnDestroy()
     {
-        // Instances live only while the component is enabled. OnEnable recreates them through
-        // EnsureInitialized.
+        // Instances live as long as the component, so images keep valid materials while it is
+        // disabled. OnEnable reuses them through EnsureInitialized.
         DestroyMaterialInstances();
     }
 
