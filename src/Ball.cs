@@ -758,6 +758,7 @@ public class Ball : MonoBehaviour
             ResolveDualBallClash(otherDuelBall);
             return;
         }
+        if (otherDuelBall) return;
 
         ApplyRuntimeNonWallCollisionDrift();
         IncreaseComboStack();
