@@ -331,10 +331,10 @@ public sealed class DataSessionSimulation : IDuelSessionSimulation
             return true;
         }
 
-        // In dual-ball mode Bottom can only capture ball 0, while Top can capture ball 1 or any
-        // ball currently Red.
+        // In dual-ball mode Bottom can capture ball 0 or any ball currently Blue, while Top can
+        // capture ball 1 or any ball currently Red.
         return playerSlot == NetworkPlayerSlot.Bottom
-            ? ball.ballId == 0
+            ? ball.ballId == 0 || ball.faction == BrickFaction.Blue
             : ball.ballId == 1 || ball.faction == BrickFaction.Red;
     }
 

@@ -150,6 +150,20 @@ public sealed class GameplayTests : IDisposable
     }
 
     [Fact]
+    public void InDualBallEitherSideCanCaptureTheOtherBallWhileItCarriesItsColour()
+    {
+        var simulation = new DataSessionSimulation();
+        simulation.Initialize(new ServerSessionConfig { gameType = GameType.DualBall, boardType = BoardType.Small, tickRate = 60 });
+
+        bool Eligible(byte ballId, BrickFaction faction, NetworkPlayerSlot slot) =>
+            simulation.IsCaptureEligibleBall(new DataBallState { active = true, ballId = ballId, faction = faction }, slot);
+
+        Assert.True(Eligible(1, BrickFaction.Blue, NetworkPlayerSlot.Bottom));
+        Assert.True(Eligible(0, BrickFaction.Red, NetworkPlayerSlot.Top));
+        Assert.False(Eligible(1, BrickFaction.Red, NetworkPlayerSlot.Bottom));
+    }
+
+    [Fact]
     public void DisruptOrbSlowsTheOpposingPaddle()
     {
         StartMatch(WardenAbilityKind.Disrupt, WardenAbilityKind.Equaliser, 0u, true);
