@@ -371,7 +371,16 @@ public sealed class DedicatedServerRegistrationService : MonoBehaviour
     {
         if (!string.IsNullOrWhiteSpace(responseText))
         {
-            ApiErrorResponse parsed = JsonUtility.FromJson<ApiErrorResponse>(responseText);
+            ApiErrorResponse parsed = null;
+            try
+            {
+                parsed = JsonUtility.FromJson<ApiErrorResponse>(responseText);
+            }
+            catch (ArgumentException)
+            {
+                // A body that is not JSON uses the fallback message below.
+            }
+
             if (parsed != null)
             {
                 if (string.IsNullOrWhiteSpace(parsed.message))
