@@ -63,9 +63,20 @@ public sealed class DedicatedServerSessionCoordinator : MonoBehaviour
         DirectTransportService updatedDirectTransportService,
         ServerHost updatedServerHost = null)
     {
+        bool subscribed = isActiveAndEnabled;
+        if (subscribed)
+        {
+            OnDisable();
+        }
+
         sessionController = updatedSessionController;
         directTransportService = updatedDirectTransportService;
         serverHost = updatedServerHost;
+
+        if (subscribed)
+        {
+            OnEnable();
+        }
     }
 
     /// <summary>
