@@ -256,6 +256,10 @@ public sealed class GameOverPanelController : MonoBehaviour
                 }
 
             case PlayerMode.OnlinePvP:
+                if (winningFaction != BrickFaction.Red && winningFaction != BrickFaction.Blue)
+                {
+                    return "Draw!";
+                }
                 return GetOnlineWinnerName(winningFaction) + " Wins!";
 
             default:
