@@ -70,10 +70,11 @@ public sealed class ImageSpriteBinder : MonoBehaviour
             return;
         }
 
-        // With nothing bound, ClearBinding hides the image and also wipes the collection fields.
+        // With nothing bound, the image is hidden; a partly filled collection pair is kept.
         if (string.IsNullOrWhiteSpace(spriteAddress))
         {
-            ClearBinding();
+            targetImage.sprite = null;
+            targetImage.enabled = false;
             return;
         }
 
