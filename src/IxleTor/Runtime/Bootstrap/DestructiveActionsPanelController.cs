@@ -334,8 +334,8 @@ namespace IxleTor.Runtime.Bootstrap
 
             bool returnToGuestConfirmReady =
                 selectedAction == AccountDestructiveActionType.ReturnToGuest &&
-                RequiresOtpEntry() &&
-                otpReady;
+                ((RequiresOtpEntry() && otpReady) ||
+                 state == DestructivePanelState.AwaitingFinalConfirmation);
 
             // Selecting return to guest needs a linked email. Guests see the description saying
             // that no email is linked.
@@ -370,12 +370,12 @@ namespace IxleTor.Runtime.Bootstrap
                 !hasSelectedAction &&
                 unlocked;
 
-            // A guest deletion is confirmed by a second press in the AwaitingFinalConfirmation
-            // state. No code is involved.
+            // A guest deletion, or one for which the server requires no code, is confirmed by a
+            // second press in the AwaitingFinalConfirmation state. No code is involved.
             bool guestDeleteFinalReady =
                 hasSelectedAction &&
                 selectedAction == AccountDestructiveActionType.DeleteAccount &&
-                !linkedAccount &&
+                (!linkedAccount || !requiresOtp) &&
                 state == DestructivePanelState.AwaitingFinalConfirmation;
 
             bool linkedDeleteOtpReady =
