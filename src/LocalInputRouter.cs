@@ -407,7 +407,9 @@ public class LocalInputRouter : MonoBehaviour
             isActive = true,
             playerSlot = PlayerMode == PlayerMode.OnlinePvP
                 ? ResolveOnlinePrimaryPlayerSlot()
-                : ResolveTouchPlayerSlot(position),
+                : PlayerMode == PlayerMode.PvAI
+                    ? PlayerSlot.Bottom
+                    : ResolveTouchPlayerSlot(position),
             startPosition = position
         };
 

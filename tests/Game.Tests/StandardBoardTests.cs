@@ -55,7 +55,11 @@ public sealed class StandardBoardTests : ClientStartTest
         ServeCoordinator serve = UnityEngine.Object.FindAnyObjectByType<ServeCoordinator>();
         BallFalloutTrigger[] edges = UnityEngine.Object.FindObjectsByType<BallFalloutTrigger>();
 
-        // The opening ball gets past the computer; the player serves up and to the right with the launch key.
+        // The opening ball gets past the computer; against it the whole screen is the player's, so a finger dragged up
+        // from the top half serves. Past the computer again, the player serves up and to the right with the launch key.
+        Enter(ball, edges.Single(e => e.Faction == BrickFaction.Red).GetComponent<Collider2D>());
+        HostConsole.Execute("swipe 540 1200 100 400");
+        Assert.True(EngineLoop.RunUntil(() => ball.Body.linearVelocity.y > 0f, 5f, FrameSeconds));
         Enter(ball, edges.Single(e => e.Faction == BrickFaction.Red).GetComponent<Collider2D>());
         HostConsole.Execute("launch");
         Assert.True(EngineLoop.RunUntil(() => ball.Body.linearVelocity.y > 0f, 5f, FrameSeconds));
