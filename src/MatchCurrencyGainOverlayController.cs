@@ -62,8 +62,8 @@ public sealed class MatchCurrencyGainOverlayController : MonoBehaviour
     }
 
     /// <summary>
-    /// For callers that need to wait until the overlay finishes; yielding on the stored coroutine
-    /// waits for its whole run.
+    /// For callers that need to wait until the overlay finishes; the wait also ends when another
+    /// play replaces it or the overlay is disabled.
     /// </summary>
     public IEnumerator PlayRoutine(int currentAmount, int gainAmount)
     {
@@ -73,8 +73,12 @@ public sealed class MatchCurrencyGainOverlayController : MonoBehaviour
         }
 
         PrepareForDisplay();
-        displayRoutine = StartCoroutine(DisplayRoutine(currentAmount, gainAmount));
-        yield return displayRoutine;
+        Coroutine routine = StartCoroutine(DisplayRoutine(currentAmount, gainAmount));
+        displayRoutine = canvasGroup && gainAmount > 0 ? routine : null;
+        while (routine != null && displayRoutine == routine)
+        {
+            yield return null;
+        }
     }
 
     private IEnumerator DisplayRoutine(int currentAmount, int gainAmount)
