@@ -95,6 +95,7 @@ public sealed class MissionProgressOverlayController : MonoBehaviour
         if (changes == null || changes.Count == 0 || !toastRoot || !missionRowView)
         {
             // Clearing the handle lets a later Play tell that nothing is running.
+            HideImmediate();
             displayRoutine = null;
             yield break;
         }
