@@ -33,6 +33,8 @@ public sealed class MissionRuntimeProgressTracker : MonoBehaviour
     private int maxConsecutiveReturns;
     private Vector3 previousWardenPosition;
     private bool hasPreviousWardenPosition;
+    private float wardenTravelRemainderTenths;
+    private int matchReturnCount;
     private NetworkSnapshotService subscribedSnapshotService;
 
     private void Awake()
@@ -121,10 +123,12 @@ public sealed class MissionRuntimeProgressTracker : MonoBehaviour
         if (hasPreviousWardenPosition)
         {
             float distance = Vector3.Distance(previousWardenPosition, worldPosition);
-            // Distance is stored in tenths of a world unit and floored each frame. For example,
-            // 0.57 units adds 5. Moves under 0.1 units in a frame add 0, so very slow movement is
-            // never counted.
-            AddMetric("warden_travel_distance", Mathf.FloorToInt(distance * 10f));
+            // Distance is stored in tenths of a world unit. Whole tenths are added each frame and
+            // the fractional remainder carries into the next frame, so slow movement still adds up.
+            float travelTenths = wardenTravelRemainderTenths + distance * 10f;
+            int wholeTenths = Mathf.FloorToInt(travelTenths);
+            wardenTravelRemainderTenths = travelTenths - wholeTenths;
+            AddMetric("warden_travel_distance", wholeTenths);
         }
 
         previousWardenPosition = worldPosition;
@@ -142,6 +146,8 @@ public sealed class MissionRuntimeProgressTracker : MonoBehaviour
         currentRallyReturns = 0;
         maxConsecutiveReturns = 0;
         hasPreviousWardenPosition = false;
+        wardenTravelRemainderTenths = 0f;
+        matchReturnCount = 0;
         currentMatchIsRanked = ranked;
         matchInProgress = true;
         // Tracking is only on when at least one unfinished, unexpired mission has a metric.
@@ -173,11 +179,9 @@ public sealed class MissionRuntimeProgressTracker : MonoBehaviour
             AddMetric("match_victory", 1);
         }
 
-        // Requires at least 5 returns in this match. breaker_returns only has a value if that
-        // metric is itself tracked, so this stays 0 otherwise.
+        // Requires at least 5 returns in this match.
         if (ShouldTrackMetric("completion_with_returns") &&
-            matchMetricProgress.TryGetValue("breaker_returns", out int returnCount) &&
-            returnCount >= 5)
+            matchReturnCount >= 5)
         {
             AddMetric("completion_with_returns", 1);
         }
@@ -206,6 +210,8 @@ public sealed class MissionRuntimeProgressTracker : MonoBehaviour
         currentRallyReturns = 0;
         maxConsecutiveReturns = 0;
         hasPreviousWardenPosition = false;
+        wardenTravelRemainderTenths = 0f;
+        matchReturnCount = 0;
     }
 
     private void RefreshSnapshotSubscription()
@@ -278,6 +284,7 @@ public sealed class MissionRuntimeProgressTracker : MonoBehaviour
         }
 
         AddMetric("breaker_returns", 1);
+        matchReturnCount++;
 
         currentRallyReturns++;
         maxConsecutiveReturns = Mathf.Max(maxConsecutiveReturns, currentRallyReturns);
