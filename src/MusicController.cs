@@ -90,6 +90,7 @@ public sealed class MusicController : MonoBehaviour
         if (fadeRoutine != null)
             StopCoroutine(fadeRoutine);
 
+        currentClip = null;
         fadeRoutine = StartCoroutine(FadeOutRoutine());
     }
 
@@ -182,6 +183,7 @@ public sealed class MusicController : MonoBehaviour
             yield break;
 
         float startVolume = bgmSource.volume;
+        float fadeStartVolume = bgmFadeSource ? bgmFadeSource.volume : 0f;
 
         float elapsed = 0f;
         float duration = Mathf.Max(0.01f, fadeDuration);
@@ -192,12 +194,21 @@ public sealed class MusicController : MonoBehaviour
             float t = Mathf.Clamp01(elapsed / duration);
 
             bgmSource.volume = Mathf.Lerp(startVolume, 0f, t);
+            if (bgmFadeSource)
+                bgmFadeSource.volume = Mathf.Lerp(fadeStartVolume, 0f, t);
             yield return null;
         }
 
         bgmSource.Stop();
         bgmSource.clip = null;
         bgmSource.volume = 1f;
+
+        if (bgmFadeSource)
+        {
+            bgmFadeSource.Stop();
+            bgmFadeSource.clip = null;
+            bgmFadeSource.volume = 1f;
+        }
 
         currentClip = null;
         fadeRoutine = null;
