@@ -394,10 +394,11 @@ public sealed class NetworkAbilityProjectilePresenter : MonoBehaviour
 
     void Unsubscribe()
     {
-        if (!isSubscribed || !snapshotService)
+        if (!isSubscribed)
             return;
 
-        snapshotService.SnapshotApplied -= ApplySnapshot;
+        if (snapshotService is not null)
+            snapshotService.SnapshotApplied -= ApplySnapshot;
         isSubscribed = false;
     }
 
