@@ -118,7 +118,7 @@ public sealed class NetworkPaddleInputDriver : MonoBehaviour
         ref RemotePaddleAuthorityState remoteState = ref ResolveRemoteState(sample.playerSlot);
         // Samples that are stale or duplicated by source tick are dropped, so a reordered older
         // packet cannot pull the paddle back.
-        if (remoteState.hasAcceptedSample && sample.sourceTick <= remoteState.lastSourceTick)
+        if (remoteState.hasAcceptedSample && unchecked((short)(sample.sourceTick - remoteState.lastSourceTick)) <= 0)
         {
             return;
         }
@@ -193,6 +193,7 @@ public sealed class NetworkPaddleInputDriver : MonoBehaviour
     {
         remoteState.hasAcceptedSample = true;
         remoteState.lastHostTick = sample.tick;
+        remoteState.continuationTicks = 0;
         remoteState.lastSourceTick = sample.sourceTick;
         remoteState.latestMoveInput = sample.moveInput;
         remoteState.acceptedPosition = acceptedPosition;
@@ -255,7 +256,7 @@ public sealed class NetworkPaddleInputDriver : MonoBehaviour
             return;
         }
 
-        if (ticksSinceLastSample > MaximumContinuationTicks ||
+        if (remoteState.continuationTicks + ticksSinceLastSample > MaximumContinuationTicks ||
             !CanContinueRemoteMotion(playerSlot, remoteState))
         {
             remoteState.acceptedVelocity = Vector2.zero;
@@ -274,6 +275,7 @@ public sealed class NetworkPaddleInputDriver : MonoBehaviour
         }
 
         remoteState.acceptedPosition = new Vector2(extrapolatedPosition.x, paddle.transform.position.y);
+        remoteState.continuationTicks += ticksSinceLastSample;
         remoteState.lastHostTick = simulationClock.CurrentTick;
         ApplyAuthoritativeRemotePaddleState(paddle, remoteState.acceptedPosition, remoteState.acceptedVelocity);
     }
@@ -446,6 +448,7 @@ public sealed class NetworkPaddleInputDriver : MonoBehaviour
     {
         public bool hasAcceptedSample;
         public ushort lastHostTick;
+        public int continuationTicks;
         public ushort lastSourceTick;
         public float latestMoveInput;
         public float stableDirectionSign;
