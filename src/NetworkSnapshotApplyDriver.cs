@@ -354,24 +354,14 @@ public sealed class NetworkSnapshotApplyDriver : MonoBehaviour
         }
 
         // The first time a difference is seen, it is recorded as a local prediction, stamped with
-        // the local clock tick when one is present.
-        ushort predictionTick = GetCurrentPredictionTick(snapshotTick);
+        // the snapshot tick so that expiry is measured against the same host tick counter.
+        ushort predictionTick = snapshotTick;
         pendingBrickPredictions[brickId] = new PredictedBrickState(
             predictionTick,
             currentState.Faction,
             currentState.Tier,
             currentState.IsCrown,
             currentState.Health);
-    }
-
-    private ushort GetCurrentPredictionTick(ushort fallbackTick)
-    {
-        if (simulationClock == null)
-        {
-            return fallbackTick;
-        }
-
-        return simulationClock.CurrentTick;
     }
 
     private bool HasBrickPredictionExpired(ushort snapshotTick, ushort predictedTick)
