@@ -67,18 +67,25 @@ public static class NetworkSnapshotBuilder
         }
 
         NetworkBrickState[] states = new NetworkBrickState[bricks.Length];
+        int count = 0;
 
         for (int index = 0; index < bricks.Length; index++)
         {
-            // Dereferences each brick without a null check, so a null entry in the array throws
-            // here.
+            // Null entries in the array are skipped, so they produce no state.
+            if (bricks[index] == null)
+            {
+                continue;
+            }
+
             byte brickId = NetworkPacker.PackBrickLocation(bricks[index].Location);
-            states[index] = NetworkBrickSnapshotBuilder.BuildState(brickId, bricks[index]);
+            states[count] = NetworkBrickSnapshotBuilder.BuildState(brickId, bricks[index]);
             // Reassigned for the same reason as ball ids: a null brick would otherwise come back
             // with id 0.
-            states[index].brickId = brickId;
+            states[count].brickId = brickId;
+            count++;
         }
 
+        Array.Resize(ref states, count);
         return states;
     }
 
