@@ -74,14 +74,18 @@ public sealed class PlayerSettingsController : MonoBehaviour
     private void Start()
     {
         ConfigureGraphicsPresetDropdown();
-        RegisterListeners();
         LoadIntoControls();
         ApplyAllSettings();
     }
 
+    private void OnEnable()
+    {
+        RegisterListeners();
+    }
+
     /// <summary>
-    /// Listeners are added in Start but removed here, so a disable and re-enable leaves the
-    /// controls without handlers until Start runs again, and Start runs only once.
+    /// Listeners are added in OnEnable and removed here, so a disable and re-enable restores the
+    /// controls' handlers.
     /// </summary>
     private void OnDisable()
     {
