@@ -128,6 +128,12 @@ public sealed class ProxyMatchmakingService : MonoBehaviour
 
         if (string.IsNullOrWhiteSpace(sessionId) || string.IsNullOrWhiteSpace(playerToken))
         {
+            if (activeTicketId == ticketId)
+            {
+                activeTicketId = string.Empty;
+            }
+
+            await CancelTicketAsync(session, ticketId);
             throw new InvalidOperationException("Timed out looking for a match.");
         }
 
