@@ -239,6 +239,7 @@ public sealed class RelayTransportService : MonoBehaviour
         while ((acceptedConnection = driver.Accept()) != default)
         {
             hostConnections.Add(acceptedConnection);
+            PeerConnected?.Invoke(NetworkPlayerSlot.Top);
         }
 
         for (var connectionIndex = 0; connectionIndex < hostConnections.Length; connectionIndex++)

@@ -24,7 +24,9 @@ public sealed class TransportTests : ClientStartTest
         RelayTransportService guestTransport = guest.GetComponent<RelayTransportService>();
         _ = guest.GetComponent<RelaySessionCoordinator>().JoinOnlinePvPAsync(manager.SessionController.SessionConfig.joinCode, GameType.SingleBall);
         Assert.True(EngineLoop.RunUntil(() => guestTransport.CanSendToRemotePeer, 5f));
-        HostConsole.Execute("OnlineUIController.HandleHostPrimaryAction");
+        // The host learns of the guest from its accept, and may then start the match with its button.
+        Assert.True(EngineLoop.RunUntil(() => HostConsole.Screen().Contains("Opponent connected. Start when ready."), 5f));
+        Assert.Equal(string.Empty, HostConsole.Execute("click hostPrimaryButton"));
         Assert.True(manager.LocalNetworkBootstrap.IsUsingDataOnlySimulation);
 
         // The host serves whenever it holds the ball, until the guest (the top paddle) does: its launch then serves.

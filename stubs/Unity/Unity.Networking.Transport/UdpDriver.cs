@@ -365,9 +365,9 @@ namespace Unity.Networking.Transport
                 }
 
                 peer = AddPeer(sender, true);
+                // As in Unity Transport, the listening side learns of the connection through Accept
+                // alone; only the connecting side gets a Connect event.
                 acceptQueue.Enqueue(new NetworkConnection(peer.Id));
-                // The game's host waits for a Connect event on the connection it accepted.
-                peer.Events.Enqueue(new UdpPeer.PendingEvent(NetworkEvent.Type.Connect, null, 0));
             }
 
             // A repeated request means the accept was lost, so it is answered again.
