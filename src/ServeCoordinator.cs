@@ -499,7 +499,9 @@ public sealed class ServeCoordinator : MonoBehaviour
 
         wasGamepadAimAboveThreshold = aimAboveThreshold;
 
-        if (inputContext.LastCompletedSwipeVector.sqrMagnitude > 0f
+        float minimumSwipeDistance = ixleTorManager.TouchSwipeLaunchThresholdPixels;
+        if (inputContext.SwipeCompletedThisFrame
+            && inputContext.LastCompletedSwipeVector.sqrMagnitude >= minimumSwipeDistance * minimumSwipeDistance
             && TryLaunchHeldBall(ball, paddle, inputContext.LastCompletedSwipeVector))
         {
             return;
