@@ -92,6 +92,7 @@ public sealed class ShopStatusPopup : MonoBehaviour
 
         backgroundImage = popup.GetComponent<Image>();
         dismissButton = popup.GetComponent<Button>();
+        dismissButton.onClick.AddListener(Hide);
         // The background image doubles as the click target, so tapping anywhere on the popup
         // dismisses it.
         dismissButton.targetGraphic = backgroundImage;
