@@ -92,9 +92,8 @@ public class UICustomToggle : MonoBehaviour, IPointerClickHandler, ISubmitHandle
 
         if (animateOnEnable)
         {
-            // isOn already equals the value here, so SetIsOn returns early and no animation runs;
-            // the visuals stay where the last disable left them.
-            SetIsOn(isOn, true, false);
+            // Animates from wherever the last disable left the visuals to the current state.
+            StartTransition();
             return;
         }
 
