@@ -20,6 +20,8 @@ public sealed class UIMaterialPulseController : MonoBehaviour
     [SerializeField] private float pulseOutDuration = 0.35f;
 
     private Material runtimeMaterial;
+    private Material sourceMaterial;
+    private Material instanceMaterial;
     private int pulsePropertyId;
     private Coroutine pulseRoutine;
 
@@ -48,6 +50,40 @@ public sealed class UIMaterialPulseController : MonoBehaviour
         ResolvePropertyId();
     }
 
+    private void OnDestroy()
+    {
+        if (instanceMaterial)
+        {
+            if (targetGraphic && targetGraphic.material == instanceMaterial)
+            {
+                targetGraphic.material = sourceMaterial;
+            }
+
+            Destroy(instanceMaterial);
+            instanceMaterial = null;
+        }
+    }
+
+    private Material GetRuntimeMaterial()
+    {
+        Material current = targetGraphic.material;
+
+        if (!current || current == instanceMaterial)
+        {
+            return current;
+        }
+
+        if (instanceMaterial)
+        {
+            Destroy(instanceMaterial);
+        }
+
+        sourceMaterial = current;
+        instanceMaterial = new Material(current);
+        targetGraphic.material = instanceMaterial;
+        return instanceMaterial;
+    }
+
     public void PlayPulse()
     {
         runtimeMaterial = targetGraphic.material;
@@ -66,7 +102,7 @@ public sealed class UIMaterialPulseController : MonoBehaviour
 
     private void SetPulseValue(float value)
     {
-        runtimeMaterial = targetGraphic.material;
+        runtimeMaterial = GetRuntimeMaterial();
 
         if (!runtimeMaterial)
         {
