@@ -2637,7 +2637,7 @@ public sealed class DataSessionSimulation : IDuelSessionSimulation
         {
             // Older or repeated source ticks are ignored, so reordered packets cannot move the
             // paddle backwards.
-            if (input.sourceTick <= remoteInputState.lastAcceptedSourceTick)
+            if (unchecked((short)(input.sourceTick - remoteInputState.lastAcceptedSourceTick)) <= 0)
             {
                 return false;
             }
