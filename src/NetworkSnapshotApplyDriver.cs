@@ -355,9 +355,8 @@ public sealed class NetworkSnapshotApplyDriver : MonoBehaviour
 
         // The first time a difference is seen, it is recorded as a local prediction, stamped with
         // the snapshot tick so that expiry is measured against the same host tick counter.
-        ushort predictionTick = snapshotTick;
         pendingBrickPredictions[brickId] = new PredictedBrickState(
-            predictionTick,
+            snapshotTick,
             currentState.Faction,
             currentState.Tier,
             currentState.IsCrown,
