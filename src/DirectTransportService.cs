@@ -265,7 +265,7 @@ public sealed class DirectTransportService : MonoBehaviour
             localPlayerId,
             localPlayerToken,
             Application.version,
-            4);
+            NetworkProtocolSerializer.CurrentProtocolVersion);
         byte[] payload = NetworkProtocolSerializer.SerializeClientHello(clientHello);
         TrySendToConnection(
             clientConnection,
@@ -404,9 +404,8 @@ public sealed class DirectTransportService : MonoBehaviour
         }
 
         // On the server, a packet from a different protocol version gets a reject, while the
-        // client side just drops it. The version 4 checked here must match the value written by
-        // SendClientHello and BuildOutgoingHeader.
-        if (header.ProtocolVersion != 4)
+        // client side just drops it. SendClientHello and BuildOutgoingHeader write the same version.
+        if (header.ProtocolVersion != NetworkProtocolSerializer.CurrentProtocolVersion)
         {
             if (isServerTransportActive)
             {
@@ -494,7 +493,7 @@ public sealed class DirectTransportService : MonoBehaviour
             return;
         }
 
-        if (header.ProtocolVersion != 4)
+        if (header.ProtocolVersion != NetworkProtocolSerializer.CurrentProtocolVersion)
         {
             return;
         }
@@ -556,7 +555,7 @@ public sealed class DirectTransportService : MonoBehaviour
         }
 
         return new NetworkPacketHeader(
-            4,
+            NetworkProtocolSerializer.CurrentProtocolVersion,
             messageType,
             outgoingSessionId,
             outgoingPlayerId,
@@ -667,7 +666,7 @@ public sealed class DirectTransportService : MonoBehaviour
         ServerPeer peer = serverPeers[peerIndex];
         NetworkClientHello clientHello = NetworkProtocolSerializer.DeserializeClientHello(payload);
 
-        if (clientHello.ProtocolVersion != 4)
+        if (clientHello.ProtocolVersion != NetworkProtocolSerializer.CurrentProtocolVersion)
         {
             SendServerReject(peer.connection, ServerRejectReason.InvalidProtocolVersion, header.SessionId);
             return;
