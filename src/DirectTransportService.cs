@@ -133,14 +133,14 @@ public sealed class DirectTransportService : MonoBehaviour
         {
             // No approved peer reads as the largest value the ushort result can hold, so callers
             // see "no timing yet" as the slowest possible interval.
-            return MaxMessagePayloadBytes;
+            return ushort.MaxValue;
         }
 
         // A zero receive time means no packet has arrived since approval;
         // TrackApprovedPacketTiming always writes a positive time once it has run.
         if (peer.lastPacketReceivedTime <= 0f)
         {
-            return MaxMessagePayloadBytes;
+            return ushort.MaxValue;
         }
 
         // The gap since the last packet keeps growing while the peer is silent. Taking the larger
@@ -152,7 +152,7 @@ public sealed class DirectTransportService : MonoBehaviour
         return (ushort)Mathf.Clamp(
             Mathf.RoundToInt(Mathf.Max(peer.packetIntervalMilliseconds, liveIntervalMilliseconds)),
             0,
-            MaxMessagePayloadBytes);
+            ushort.MaxValue);
     }
 
     /// <summary>
