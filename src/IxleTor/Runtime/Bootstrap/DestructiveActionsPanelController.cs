@@ -372,7 +372,7 @@ namespace IxleTor.Runtime.Bootstrap
 
             // A guest deletion, or one for which the server requires no code, is confirmed by a
             // second press in the AwaitingFinalConfirmation state. No code is involved.
-            bool guestDeleteFinalReady =
+            bool noCodeDeleteFinalReady =
                 hasSelectedAction &&
                 selectedAction == AccountDestructiveActionType.DeleteAccount &&
                 (!linkedAccount || !requiresOtp) &&
@@ -387,7 +387,7 @@ namespace IxleTor.Runtime.Bootstrap
             deleteAccountButton.interactable =
                 !busy &&
                 !pendingScheduledAction &&
-                (deleteSelectReady || guestDeleteFinalReady || linkedDeleteOtpReady);
+                (deleteSelectReady || noCodeDeleteFinalReady || linkedDeleteOtpReady);
         }
 
         private string ResolveStatusText(AccountPlayer player, bool linkedAccount)
