@@ -130,7 +130,7 @@ public sealed class AccountLoadoutSyncController : MonoBehaviour
         contentClient = new AccountContentClient(
             environmentProvider.Config.ApiBaseUrl,
             new UnityWebRequestJsonHttpClient(),
-            15);
+            AccountWire.DefaultTimeoutSeconds);
         return contentClient;
     }
 }

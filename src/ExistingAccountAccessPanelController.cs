@@ -373,7 +373,7 @@ public sealed class ExistingAccountAccessPanelController : MonoBehaviour
         accountClient = new AccountClient(
             environment.ApiBaseUrl,
             new UnityWebRequestJsonHttpClient(),
-            15);
+            AccountWire.DefaultTimeoutSeconds);
 
         return accountClient;
     }

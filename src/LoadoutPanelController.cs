@@ -1046,11 +1046,11 @@ public sealed class LoadoutPanelController : MonoBehaviour
         }
 
         // Created lazily and cached, so the environment provider is only required once the network
-        // is first used. The 15 is passed through as the client's third argument.
+        // is first used.
         contentClient = new AccountContentClient(
             environmentProvider.Config.ApiBaseUrl,
             new UnityWebRequestJsonHttpClient(),
-            15);
+            AccountWire.DefaultTimeoutSeconds);
         return contentClient;
     }
 

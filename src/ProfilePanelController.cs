@@ -99,7 +99,7 @@ public sealed class ProfilePanelController : MonoBehaviour
         profileAccountClient = new AccountClient(
             environmentConfig.ApiBaseUrl,
             new UnityWebRequestJsonHttpClient(),
-            timeoutSeconds: 15);
+            timeoutSeconds: AccountWire.DefaultTimeoutSeconds);
         return profileAccountClient;
     }
 
@@ -547,7 +547,7 @@ public sealed class ProfilePanelController : MonoBehaviour
         linkAccountClient = new AccountClient(
             environmentConfig.ApiBaseUrl,
             new UnityWebRequestJsonHttpClient(),
-            timeoutSeconds: 15);
+            timeoutSeconds: AccountWire.DefaultTimeoutSeconds);
         return linkAccountClient;
     }
 

@@ -714,12 +714,11 @@ public sealed class ShopPanelController : MonoBehaviour
             return contentClient;
 
         var config = ResolveEnvironmentConfig();
-        // The client is created lazily on first use and reused; the last argument, 15, is passed
-        // through as given.
+        // The client is created lazily on first use and reused.
         contentClient = new AccountContentClient(
             config.ApiBaseUrl,
             new UnityWebRequestJsonHttpClient(),
-            15);
+            AccountWire.DefaultTimeoutSeconds);
         return contentClient;
     }
 

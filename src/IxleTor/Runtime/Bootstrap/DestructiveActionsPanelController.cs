@@ -910,7 +910,7 @@ namespace IxleTor.Runtime.Bootstrap
             accountClient = new AccountClient(
                 config.ApiBaseUrl,
                 new UnityWebRequestJsonHttpClient(),
-                timeoutSeconds: 15);
+                timeoutSeconds: AccountWire.DefaultTimeoutSeconds);
 
             return accountClient;
         }
