@@ -56,8 +56,7 @@ public static class BrickVisualStatePacker
         encoded |= ResolveFactionBits(state.Faction);
         if (state.IsCrown)
         {
-            // 0x4 is CrownMask at CrownShift.
-            encoded |= 0x4u;
+            encoded |= CrownMask << CrownShift;
         }
 
         encoded |= (Quantize01(state.Damage01) & ByteMask) << DamageShift;

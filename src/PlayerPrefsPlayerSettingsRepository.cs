@@ -24,17 +24,17 @@ public sealed class PlayerPrefsPlayerSettingsRepository : IPlayerSettingsReposit
         // Argument order is master, bgm, ui, sfx, which is not the order the keys are declared in;
         // keep it matched to the constructor.
         var snapshot = new PlayerSettingsSnapshot(
-            PlayerPrefs.GetFloat(MasterVolumeKey, 1f),
-            PlayerPrefs.GetFloat(BgmVolumeKey, 0.8f),
-            PlayerPrefs.GetFloat(UIVolumeKey, 0.8f),
-            PlayerPrefs.GetFloat(SfxVolumeKey, 0.9f),
-            LoadBool(ConnectivityEnabledKey, true),
-            LoadBool(VfxEnabledKey, true),
-            LoadBool(BallTrailEnabledKey, true),
-            LoadBool(ParticlesEnabledKey, true),
-            LoadBool(ElectricityEnabledKey, true),
-            LoadBool(DamageUiEnabledKey, true),
-            LoadBool(AutoClaimMissionsOnClearKey, true),
+            PlayerPrefs.GetFloat(MasterVolumeKey, PlayerSettingsSnapshot.DefaultMasterVolume),
+            PlayerPrefs.GetFloat(BgmVolumeKey, PlayerSettingsSnapshot.DefaultBgmVolume),
+            PlayerPrefs.GetFloat(UIVolumeKey, PlayerSettingsSnapshot.DefaultUiVolume),
+            PlayerPrefs.GetFloat(SfxVolumeKey, PlayerSettingsSnapshot.DefaultSfxVolume),
+            LoadBool(ConnectivityEnabledKey, PlayerSettingsSnapshot.DefaultConnectivityEnabled),
+            LoadBool(VfxEnabledKey, PlayerSettingsSnapshot.DefaultVfxEnabled),
+            LoadBool(BallTrailEnabledKey, PlayerSettingsSnapshot.DefaultBallTrailEnabled),
+            LoadBool(ParticlesEnabledKey, PlayerSettingsSnapshot.DefaultParticlesEnabled),
+            LoadBool(ElectricityEnabledKey, PlayerSettingsSnapshot.DefaultElectricityEnabled),
+            LoadBool(DamageUiEnabledKey, PlayerSettingsSnapshot.DefaultDamageUiEnabled),
+            LoadBool(AutoClaimMissionsOnClearKey, PlayerSettingsSnapshot.DefaultAutoClaimMissionsOnClear),
             LoadMobileGraphicsPreset());
         // Sanitizing here clamps volumes edited outside the game, for example 1.5 read back as 1.
         return snapshot.Sanitized();

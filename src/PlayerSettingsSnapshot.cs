@@ -7,8 +7,7 @@ using UnityEngine;
 public struct PlayerSettingsSnapshot
 {
     /// <summary>
-    /// Code that builds defaults should use these constants; the settings repository's Load repeats
-    /// the same numbers as literals.
+    /// Code that builds defaults uses these constants, the settings repository's Load among it.
     /// </summary>
     public const float DefaultMasterVolume = 1f;
     public const float DefaultBgmVolume = 0.8f;

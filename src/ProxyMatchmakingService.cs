@@ -157,7 +157,7 @@ public sealed class ProxyMatchmakingService : MonoBehaviour
                 return new DedicatedServerConnectInfo
                 {
                     host = connectResponse.ip ?? string.Empty,
-                    port = (ushort)Mathf.Clamp(connectResponse.port, 0, 65535),
+                    port = (ushort)Mathf.Clamp(connectResponse.port, 0, ushort.MaxValue),
                     sessionId = sessionId,
                     playerId = playerId,
                     playerToken = playerToken,
