@@ -464,14 +464,13 @@ public sealed class BallArcController : MonoBehaviour
 
     private bool TryResolveArcMaterial(out Material material)
     {
-        Material candidate = faction switch
+        material = faction switch
         {
             BrickFaction.Blue => blueArcMaterial,
             BrickFaction.Red => redArcMaterial,
             _ => neutralArcMaterial
         };
 
-        material = candidate;
         // Unity's implicit bool conversion makes this false when the chosen material is
         // unassigned, which skips emission.
         return material;

@@ -123,8 +123,6 @@ public sealed class BarrageAbilityRuntime : WardenAbilityRuntime
         }
 
         DataPaddleState ownerPaddle = context.Simulation.GetPaddleState(OwnerSlot);
-        ushort ignoredLeft;
-        ushort ignoredRight;
         // Targets sit on the paddle's left and right edges at the paddle's height.
         Vector2 leftTarget = ownerPaddle.position + new Vector2(-ownerPaddle.halfWidth, 0f);
         Vector2 rightTarget = ownerPaddle.position + new Vector2(ownerPaddle.halfWidth, 0f);
@@ -135,8 +133,8 @@ public sealed class BarrageAbilityRuntime : WardenAbilityRuntime
                 WardenAbilityProjectileKind.Barrage,
                 leftTarget,
                 rightTarget,
-                out ignoredLeft,
-                out ignoredRight))
+                out _,
+                out _))
         {
             return;
         }

@@ -885,7 +885,7 @@ public sealed class DataSessionSimulation : IDuelSessionSimulation
             NetworkPlayerSlot servingPlayerSlot = ball.faction == BrickFaction.Red
                 ? NetworkPlayerSlot.Top
                 : NetworkPlayerSlot.Bottom;
-            ResetBallForServe((int)ball.ballId, servingPlayerSlot, ball.faction, BallState.Armed, currentTick);
+            ResetBallForServe(ball.ballId, servingPlayerSlot, ball.faction, BallState.Armed, currentTick);
             ball = state.balls[ball.ballId];
             return;
         }
@@ -1362,7 +1362,7 @@ public sealed class DataSessionSimulation : IDuelSessionSimulation
         float aimNoise = ResolveSignedBotNoise(botConfig, currentTick, 0.5f) * behaviour.serveAimErrorDegrees;
         Quaternion aimOffset = Quaternion.Euler(0f, 0f, aimNoise);
         Vector2 jitteredDirection = aimOffset * new Vector3(baseDirection.x, baseDirection.y, 0f);
-        return ((Vector2)jitteredDirection).normalized;
+        return jitteredDirection.normalized;
     }
 
     private bool ShouldBotPressAbility(ServerBotConfig botConfig,

@@ -409,12 +409,11 @@ public sealed class DedicatedServerOnlineSessionBridge : MonoBehaviour
 
         // Without a clock, the start tick falls back to 0 and the tick rate to 60.
         ushort gameStartTick = simulationClock != null ? simulationClock.CurrentTick : (ushort)0;
-        float countdownSeconds = OnlineMatchStartCountdownSeconds;
         int tickRate = simulationClock != null ? simulationClock.TickRate : 60;
         // The ushort cast wraps on overflow, which is consistent with the wrapping tick arithmetic
         // on the next line.
         ushort countdownTicks = (ushort)Mathf.RoundToInt(
-            countdownSeconds * tickRate);
+            OnlineMatchStartCountdownSeconds * tickRate);
         // Adds the countdown; the cast wraps the result modulo 65536 when the tick counter rolls
         // over.
         ushort firstInputTick = (ushort)(gameStartTick + countdownTicks);

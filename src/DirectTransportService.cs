@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using JetBrains.Annotations;
 using Unity.Collections;
-using Unity.Jobs;
 using Unity.Networking.Transport;
 using UnityEngine;
 
@@ -196,8 +195,7 @@ public sealed class DirectTransportService : MonoBehaviour
 
         // The driver update job must finish before events are popped on the main thread. Server
         // mode takes priority, and the client branch runs only when no server is active.
-        JobHandle scheduledUpdateHandle = driver.ScheduleUpdate();
-        scheduledUpdateHandle.Complete();
+        driver.ScheduleUpdate().Complete();
 
         if (isServerTransportActive)
         {

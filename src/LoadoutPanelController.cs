@@ -651,7 +651,6 @@ public sealed class LoadoutPanelController : MonoBehaviour
     {
         // Default-owned items count as owned without any entitlement check.
         var owned = item.DefaultOwned || OwnsAllGrants(item);
-        var cooldown = string.Empty;
 
         return GetOrCreatePresentationResolver().CreateCatalogItem(
             item.Category,
@@ -661,7 +660,7 @@ public sealed class LoadoutPanelController : MonoBehaviour
             item.SortOrder,
             item.DisplayName,
             item.Description,
-            cooldown,
+            string.Empty,
             0,
             owned,
             false,

@@ -114,13 +114,11 @@ public sealed class MatchFlowCoordinator : MonoBehaviour
             ixleTorManager.PlayerMode,
             ixleTorManager.GameType);
 
-        var activeGrid = duelBrickGrid;
-        activeGrid?.ConfigureBoard(ixleTorManager.BoardType);
+        duelBrickGrid?.ConfigureBoard(ixleTorManager.BoardType);
 
         // EnsureRuntimeActors may create paddles and balls, so it has to run before the reference
         // check below and before the perspective refresh that depends on its result.
-        var activeRuntimeActor = runtimeCompositionCoordinator;
-        bool usesOnlineRuntimeControllers = activeRuntimeActor && activeRuntimeActor.EnsureRuntimeActors();
+        bool usesOnlineRuntimeControllers = runtimeCompositionCoordinator && runtimeCompositionCoordinator.EnsureRuntimeActors();
         presentationCoordinator?.RefreshPerspectiveOnly(usesOnlineRuntimeControllers);
 
         // If mandatory runtime references are still missing after the explicit
@@ -344,11 +342,9 @@ public sealed class MatchFlowCoordinator : MonoBehaviour
             ixleTorManager.PlayerMode,
             ixleTorManager.GameType);
 
-        var activeGrid = duelBrickGrid;
-        activeGrid?.ConfigureBoard(BoardType.Standard);
+        duelBrickGrid?.ConfigureBoard(BoardType.Standard);
 
-        var activeRuntimeActor = runtimeCompositionCoordinator;
-        bool usesOnlineRuntimeControllers = activeRuntimeActor && activeRuntimeActor.EnsureRuntimeActors();
+        bool usesOnlineRuntimeControllers = runtimeCompositionCoordinator && runtimeCompositionCoordinator.EnsureRuntimeActors();
         presentationCoordinator?.RefreshPerspectiveOnly(usesOnlineRuntimeControllers);
 
         if (!runtimeCompositionCoordinator || !runtimeCompositionCoordinator.ConfigureLocalNetworkSimulation())

@@ -72,9 +72,8 @@ public sealed class NetworkGameplayInputAdapter : MonoBehaviour
 
         if (sample.swipeCompleted)
         {
-            Vector2 swipe = sample.swipeVector;
             // A zero-length swipe still launches above but raises no swipe event.
-            if (swipe.sqrMagnitude > 0f)
+            if (sample.swipeVector.sqrMagnitude > 0f)
                 SwipeReceived?.Invoke(sample.playerSlot, sample.swipeVector);
         }
     }

@@ -248,8 +248,7 @@ public sealed class NetworkSessionController : MonoBehaviour
     /// </summary>
     public void ConfigureDedicatedServerIdle()
     {
-        NetworkSessionConfig nextConfig = NetworkSessionConfig.CreateDedicatedServerDefault();
-        ApplySessionConfig(nextConfig);
+        ApplySessionConfig(NetworkSessionConfig.CreateDedicatedServerDefault());
         SetSessionState(NetworkSessionState.Offline);
     }
 

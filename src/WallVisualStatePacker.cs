@@ -40,9 +40,9 @@ public static class WallVisualStatePacker
     {
         var packed = 0u;
         packed |= state.MirrorX ? 1u << MirrorXShift : 0u;
-        packed |= (uint)(Quantize01(state.ImpactY) & ByteMask) << ImpactYShift;
-        packed |= (uint)(Quantize01(state.ImpactStrength) & ByteMask) << ImpactStrengthShift;
-        packed |= (uint)(QuantizeImpactElapsed(state.ImpactElapsed) & ByteMask) << ImpactElapsedShift;
+        packed |= (Quantize01(state.ImpactY) & ByteMask) << ImpactYShift;
+        packed |= (Quantize01(state.ImpactStrength) & ByteMask) << ImpactStrengthShift;
+        packed |= (QuantizeImpactElapsed(state.ImpactElapsed) & ByteMask) << ImpactElapsedShift;
         return packed;
     }
 

@@ -129,8 +129,7 @@ public static class WardenAbilityPresentationUtility
 
         // The meter byte is read against 125, so a value of 50 gives 0.4 and anything above 125 is
         // clamped to full.
-        float clampedRatio = shakeMeter / 125f;
-        return Mathf.Clamp01(clampedRatio);
+        return Mathf.Clamp01(shakeMeter / 125f);
     }
 
     public static bool TryResolveActiveRemainingTicks(
