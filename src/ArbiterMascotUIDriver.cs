@@ -453,7 +453,7 @@ public sealed class ArbiterMascotUIDriver : MonoBehaviour
 
             // Red fragments are pushed toward negative local x and blue ones toward positive x, by
             // the preset's orbit radius, so one preset value moves both sides symmetrically.
-            float inwardSign = fragments[i].side == ArbiterFragmentSide.Left ? -1f : 1f;
+            float side = fragments[i].side == ArbiterFragmentSide.Left ? -1f : 1f;
             float pulse = Mathf.Sin(time * fragments[i].pulseSpeed + fragments[i].pulsePhase) * currentValues.fragmentPulse;
 
             // Sine on x and cosine on y with the same angle trace an ellipse around the base
@@ -465,9 +465,9 @@ public sealed class ArbiterMascotUIDriver : MonoBehaviour
                 * GetFragmentWobbleDegrees(i)
                 * fragments[i].wobbleDirection;
 
-            Vector3 orbital = new Vector3(inwardSign * currentValues.fragmentOrbitRadius, 0f, 0f);
+            Vector3 radialOffset = new Vector3(side * currentValues.fragmentOrbitRadius, 0f, 0f);
 
-            rectTransform.localPosition = fragments[i].baseLocalPosition + orbital + new Vector3(orbitX, orbitY, 0f);
+            rectTransform.localPosition = fragments[i].baseLocalPosition + radialOffset + new Vector3(orbitX, orbitY, 0f);
             rectTransform.localRotation = Quaternion.Euler(0f, 0f, fragments[i].baseLocalRotation + wobble);
             // Scale oscillates around the base. With fragmentPulse 0.1 it ranges from 0.9 to 1.1
             // times the base scale.

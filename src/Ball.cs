@@ -129,25 +129,25 @@ public class Ball : MonoBehaviour
         int otherComboOld = otherDuelBall.comboStack;
         // Both balls lose the smaller combo. For example, 120 against 50 leaves 70 and 0. If
         // either combo is already zero, nothing changes.
-        int sharedComboVictimized = Mathf.Min(this.comboStack, otherDuelBall.comboStack);
-        if (sharedComboVictimized <= 0) return;
+        int sharedCombo = Mathf.Min(this.comboStack, otherDuelBall.comboStack);
+        if (sharedCombo <= 0) return;
 
-        if (currentComboOld == sharedComboVictimized)
+        if (currentComboOld == sharedCombo)
         {
             this.comboStack = 0;
         }
         else
         {
-            this.comboStack = currentComboOld - sharedComboVictimized;
+            this.comboStack = currentComboOld - sharedCombo;
         }
 
-        if (otherComboOld == sharedComboVictimized)
+        if (otherComboOld == sharedCombo)
         {
             otherDuelBall.comboStack = 0;
         }
         else
         {
-            otherDuelBall.comboStack = otherComboOld - sharedComboVictimized;
+            otherDuelBall.comboStack = otherComboOld - sharedCombo;
         }
         this.SyncDamageFromComboIfNeeded();
         otherDuelBall.SyncDamageFromComboIfNeeded();

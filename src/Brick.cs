@@ -57,11 +57,11 @@ public class Brick : MonoBehaviour
         spriteRenderer.size = new Vector2(1f, 0.33f);
     }
 
-    public void ResolveExternalRefs(MatchPresentationCoordinator mpc, BrickGrid bg, TMP_Text t)
+    public void ResolveExternalRefs(MatchPresentationCoordinator updatedPresentationCoordinator, BrickGrid updatedBrickGrid, TMP_Text updatedHealthText)
     {
-        presentationCoordinator = mpc;
-        duelBrickGrid = bg;
-        healthText = t;
+        presentationCoordinator = updatedPresentationCoordinator;
+        duelBrickGrid = updatedBrickGrid;
+        healthText = updatedHealthText;
     }
 
     public void SetBrickNeighbours(Brick up, Brick down, Brick left, Brick right)

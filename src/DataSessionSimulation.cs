@@ -892,10 +892,10 @@ public sealed class DataSessionSimulation : IDuelSessionSimulation
 
         // In single-ball mode, falling out past the Red side gives the serve to Bottom, and past
         // the Blue side to Top.
-        NetworkPlayerSlot dualServeWinnerSlot = falloutSideFaction == BrickFaction.Red
+        NetworkPlayerSlot serveWinnerSlot = falloutSideFaction == BrickFaction.Red
             ? NetworkPlayerSlot.Bottom
             : NetworkPlayerSlot.Top;
-        ResetBallForServe(dualServeWinnerSlot, currentTick);
+        ResetBallForServe(serveWinnerSlot, currentTick);
         ball = state.balls[0];
     }
 

@@ -311,11 +311,11 @@ public sealed class DedicatedServerRegistrationService : MonoBehaviour
     /// The process config id wins, then the server name env var, then the prefix plus a new GUID,
     /// e.g. "arbiter-" followed by 32 hex digits.
     /// </summary>
-    private string ResolveServerId(string fallbackServerId)
+    private string ResolveServerId(string processServerId)
     {
-        if (!string.IsNullOrWhiteSpace(fallbackServerId))
+        if (!string.IsNullOrWhiteSpace(processServerId))
         {
-            return fallbackServerId;
+            return processServerId;
         }
 
         string fromEnvironment = ResolveEnvironmentValue(ServerNameEnvironmentVariable);
@@ -324,22 +324,22 @@ public sealed class DedicatedServerRegistrationService : MonoBehaviour
             : fromEnvironment;
     }
 
-    private string ResolveRegion(string fallbackProcessRegion)
+    private string ResolveRegion(string processRegion)
     {
-        if (!string.IsNullOrWhiteSpace(fallbackProcessRegion))
+        if (!string.IsNullOrWhiteSpace(processRegion))
         {
-            return fallbackProcessRegion;
+            return processRegion;
         }
 
         string fromEnvironment = ResolveEnvironmentValue(ServerRegionEnvironmentVariable);
         return string.IsNullOrWhiteSpace(fromEnvironment) ? fallbackRegion : fromEnvironment;
     }
 
-    private string ResolveProvider(string fallbackProcessProvider)
+    private string ResolveProvider(string processProvider)
     {
-        if (!string.IsNullOrWhiteSpace(fallbackProcessProvider))
+        if (!string.IsNullOrWhiteSpace(processProvider))
         {
-            return fallbackProcessProvider;
+            return processProvider;
         }
 
         string fromEnvironment = ResolveEnvironmentValue(ServerProviderEnvironmentVariable);

@@ -4,5 +4,5 @@
 public interface IPlayerSettingsRepository
 {
     PlayerSettingsSnapshot Load();
-    void Save(PlayerSettingsSnapshot pSettingsSnapshot);
+    void Save(PlayerSettingsSnapshot settingsSnapshot);
 }

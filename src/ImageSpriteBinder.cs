@@ -134,17 +134,17 @@ public sealed class ImageSpriteBinder : MonoBehaviour
         ApplyBinding();
     }
 
-    public void SetSpriteName(string sName)
+    public void SetSpriteName(string newSpriteName)
     {
-        spriteName = sName;
+        spriteName = newSpriteName;
         ApplyBinding();
     }
 
-    public void SetCollectionSprite(string address, string sName)
+    public void SetCollectionSprite(string address, string newSpriteName)
     {
         spriteAddress = string.Empty;
         spriteCollectionAddress = address;
-        spriteName = sName;
+        spriteName = newSpriteName;
         ApplyBinding();
     }
 

@@ -409,11 +409,11 @@ public sealed class MissionRuntimeProgressTracker : MonoBehaviour
             // Progress is the larger of the locally stored value and the server value, clamped to
             // 0..target. For example, stored 3, server 5, target 4 gives 4, and that mission is
             // then skipped.
-            int currentClaimedProgress = Mathf.Clamp(Mathf.Max(MissionProgressStore.GetProgress(mission.AssignmentId), mission.Progress), 0, target);
+            int currentProgress = Mathf.Clamp(Mathf.Max(MissionProgressStore.GetProgress(mission.AssignmentId), mission.Progress), 0, target);
             // Delta is applied on top and capped at the target. For example, current 2, delta 5,
             // target 4 gives 4, so the overflow is dropped.
-            int finalProgress = Mathf.Clamp(currentClaimedProgress + deltaAmount, 0, target);
-            if (finalProgress <= currentClaimedProgress)
+            int finalProgress = Mathf.Clamp(currentProgress + deltaAmount, 0, target);
+            if (finalProgress <= currentProgress)
             {
                 continue;
             }
@@ -421,7 +421,7 @@ public sealed class MissionRuntimeProgressTracker : MonoBehaviour
             // This is written before the overlay plays so the stored progress survives even if the
             // overlay routine is interrupted.
             MissionProgressStore.SetProgress(mission.AssignmentId, finalProgress);
-            MissionProgressChange change = new MissionProgressChange(mission, currentClaimedProgress, finalProgress, target);
+            MissionProgressChange change = new MissionProgressChange(mission, currentProgress, finalProgress, target);
             pendingChanges.Add(change);
             // One newly completed mission with auto-claim enabled is enough to trigger a single
             // ClaimAll after the loop.

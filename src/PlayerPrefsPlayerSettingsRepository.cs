@@ -40,11 +40,11 @@ public sealed class PlayerPrefsPlayerSettingsRepository : IPlayerSettingsReposit
         return snapshot.Sanitized();
     }
 
-    public void Save(PlayerSettingsSnapshot pSettingsSnapshot)
+    public void Save(PlayerSettingsSnapshot settingsSnapshot)
     {
         // The incoming snapshot is sanitized before writing, so out-of-range values never reach
         // storage from this method.
-        var snapshot = pSettingsSnapshot.Sanitized();
+        var snapshot = settingsSnapshot.Sanitized();
         PlayerPrefs.SetFloat(MasterVolumeKey, snapshot.masterVolume);
         PlayerPrefs.SetFloat(BgmVolumeKey, snapshot.bgmVolume);
         PlayerPrefs.SetFloat(UIVolumeKey, snapshot.uiVolume);

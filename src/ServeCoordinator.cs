@@ -318,8 +318,8 @@ public sealed class ServeCoordinator : MonoBehaviour
 
     public void ClearPendingServeBalls()
     {
-        List<Ball> servedBalls = new List<Ball>(pendingServeBalls.Keys);
-        foreach (Ball ball in servedBalls)
+        List<Ball> pendingBalls = new List<Ball>(pendingServeBalls.Keys);
+        foreach (Ball ball in pendingBalls)
         {
             ClearPendingServeBall(ball);
         }
@@ -411,8 +411,8 @@ public sealed class ServeCoordinator : MonoBehaviour
             return true;
         }
 
-        float minimumAimMagnitude = ixleTorManager.GamepadLaunchAimThreshold * ixleTorManager.GamepadLaunchAimThreshold;
-        if (inputContext.AimInput.sqrMagnitude <= minimumAimMagnitude)
+        float minimumAimSqrMagnitude = ixleTorManager.GamepadLaunchAimThreshold * ixleTorManager.GamepadLaunchAimThreshold;
+        if (inputContext.AimInput.sqrMagnitude <= minimumAimSqrMagnitude)
         {
             return false;
         }

@@ -113,18 +113,18 @@ public sealed class SpriteRendererSpriteBinder : MonoBehaviour
     /// <summary>
     /// Does not clear the override, so with an override set a new name has no visible effect.
     /// </summary>
-    public void SetSpriteName(string n)
+    public void SetSpriteName(string newSpriteName)
     {
-        spriteName = n;
+        spriteName = newSpriteName;
         ApplyBinding();
     }
 
-    public void SetCollectionSprite(string address, string n)
+    public void SetCollectionSprite(string address, string newSpriteName)
     {
         runtimeSpriteOverride = null;
         spriteAddress = string.Empty;
         spriteCollectionAddress = address;
-        spriteName = n;
+        spriteName = newSpriteName;
         ApplyBinding();
     }
 
@@ -163,12 +163,12 @@ public sealed class SpriteRendererSpriteBinder : MonoBehaviour
     /// </summary>
     private void ApplySprite(Sprite sprite)
     {
-        bool useSpriteSize = targetRenderer.drawMode == SpriteDrawMode.Sliced;
+        bool keepSlicedSize = targetRenderer.drawMode == SpriteDrawMode.Sliced;
         Vector2 size = targetRenderer.size;
 
         targetRenderer.sprite = sprite;
 
-        if (useSpriteSize)
+        if (keepSlicedSize)
             targetRenderer.size = size;
     }
 

@@ -69,14 +69,14 @@ public sealed class UIPanelMaterialHandler : MonoBehaviour
             return;
         }
 
-        Material sMaterial = GetSourceMaterial();
+        Material sourceMaterial = GetSourceMaterial();
 
-        if (!sMaterial)
+        if (!sourceMaterial)
         {
             return;
         }
 
-        appliedMaterial = ResolveSharedMaterial(sMaterial);
+        appliedMaterial = ResolveSharedMaterial(sourceMaterial);
 
         if (!appliedMaterial)
         {
@@ -85,7 +85,7 @@ public sealed class UIPanelMaterialHandler : MonoBehaviour
 
         // Recopies source properties on each Apply, so the shared material is reset before the map
         // set and preset are laid over it, in that order.
-        appliedMaterial.CopyPropertiesFromMaterial(sMaterial);
+        appliedMaterial.CopyPropertiesFromMaterial(sourceMaterial);
 
         if (mapSet)
         {
@@ -108,14 +108,14 @@ public sealed class UIPanelMaterialHandler : MonoBehaviour
             return;
         }
 
-        Material sMaterial = GetSourceMaterial();
+        Material sourceMaterial = GetSourceMaterial();
 
-        if (!sMaterial)
+        if (!sourceMaterial)
         {
             return;
         }
 
-        preset.ApplyFrom(sMaterial);
+        preset.ApplyFrom(sourceMaterial);
     }
 
     [ContextMenu("Apply Material To Preset/From Applied Image Material")]
@@ -139,9 +139,9 @@ public sealed class UIPanelMaterialHandler : MonoBehaviour
         preset.ApplyFrom(targetImage.material);
     }
 
-    private Material ResolveSharedMaterial(Material sMaterial)
+    private Material ResolveSharedMaterial(Material sourceMaterial)
     {
-        RuntimePanelMaterialKey key = new RuntimePanelMaterialKey(sMaterial, mapSet, preset);
+        RuntimePanelMaterialKey key = new RuntimePanelMaterialKey(sourceMaterial, mapSet, preset);
 
         // A cached material that Unity has since destroyed fails the bool check and is rebuilt
         // under the same key.
@@ -149,9 +149,9 @@ public sealed class UIPanelMaterialHandler : MonoBehaviour
         {
             // DontSave keeps the runtime copy out of scenes and assets when this runs in the
             // editor.
-            material = new Material(sMaterial)
+            material = new Material(sourceMaterial)
             {
-                name = $"{sMaterial.name} ({ResolveVariantName()})",
+                name = $"{sourceMaterial.name} ({ResolveVariantName()})",
                 hideFlags = HideFlags.DontSave
             };
 
