@@ -195,7 +195,7 @@ public sealed class DataSessionSimulation : IDuelSessionSimulation
 
         // The deficit is scaled so that being behind by a quarter of all brick value already gives
         // the full 125. The 0.7 exponent makes the bonus grow faster for small deficits.
-        float weighted = Mathf.Pow(Mathf.Clamp01((opponentValue - ownValue) / (float)totalValue / VelocityTolerance), 0.7f);
+        float weighted = Mathf.Pow(Mathf.Clamp01((opponentValue - ownValue) / (float)totalValue / 0.25f), 0.7f);
         // The bonus is rounded to a multiple of 5. Example: own 1000, opponent 1500, total 4000
         // gives 500 / 4000 / 0.25 = 0.5, then 0.5^0.7 ≈ 0.616, then 125 × 0.616 ≈ 77, and 77 / 5 =
         // 15.4 rounds to 15, giving 75.
@@ -1235,9 +1235,9 @@ public sealed class DataSessionSimulation : IDuelSessionSimulation
     {
         float deltaToTarget = botRuntimeState.targetX - paddle.position.x;
         float moveInput = Mathf.Abs(deltaToTarget) > MoveInputEpsilon ? Mathf.Sign(deltaToTarget) : 0f;
-        // The bot's speed multiplier is clamped to the range 0.1 to 1 (PositionTolerance is the
-        // lower bound), so a bot never moves faster than a human paddle.
-        float appliedSpeed = paddle.moveSpeed * Mathf.Clamp(behaviour.moveSpeedMultiplier, PositionTolerance, 1f);
+        // The bot's speed multiplier is clamped to the range 0.1 to 1, so a bot never moves faster
+        // than a human paddle.
+        float appliedSpeed = paddle.moveSpeed * Mathf.Clamp(behaviour.moveSpeedMultiplier, 0.1f, 1f);
         float paddleVelocityX = moveInput * appliedSpeed;
         float paddlePositionX = Mathf.Clamp(paddle.position.x + paddleVelocityX * rules.deltaTime,
             rules.leftWallX + paddle.halfWidth,
