@@ -2096,6 +2096,7 @@ public sealed class DataSessionSimulation : IDuelSessionSimulation
             }
 
             DataBrickState brick = state.bricks[hitIndex];
+            ResetWallHitStreak(ref ball);
             ResolveBrickImpact(ref ball, ref brick);
             state.bricks[hitIndex] = brick;
 

@@ -164,6 +164,31 @@ public sealed class GameplayTests : IDisposable
     }
 
     [Fact]
+    public void ASingleBallThatCrossesBricksBetweenWallBouncesIsNotTakenForStalled()
+    {
+        // Seed 2 sends the opening ball up past the top paddle, kept aside, so the bottom serves.
+        // Its shallow serve bounces off the walls twice, crosses the bricks, then bounces twice
+        // more: it must fall out at the top, so the bottom serves again.
+        var simulation = new DataSessionSimulation();
+        simulation.Initialize(new ServerSessionConfig { gameType = GameType.SingleBall, boardType = BoardType.Small, tickRate = 60, matchSeed = 2 });
+        simulation.StartMatch(0);
+        int bottomServes = 0;
+        for (int tick = 0; tick < 1000 && bottomServes < 2; tick++)
+        {
+            NetworkBallState ball = simulation.BuildSnapshot(tick).balls[0];
+            if (NetworkPacker.UnpackBallHeldForServe(ball.flags) && NetworkPacker.UnpackPosition(ball.positionY) < 0f && bottomServes++ == 0)
+            {
+                simulation.QueueInput(NetworkPlayerSlot.Bottom, new NetworkInputSample { tick = (ushort)tick, swipeCompleted = true, swipeVector = new Vector2(300f, 150f) });
+            }
+
+            simulation.QueueInput(NetworkPlayerSlot.Top, new NetworkInputSample { tick = (ushort)tick, paddlePositionX = bottomServes == 0 ? 2f : -2f });
+            simulation.Tick(tick);
+        }
+
+        Assert.Equal(2, bottomServes);
+    }
+
+    [Fact]
     public void DisruptOrbSlowsTheOpposingPaddle()
     {
         StartMatch(WardenAbilityKind.Disrupt, WardenAbilityKind.Equaliser, 0u, true);
