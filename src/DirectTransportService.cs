@@ -231,8 +231,8 @@ public sealed class DirectTransportService : MonoBehaviour
         DataStreamReader reader;
         NetworkPipeline pipeline;
         // The Connect event only opens the socket. The client cannot send game traffic until a
-        // ServerWelcome sets approval.
-        while ((networkEventType = clientConnection.PopEvent(driver, out reader, out pipeline)) != NetworkEvent.Type.Empty)
+        // ServerWelcome sets approval. A ServerReject disposes the driver, which ends the loop.
+        while (driver.IsCreated && (networkEventType = clientConnection.PopEvent(driver, out reader, out pipeline)) != NetworkEvent.Type.Empty)
         {
             switch (networkEventType)
             {

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using UnityEngine;
 using Xunit;
@@ -89,7 +90,20 @@ public sealed class ServerTests : ClientStartTest
         GameObject third = Connect(BareClient("third-player"), "third-player", new List<NetworkTransportMessage>());
         third.GetComponent<DedicatedServerSessionCoordinator>().SessionFailed += message => failure = message;
 
-        Assert.True(EngineLoop.RunUntil(() => failure != null, 5f));
+        // The reject stops the client's transport while it reads its events: the frame ends without an exception.
+        TextWriter standardError = Console.Error;
+        StringWriter log = new StringWriter();
+        Console.SetError(log);
+        try
+        {
+            Assert.True(EngineLoop.RunUntil(() => failure != null, 5f));
+        }
+        finally
+        {
+            Console.SetError(standardError);
+        }
+
+        Assert.DoesNotContain("Exception", log.ToString());
         Assert.Contains(nameof(ServerRejectReason.SessionAlreadyStarted), failure);
         Assert.Equal(2, serverHost.ConnectedPlayerCount);
     }

@@ -6,7 +6,8 @@ namespace Unity.Networking.Transport
 {
     /// <summary>
     /// Held by value like Unity's driver; copies share one socket, and a default or disposed driver
-    /// reads as not created. Methods return a negative number on failure, as Unity's do.
+    /// reads as not created; popping events from a disposed one throws, as Unity's disposed queues
+    /// do. Methods return a negative number on failure, as Unity's do.
     /// </summary>
     public struct NetworkDriver : IDisposable
     {

@@ -164,6 +164,7 @@ namespace Unity.Networking.Transport
 
         public NetworkEvent.Type PopEvent(NetworkConnection connection, out DataStreamReader reader, out NetworkPipeline pipeline)
         {
+            ObjectDisposedException.ThrowIf(IsDisposed, this);
             reader = default;
             pipeline = default;
             UdpPeer peer;
